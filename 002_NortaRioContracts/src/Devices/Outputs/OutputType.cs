@@ -1,0 +1,11 @@
+namespace NortaRio.Contracts.Devices.Outputs
+{
+    /// <summary>
+    /// DMXInfo always uses Analog.
+    /// </summary>
+    public enum OutputType
+    {
+        Digital,
+        Analog
+    }
+}

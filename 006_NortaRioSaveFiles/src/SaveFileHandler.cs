@@ -1,0 +1,56 @@
+using NortaRio.SaveFiles.V1;
+using Newtonsoft.Json;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace NortaRio.SaveFiles
+{
+    public static class SaveFileHandler 
+    {
+        /// <summary>
+        /// Replaces any existing file at the path with freshly compressed JSON.
+        /// </summary>
+        public static void SaveTo(string path, SaveFileV1 saveData)
+        {
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+
+            File.WriteAllBytes(path, GetBytes(saveData));
+        }
+
+        public static byte[] GetBytes(SaveFileV1 saveData)
+        {
+            using var ms = new MemoryStream();
+            // leaveOpen is true so the memory stream survives disposal of the gzip stream.
+            using (var gz = new GZipStream(ms, CompressionMode.Compress, true))
+            using (var writer = new StreamWriter(gz, new UTF8Encoding(false)))
+            {
+                JsonSerializer serializer = JsonSerializer.CreateDefault();
+
+                // Closing this block flushes the gzip footer; ToArray must run after it or the
+                // data is truncated.
+                serializer.Serialize(writer, saveData);
+            }
+
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// Returns null when the file holds JSON null; bytes that are not gzip make decompression
+        /// throw.
+        /// </summary>
+        public static SaveFileV1? LoadFrom(string path)
+        {
+            using var file = File.OpenRead(path);
+            using var gz = new GZipStream(file, CompressionMode.Decompress);
+            using var reader = new StreamReader(gz, Encoding.UTF8);
+            using var jsonReader = new JsonTextReader(reader);
+
+            JsonSerializer serializer = JsonSerializer.CreateDefault();
+            return serializer.Deserialize<SaveFileV1>(jsonReader);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace NortaRio.Midi.Pads;
+
+/// <summary>
+/// Lists the physical control types a pad mapping can target.
+/// </summary>
+public enum MidiPadControlKind
+{
+    Pad,
+    Button,
+    Fader,
+}

@@ -1,0 +1,148 @@
+using NortaRio.Services;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace NortaRio.Tools.SoundEditor.Generate;
+
+public partial class GenerateSoundWindow : Window
+{
+    private IDataTemplate CreateCompanyTemplate()
+    {
+        // The template ignores the item and namespace arguments; every card reads its values
+        // through bindings that resolve against the DataContext Avalonia assigns, so one builder
+        // serves every SoundCompany.
+        return new FuncDataTemplate<SoundCompany>((_, _) => BuildCompanyCard());
+    }
+
+    private Control BuildCompanyCard()
+    {
+        var card = new Border
+        {
+            Background = new ImmutableSolidColorBrush(Color.FromArgb(255, 10, 31, 66)),
+            CornerRadius = new CornerRadius(4, 4, 4, 4),
+            Padding = new Thickness(10, 8, 10, 8),
+            Margin = new Thickness(0, 0, 0, 6)
+        };
+
+        // The star column takes the remaining width for the wrapping text, and the auto column
+        // sizes to whichever buttons are visible, shrinking to zero when neither is.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(0, GridUnitType.Auto))
+            }
+        };
+        card.Child = grid;
+
+        var textPanel = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Spacing = 2
+        };
+        grid.Children.Add(textPanel);
+
+        var nameText = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            TextWrapping = TextWrapping.Wrap
+        };
+        nameText.Bind(TextBlock.TextProperty, new Binding("AudioCompanyName"));
+        textPanel.Children.Add(nameText);
+
+        // Selectable so the description can be copied; it has no wrapping set, unlike the name.
+        var descriptionText = new SelectableTextBlock
+        {
+            FontSize = 12,
+            Foreground = new ImmutableSolidColorBrush(Color.FromArgb(255, 170, 187, 212))
+        };
+        descriptionText.Bind(TextBlock.TextProperty, new Binding("AudioCompanyDescription"));
+        textPanel.Children.Add(descriptionText);
+
+        var buttonPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(10, 0, 0, 0)
+        };
+        // Column 1 is the auto-width column; the text panel stays in the default column 0.
+        Grid.SetColumn(buttonPanel, 1);
+        grid.Children.Add(buttonPanel);
+
+        var websiteButton = new Button
+        {
+            Content = "Website",
+            Cursor = new Cursor(StandardCursorType.Hand)
+        };
+        websiteButton.Click += OpenCompanyWebsite_Click;
+        // Hidden buttons take no space in the horizontal panel, so a company with only an email
+        // address shows the Email button flush against the text column.
+        websiteButton.Bind(Visual.IsVisibleProperty, new Binding("HasWebsite"));
+        // The tooltip shows the bound website value so the destination is visible before clicking.
+        websiteButton.Bind(ToolTip.TipProperty, new Binding("Website"));
+        buttonPanel.Children.Add(websiteButton);
+
+        var emailButton = new Button
+        {
+            Content = "Email",
+            Cursor = new Cursor(StandardCursorType.Hand)
+        };
+        emailButton.Click += EmailCompany_Click;
+        emailButton.Bind(Visual.IsVisibleProperty, new Binding("HasContact"));
+        ToolTip.SetTip(emailButton, "Write to them in your email program");
+        buttonPanel.Children.Add(emailButton);
+
+        return card;
+    }
+
+    private static Control BuildGeneratorLinks()
+    {
+        var panel = new StackPanel();
+
+        var generatorText = new TextBlock();
+        generatorText.Bind(TextBlock.TextProperty, new Binding("GeneratorUrl"));
+        panel.Children.Add(generatorText);
+
+        var buySoundsText = new TextBlock
+        {
+            FontSize = 11,
+            Foreground = new ImmutableSolidColorBrush(Color.FromArgb(255, 136, 153, 176))
+        };
+        buySoundsText.Bind(TextBlock.TextProperty, new Binding("BuySoundsUrl"));
+        // Visibility and text share one source path, so an empty or null purchase link collapses
+        // the line instead of leaving a blank row.
+        buySoundsText.Bind(Visual.IsVisibleProperty, new Binding("BuySoundsUrl") { Converter = StringConverters.IsNotNullOrEmpty });
+        panel.Children.Add(buySoundsText);
+
+        return panel;
+    }
+
+    private static Control BuildEntrySummary()
+    {
+        var panel = new StackPanel();
+
+        var titleText = new TextBlock();
+        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        panel.Children.Add(titleText);
+
+        var descriptionText = new TextBlock
+        {
+            FontSize = 11,
+            Foreground = new ImmutableSolidColorBrush(Color.FromArgb(255, 136, 153, 176)),
+            TextWrapping = TextWrapping.Wrap
+        };
+        descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        panel.Children.Add(descriptionText);
+
+        return panel;
+    }
+}

@@ -123,5 +123,17 @@ namespace NortaRio.Contracts.Devices
         /// </summary>
         public void UpsertMetadataForFixedOutput(IDeviceProgram fullProgram, OutputInfo output, int index, Dictionary<string, string> metadata);
         public bool DoesFolderHaveSavedProgram(string path);
+        /// <summary>
+        /// Device-specific labels by KnownResourceStrings key; a missing key falls back to the default text.
+        /// </summary>
+        public IReadOnlyDictionary<string, string> ResourceStrings { get; }
+        /// <summary>
+        /// Options asked once when the device is added; empty means no setup dialog.
+        /// </summary>
+        public List<ConfigBase> SetupOptions { get; }
+        /// <summary>
+        /// The oldest firmware that plays variation files; 0 when the device has no variations.
+        /// </summary>
+        public int MinimumVariationsFirmware { get; }
     }
 }

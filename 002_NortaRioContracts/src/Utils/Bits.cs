@@ -40,7 +40,7 @@ namespace NortaRio.Contracts.Utils
         /// <summary>
         /// Assembles an array of bits into a byte
         /// </summary>
-        public static byte Assemble(bool[] arr)
+        public static byte Assemble(params bool[] arr)
         {
             // Only an 8-element array maps onto one byte; any other length throws instead of being
             // truncated or padded.

@@ -7,6 +7,7 @@ namespace NortaRio.Contracts.Devices.ConfigOptions
     {
         public int Min { get; set; }
         public int Max { get; set; }
+        public string Unit { get; set; } = "";
         public SliderConfig(string key, string name, string description = "", int value = 0) : base(key, name, description, value)
         {
         }
@@ -23,12 +24,18 @@ namespace NortaRio.Contracts.Devices.ConfigOptions
             Max = max;
             return this;
         }
+        public SliderConfig SetUnit(string unit)
+        {
+            Unit = unit;
+            return this;
+        }
         public override SliderConfig Clone()
         {
             return new SliderConfig(Key, Name, Description, Value)
             {
                 Min = Min,
-                Max = Max
+                Max = Max,
+                Unit = Unit
             };
         }
     }

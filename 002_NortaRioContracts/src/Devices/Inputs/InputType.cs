@@ -9,6 +9,7 @@ namespace NortaRio.Contracts.Devices.Inputs
         //These are all possible outcomes of what the device can do with the input
         Ambient,
         Physical,
+        Unknown,
     }
 
 }

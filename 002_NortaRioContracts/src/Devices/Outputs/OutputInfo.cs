@@ -40,6 +40,11 @@ namespace NortaRio.Contracts.Devices.Outputs
         /// </summary>
         public List<int> ExcludedRecordings = new List<int>();
         public string Color { get; set; } = "#FF6000";
+        /// <summary>
+        /// The key that records into this output live; "" means no key.
+        /// </summary>
+        public string RecordKey { get; set; } = "";
+        public Dictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
 
         /// <summary>
         /// HardwareName starts equal to the shown Name; the primary type is always first in
@@ -77,12 +82,14 @@ namespace NortaRio.Contracts.Devices.Outputs
             Color = other.Color;
             AvailableTypes = other.AvailableTypes.ToList();
             ExcludedRecordings = other.ExcludedRecordings.ToList();
+            RecordKey = other.RecordKey;
+            Metadata = new Dictionary<string, string>(other.Metadata);
         }
 
         /// <summary>
         /// Duplicate ids are not filtered and the call can be chained.
         /// </summary>
-        public OutputInfo ExcludeFromRecordings(int[] recordings)
+        public OutputInfo ExcludeFromRecordings(params int[] recordings)
         {
             ExcludedRecordings.AddRange(recordings);
             return this;

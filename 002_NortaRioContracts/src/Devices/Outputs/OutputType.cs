@@ -6,6 +6,7 @@ namespace NortaRio.Contracts.Devices.Outputs
     public enum OutputType
     {
         Digital,
-        Analog
+        Analog,
+        Unknown
     }
 }

@@ -12,6 +12,11 @@ namespace NortaRio.Contracts.Devices.Recordings{
         /// </summary>
         public int KnownRecordingId { get; }
         public string Name { get; set; }
+        /// <summary>
+        /// How many recordings this input may hold, the main recording included.
+        /// </summary>
+        public int MaxVariations { get; set; } = 1;
+        public bool SupportsVariations => MaxVariations > 1;
         public RecordingInfo(InputType type, int universalId, string name)
         {
             Type = type;

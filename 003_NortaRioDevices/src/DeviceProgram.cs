@@ -51,6 +51,7 @@ namespace NortaRio.Devices
             {
                 program.OutputInfo.Add(new OutputInfo(device.OutputInfo[i]));
             }
+            DefaultRecordKeys.AssignTo(program.OutputInfo);
 
             program.Recordings = Recording.GenerateRecordingsInfo(
                     device.AvailableRecordingInfo, 
@@ -116,6 +117,12 @@ namespace NortaRio.Devices
                     // parse the output type string
                     if (Enum.TryParse<OutputType>(output.RenderMode, out var renderType) && hardwareOutput.AvailableTypes.Contains(renderType))
                         hardwareOutput.DisplayType = renderType;
+
+                    // Keys and groups are missing (null) in older descriptors and then stay as they are.
+                    if (output.RecordKey != null)
+                        hardwareOutput.RecordKey = output.RecordKey;
+                    if (output.Metadata != null)
+                        hardwareOutput.Metadata = new Dictionary<string, string>(output.Metadata);
                 }
             }
 
@@ -135,8 +142,20 @@ namespace NortaRio.Devices
                         {
                             dynamicOutputs.Name = renamedDmxChannel.Name;
                             dynamicOutputs.Color = renamedDmxChannel.Color;
+                            if (renamedDmxChannel.RecordKey != null)
+                                dynamicOutputs.RecordKey = renamedDmxChannel.RecordKey;
+                            if (renamedDmxChannel.Metadata != null)
+                                dynamicOutputs.Metadata = new Dictionary<string, string>(renamedDmxChannel.Metadata);
                         }
                     }    
+
+                    // variation names are not on the card itself
+                    for (int n = 0; n < (savedRec.VariationNames?.Count ?? 0); n++)
+                    {
+                        var variation = rec.GetVariation(n + 1);
+                        if (variation != null)
+                            variation.VariationName = savedRec.VariationNames[n];
+                    }
                 }
             }
 

@@ -29,6 +29,24 @@ namespace NortaRio.Devices
         }
 
         /// <summary>
+        /// The hardware whose ModelNumber a device reports over the bus, or null when none matches.
+        /// </summary>
+        public static IAbyssDevice? GetHardwareByModelNumber(int modelNumber, string deviceId)
+        {
+            foreach (var (_, type) in AvailableHardware)
+            {
+                var hardware = (IAbyssDevice)Activator.CreateInstance(type)!;
+                if (hardware.ModelNumber == modelNumber)
+                {
+                    hardware.DeviceId = deviceId;
+                    return hardware;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// Must list the same ids as GetHardware for saved projects using these devices to load.
         /// </summary>
         public static List<ValueTuple<int, Type>> AvailableHardware = new List<ValueTuple<int, Type>>()

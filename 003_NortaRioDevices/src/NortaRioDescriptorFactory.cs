@@ -3,7 +3,9 @@ using NortaRio.Contracts.Devices.Outputs;
 using NortaRio.Contracts.Save;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace NortaRio.Devices
 {
@@ -29,7 +31,9 @@ namespace NortaRio.Devices
                     OutputId = output.HardwareId,
                     Name = output.Name,
                     Color = output.Color,
-                    RenderMode = output.DisplayType.ToString()
+                    RenderMode = output.DisplayType.ToString(),
+                    RecordKey = output.RecordKey,
+                    Metadata = new Dictionary<string, string>(output.Metadata)
                 });
             }
 
@@ -37,6 +41,7 @@ namespace NortaRio.Devices
             {
                 var newRecording = new DescriptorFile_RecordingInfo();
                 newRecording.KnownRecordingID = recording.KnownRecordingId;
+                newRecording.VariationNames = recording.Variations.Select(v => v.VariationName).ToList();
 
                 foreach (var dynOutput in recording.DynamicOutputInfo)
                 {
@@ -44,7 +49,9 @@ namespace NortaRio.Devices
                     {
                         Name = dynOutput.Name,
                         Color = dynOutput.Color,
-                        Slot = dynOutput.Slot
+                        Slot = dynOutput.Slot,
+                        RecordKey = dynOutput.RecordKey,
+                        Metadata = new Dictionary<string, string>(dynOutput.Metadata)
                     });
                 }
 
@@ -53,6 +60,12 @@ namespace NortaRio.Devices
 
             return descriptorInfo;
         }
+
+        /// <summary>
+        /// The descriptor files that go on the card beside the device's own files.
+        /// </summary>
+        public static List<FileToSave> GenerateFilesForSave(IDeviceProgram deviceProgram, string programName)
+            => [GenerateForSave(deviceProgram, programName)];
 
         public static FileToSave GenerateForSave(IDeviceProgram deviceProgram, string programName)
         {

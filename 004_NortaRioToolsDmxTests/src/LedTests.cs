@@ -10,10 +10,10 @@ public class LedTests
     /// <summary>An RGB fixture with two rings: a master, then a ring per led.</summary>
     private static List<FixtureChannel> TwoRings() =>
     [
-        new("Master", Dimmer, 255),                               // all
-        new("Inner Red", Red).OnLed(1), new("Inner Green", Green).OnLed(1), new("Inner Blue", Blue).OnLed(1),
-        new("Outer Red", Red).OnLed(2), new("Outer Green", Green).OnLed(2), new("Outer Blue", Blue).OnLed(2),
-        new("Outer Dimmer", Dimmer, 255).OnLed(2)                 // only the outer ring
+        new("Master", Intensity, 255),                               // all
+        new FixtureChannel("Inner Red", Red).OnLed(1), new FixtureChannel("Inner Green", Green).OnLed(1), new FixtureChannel("Inner Blue", Blue).OnLed(1),
+        new FixtureChannel("Outer Red", Red).OnLed(2), new FixtureChannel("Outer Green", Green).OnLed(2), new FixtureChannel("Outer Blue", Blue).OnLed(2),
+        new FixtureChannel("Outer Dimmer", Intensity, 255).OnLed(2)                 // only the outer ring
     ];
 
     [Fact]
@@ -21,11 +21,11 @@ public class LedTests
     {
         Assert.Equal(2, FixtureLook.LedCount(TwoRings()));
         // A single-emitter fixture is one led, whatever its channels;
-        Assert.Equal(1, FixtureLook.LedCount([new("Red", Red), new("Dimmer", Dimmer)]));
+        Assert.Equal(1, FixtureLook.LedCount([new("Red", Red), new("Dimmer", Intensity)]));
         // and so is one that simply doesn't say how many emitters it has;
-        Assert.Equal(1, FixtureLook.LedCount([new("Fog", FogColor)]));
+        Assert.Equal(1, FixtureLook.LedCount([new("Fog", Fog)]));
         // and a fixture that declared more works it out from its channels too.
-        Assert.Equal(4, FixtureLook.LedCount([new("Red 4", Red).OnLed(4)]));
+        Assert.Equal(4, FixtureLook.LedCount([new FixtureChannel("Red 4", Red).OnLed(4)]));
     }
 
     [Fact]

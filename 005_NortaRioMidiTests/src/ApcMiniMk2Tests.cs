@@ -47,7 +47,7 @@ public class ApcMiniMk2Tests
     {
         Assert.Equal(MidiPadAction.Play, Control(MidiAddress.Note(112)).Action);
         Assert.Equal(MidiPadAction.Record, Control(MidiAddress.Note(113)).Action);
-        Assert.Equal(MidiPadAction.Stop, Control(MidiAddress.Note(114)).Action);
+        Assert.Equal(MidiPadAction.GoToStart, Control(MidiAddress.Note(114)).Action);
         // The transport buttons sit on row 0, beside the top row of pads.
         Assert.Equal(0, Control(MidiAddress.Note(112)).Row);
 

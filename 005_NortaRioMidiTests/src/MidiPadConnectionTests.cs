@@ -100,8 +100,8 @@ public class MidiPadConnectionTests
         port.Say(0xF0, 0x47, 0x7F, 0x4F, 0x61, 0x00, 0x04, 1, 2, 3, 4, 5, 6, 7, 8, 9, 0xF7);
 
         Assert.Equal(12, got.Count);
-        Assert.Equal(MidiMessageKind.Press, got[0].Kind);
-        Assert.Equal(MidiMessageKind.Release, got[1].Kind);
+        Assert.Equal(MidiMessageKind.NoteOn, got[0].Kind);
+        Assert.Equal(MidiMessageKind.NoteOff, got[1].Kind);
         Assert.Equal(MidiAddress.Control(49), got[2].Address);
     }
 

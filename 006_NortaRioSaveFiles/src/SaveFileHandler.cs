@@ -9,17 +9,27 @@ namespace NortaRio.SaveFiles
     public static class SaveFileHandler 
     {
         /// <summary>
-        /// Replaces any existing file at the path with freshly compressed JSON.
+        /// Replaces any existing file at the path with freshly compressed JSON. The data is written
+        /// to a ".saving" file first and moved into place; with copyResources the previous file is
+        /// kept at GetBackupPath(path).
         /// </summary>
-        public static void SaveTo(string path, SaveFileV1 saveData)
+        public static void SaveTo(string path, SaveFileV1 saveData, bool copyResources = false)
         {
-            if (File.Exists(path))
+            string temp = path + ".saving";
+            File.WriteAllBytes(temp, GetBytes(saveData));
+
+            if (copyResources && File.Exists(path))
             {
-                File.Delete(path);
+                File.Move(path, GetBackupPath(path), true);
             }
 
-            File.WriteAllBytes(path, GetBytes(saveData));
+            File.Move(temp, path, true);
         }
+
+        /// <summary>
+        /// Where SaveTo keeps the previous version of a project.
+        /// </summary>
+        public static string GetBackupPath(string path) => path + ".bak";
 
         public static byte[] GetBytes(SaveFileV1 saveData)
         {

@@ -171,7 +171,7 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 	{
 		// Without usable serial support nothing can be probed, so the list is returned unconfirmed
 		// even when unconfirmed ports were meant to be dropped.
-		var provider = _providers.FirstOrDefault(static p => p.Kind == BridgeTransportKind.SerialPort && p.IsSupported);
+		var provider = _providers.FirstOrDefault(static p => p.Kind == BridgeTransportKind.Serial && p.IsSupported);
 		if (provider is null)
 		{
 			return endpoints;
@@ -198,7 +198,7 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 		// not.
 		return options.IncludeUnconfirmedSerialPorts
 			? probed.ToList()
-			: probed.Where(static e => e.Kind is not BridgeTransportKind.SerialPort || e.IsConfirmedBridge).ToList();
+			: probed.Where(static e => e.Kind is not BridgeTransportKind.Serial || e.IsConfirmedBridge).ToList();
 	}
 
 	/// <summary>
@@ -585,7 +585,7 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 	public async Task SendAbyssPacketAsync(AbyssPacket packet, CancellationToken cancellationToken = default)
 	{
 		// The packet is copied to an array because a span can't be held across the await.
-		await RequireSession().SendRequestAsync(WrapperType.AbyssPacket, packet.AsSpan().ToArray(), _options.ReplyTimeout, cancellationToken)
+		await RequireSession().SendRequestAsync(WrapperType.Abyss, packet.AsSpan().ToArray(), _options.ReplyTimeout, cancellationToken)
 			.ConfigureAwait(false);
 	}
 
@@ -594,7 +594,7 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 	/// </summary>
 	public async Task SendAbyssPacketQuietlyAsync(AbyssPacket packet, CancellationToken cancellationToken = default)
 	{
-		await RequireSession().SendQuietlyAsync(WrapperType.AbyssPacketQuietly, packet.AsSpan().ToArray(), cancellationToken)
+		await RequireSession().SendQuietlyAsync(WrapperType.AbyssQuiet, packet.AsSpan().ToArray(), cancellationToken)
 			.ConfigureAwait(false);
 	}
 
@@ -829,7 +829,7 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 	}
 
 	/// <summary>
-	/// Broadcasts a <see cref="AbyssPacketType.Scan"/> and collects the answers for
+	/// Broadcasts a <see cref="AbyssPacketType.Poll"/> and collects the answers for
 	/// <paramref name="listenDuration"/>.
 	/// </summary>
 	/// <returns>
@@ -844,7 +844,7 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 		// included.
 		var started = DateTimeOffset.UtcNow;
 
-		await SendAbyssPacketAsync(AbyssPacketType.Scan, ReadOnlyMemory<byte>.Empty, 0, cancellationToken).ConfigureAwait(false);
+		await SendAbyssPacketAsync(AbyssPacketType.Poll, ReadOnlyMemory<byte>.Empty, 0, cancellationToken).ConfigureAwait(false);
 		// Listens for the whole duration. Cancelling during the wait throws rather than returning
 		// partial results.
 		await Task.Delay(listenDuration, cancellationToken).ConfigureAwait(false);

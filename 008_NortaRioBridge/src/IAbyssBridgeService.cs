@@ -104,7 +104,7 @@ public interface IAbyssBridgeService : IAsyncDisposable, IDisposable
     /// Sends the packets, then the question packet, and completes with the first packet of the
     /// answer type.
     /// </summary>
-    Task<AbyssPacket> SendAbyssPacketsThenAskAsync(IReadOnlyList<(AbyssPacketType, ReadOnlyMemory<byte>)> packets, AbyssPacketType question, AbyssPacketType answer, ulong targetId, TimeSpan answerTimeout, CancellationToken cancellationToken = default);
+    Task<AbyssPacket> SendAbyssPacketsThenAskAsync(IReadOnlyList<(AbyssPacketType Type, ReadOnlyMemory<byte> Data)> packets, AbyssPacketType question, AbyssPacketType answer, ulong targetId, TimeSpan answerTimeout, CancellationToken cancellationToken = default);
 
     Task<AbyssPacket> WaitForAbyssPacketAsync(Func<AbyssPacket, bool> predicate, TimeSpan timeout, CancellationToken cancellationToken = default);
 

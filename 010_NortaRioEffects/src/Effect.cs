@@ -256,7 +256,7 @@ public abstract class EffectBase
   /// </summary>
   /// <param name="value">the starting percentage</param>
   protected static SliderConfig LevelOption(string key, string name,
-    string description, int value) =>
+    string description, int value = 100) =>
     new SliderConfig(key, name, description, value)
       .SetMin(0).SetMax(100).SetUnit("%");
 

@@ -12,7 +12,7 @@ public class CodecTests
     [Fact]
     public void WavSurvivesARoundTrip()
     {
-        PcmBuffer tone = TestSignals.Sine(440, 0.5, 48000);
+        PcmBuffer tone = TestSignals.Sine(440, 0.5, 48000, channels: 1);
 
         PcmBuffer back = AudioImporter.Load(WavWriter.ToBytes(tone));
 

@@ -43,7 +43,7 @@ public class SoundProjectSerializerTests
     [Fact]
     public void EverySettingSurvivesTheTrip()
     {
-        var project = new SoundProject { MasterLevel = MasterLevel.Limit };
+        var project = new SoundProject { MasterLevel = MasterLevel.PreventClipping };
         var source = project.AddSource(new SoundSource("tone", TestSignals.Sine(440, 3)));
         var track = project.AddTrack("Screams");
         track.GainDb = -2;
@@ -66,7 +66,7 @@ public class SoundProjectSerializerTests
         var data = SoundProjectSerializer.ToData(project, new Mp3EncoderOptions { BitrateKbps = 96, Mono = true }, [1, 2, 3]);
         var (restored, options) = SoundProjectSerializer.FromData(data);
 
-        Assert.Equal(MasterLevel.Limit, restored.MasterLevel);
+        Assert.Equal(MasterLevel.PreventClipping, restored.MasterLevel);
         Assert.Equal(96, options.BitrateKbps);
         Assert.True(options.Mono);
         var restoredTrack = Assert.Single(restored.Tracks);

@@ -33,6 +33,11 @@ namespace NortaRio.Contracts.Save
         public string? Name { get; set; }
         public string? Color { get; set; }
         public string? RenderMode { get; set; }
+        /// <summary>
+        /// null in descriptors written before keys and groups; the output is then left as it is.
+        /// </summary>
+        public string? RecordKey { get; set; }
+        public Dictionary<string, string>? Metadata { get; set; }
     }
 
     public class DescriptorFile_RecordingInfo
@@ -42,6 +47,10 @@ namespace NortaRio.Contracts.Save
         /// </summary>
         public int KnownRecordingID { get; set; }
         public List<DescriptorFile_DMXOutput> DynamicOutputs { get; set; } = new List<DescriptorFile_DMXOutput>();
+        /// <summary>
+        /// The name of variation n at index n-1; null in older descriptors.
+        /// </summary>
+        public List<string>? VariationNames { get; set; }
     }
     public class DescriptorFile_DMXOutput
     {
@@ -51,5 +60,10 @@ namespace NortaRio.Contracts.Save
         /// Same meaning as DMXInfo.Slot.
         /// </summary>
         public int Slot { get; set; }
+        /// <summary>
+        /// null in descriptors written before keys and groups; the channel is then left as it is.
+        /// </summary>
+        public string? RecordKey { get; set; }
+        public Dictionary<string, string>? Metadata { get; set; }
     }
 }

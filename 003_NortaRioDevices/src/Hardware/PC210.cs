@@ -38,7 +38,7 @@ public class PC210 : IAbyssDevice
     public string ProductImage { get; } = "/Assets/hardware-images/PC-210.png";
     public string FirmwareName { get; } = "PC-210.BIN";
     public string FirmwareSlug { get; } = "pc-210";
-    public AbyssDeviceType DeviceType { get; } = AbyssDeviceType.Duo;
+    public AbyssDeviceType DeviceType { get; } = AbyssDeviceType.PropController;
     public int ModelNumber { get; } = 210;
     public int FPS { get; } = 60;
     public int DefaultAnimationLength { get; }
@@ -54,21 +54,24 @@ public class PC210 : IAbyssDevice
     public int MinimumFirmwareVersion { get; } = 1;
     public int LatestFirmwareVersion { get; set; } = 1;
     public int CurrentFirmwareVersion { get; set; } = 1;
+    public IReadOnlyDictionary<string, string> ResourceStrings { get; } = new Dictionary<string, string>();
+    public List<ConfigBase> SetupOptions { get; } = [];
+    public int MinimumVariationsFirmware { get; } = 0;
     /// <summary>
     /// Both outputs are excluded from the ambient recording, so only the Input 1 recording can
     /// drive them.
     /// </summary>
     public List<OutputInfo> OutputInfo { get; } = 
     [
-        new OutputInfo(OutputType.Fets, "Output 1", 1, color: "#FF6000")
+        new OutputInfo(OutputType.Digital, "Output 1", 1, color: "#FF6000")
             .ExcludeFromRecordings(KnownRecordingsIDs.Ambient.Id),
-        new OutputInfo(OutputType.Fets, "Output 2", 2, color: "#FF6000")
+        new OutputInfo(OutputType.Digital, "Output 2", 2, color: "#FF6000")
             .ExcludeFromRecordings(KnownRecordingsIDs.Ambient.Id),
     ];
     public List<RecordingInfo> AvailableRecordingInfo { get; set; } =
     [
-        new RecordingInfo(InputType.Focus, KnownRecordingsIDs.Ambient.Id, KnownRecordingsIDs.Ambient.Name),
-        new RecordingInfo(InputType.SensorOne, KnownRecordingsIDs.Input1.Id, KnownRecordingsIDs.Input1.Name),
+        new RecordingInfo(InputType.Ambient, KnownRecordingsIDs.Ambient.Id, KnownRecordingsIDs.Ambient.Name),
+        new RecordingInfo(InputType.Physical, KnownRecordingsIDs.Input1.Id, KnownRecordingsIDs.Input1.Name),
     ];
     public List<ConfigBase> AvailableDeviceConfig { get; } = [
         new BoolConfig(CFG_WRITE_PROTECTED, "Write Protect", "Prevent the buttons from doing anything on the controller"),
@@ -131,8 +134,8 @@ public class PC210 : IAbyssDevice
         var inputFile = Path.Combine(path, "IN1.PC2");
         if (!File.Exists(inputFile)) return false;
 
-        // Only the Input 1 recording is loaded from the card; the ambient recording is left as it
-        // is in the program.
+        // Only the Input 1 frames are loaded from the card; the ambient recording gets only its
+        // sound.
         var input = program.Recordings.FirstOrDefault(r => r.KnownRecordingId == KnownRecordingsIDs.Input1.Id);
         if (input == null) return false;
         this.ReadRecordingFile(input, inputFile);
@@ -143,6 +146,13 @@ public class PC210 : IAbyssDevice
         if (File.Exists(input1Audio))
         {
             input.AudioData = File.ReadAllBytes(input1Audio);
+        }
+
+        var ambient = program.Recordings.FirstOrDefault(r => r.KnownRecordingId == KnownRecordingsIDs.Ambient.Id);
+        var ambientAudio = Path.Combine(path, "AMB", "000.mp3");
+        if (ambient != null && File.Exists(ambientAudio))
+        {
+            ambient.AudioData = File.ReadAllBytes(ambientAudio);
         }
 
         return true;
@@ -172,7 +182,10 @@ public class PC210 : IAbyssDevice
                     Path = "",
                     Contents = this.GetStreamForRecording(recording)
                 };
-                files.Add(fileInMemory);
+                // The card holds frames for Input 1 only (the outputs are excluded from the
+                // ambient recording), so the ambient frames are not written over IN1.PC2.
+                if (i > 0)
+                    files.Add(fileInMemory);
 
                 // Audio held in memory takes precedence over the local path; a recording with
                 // neither gets no 000.mp3 entry.

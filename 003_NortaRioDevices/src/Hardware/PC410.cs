@@ -34,7 +34,7 @@ public class PC410: IAbyssDevice
     public string ProductImage { get; } = "/Assets/hardware-images/PC-410.png";
     public string FirmwareName { get; } = "PC-410.BIN";
     public string FirmwareSlug { get; } = "pc-410";
-    public AbyssDeviceType DeviceType { get; } = AbyssDeviceType.ToolNSound;
+    public AbyssDeviceType DeviceType { get; } = AbyssDeviceType.PropController;
     public int ModelNumber { get; } = 410;
     public int FPS { get; } = 60;
     public int DefaultAnimationLength { get; }
@@ -47,19 +47,22 @@ public class PC410: IAbyssDevice
     public int MinimumFirmwareVersion { get; } = 8;
     public int LatestFirmwareVersion { get; set; } = 9;
     public int CurrentFirmwareVersion { get; set; } = 5;
+    public IReadOnlyDictionary<string, string> ResourceStrings { get; } = new Dictionary<string, string>();
+    public List<ConfigBase> SetupOptions { get; } = new List<ConfigBase>();
+    public int MinimumVariationsFirmware { get; } = 0;
 
     public List<OutputInfo> OutputInfo { get; } = new List<OutputInfo>()
     {
-        new OutputInfo(OutputType.MOSFET, "Output 1", 1, null, "#FF6000"),
-        new OutputInfo(OutputType.MOSFET, "Output 2", 2, null, "#FF6000"),
-        new OutputInfo(OutputType.MOSFET, "Output 3", 3, null, "#FF6000"),
-        new OutputInfo(OutputType.MOSFET, "Output 4", 4, null, "#FF6000")
+        new OutputInfo(OutputType.Digital, "Output 1", 1, null, "#FF6000"),
+        new OutputInfo(OutputType.Digital, "Output 2", 2, null, "#FF6000"),
+        new OutputInfo(OutputType.Digital, "Output 3", 3, null, "#FF6000"),
+        new OutputInfo(OutputType.Digital, "Output 4", 4, null, "#FF6000")
     };
 
     public List<RecordingInfo> AvailableRecordingInfo { get; set; } = new List<RecordingInfo>()
     {
-        new RecordingInfo(InputType.AMBIENT, KnownRecordingsIDs.Ambient.Id, KnownRecordingsIDs.Ambient.Name),
-        new RecordingInfo(InputType.TRIGGER, KnownRecordingsIDs.Input1.Id, KnownRecordingsIDs.Input1.Name),
+        new RecordingInfo(InputType.Ambient, KnownRecordingsIDs.Ambient.Id, KnownRecordingsIDs.Ambient.Name),
+        new RecordingInfo(InputType.Physical, KnownRecordingsIDs.Input1.Id, KnownRecordingsIDs.Input1.Name),
     };
     public List<ConfigBase> AvailableDeviceConfig { get; } = new List<ConfigBase>()
     {

@@ -10,7 +10,7 @@ using System.Text;
 
 namespace NortaRio.Devices.Hardware
 {
-    public class PC800 : IAbyssDevice
+    public class PC800 : IAbyssBusDevice
     {
         #region CONSTANT PROPERTIES
 
@@ -22,7 +22,15 @@ namespace NortaRio.Devices.Hardware
         public int MinimumFirmwareVersion { get; } = 4;
         public int LatestFirmwareVersion { get; set; } = 4;
         public int CurrentFirmwareVersion { get; set; } = 1;
-        public AbyssDeviceType DeviceType { get; } = AbyssDeviceType.Standalone;
+        public IReadOnlyDictionary<string, string> ResourceStrings { get; } = new Dictionary<string, string>();
+        public List<ConfigBase> SetupOptions { get; } = new List<ConfigBase>();
+        /// <summary>
+        /// Variation files and live control are taken to need no firmware beyond the minimum one.
+        /// </summary>
+        public int MinimumVariationsFirmware { get; } = 4;
+        public bool SupportsLiveControl { get; } = true;
+        public int MinimumLiveControlFirmware { get; } = 4;
+        public AbyssDeviceType DeviceType { get; } = AbyssDeviceType.PropController;
         public int ModelNumber { get; } = 800;
         public int Outputs { get; } = 8;
         public int Inputs { get; } = 2;
@@ -83,20 +91,20 @@ namespace NortaRio.Devices.Hardware
         };
 
         public List<OutputInfo> OutputInfo { get; } = new List<OutputInfo>() {
-            new OutputInfo(OutputType.Fixed, "Output 1", 1, null, "#FF6000"),
-            new OutputInfo(OutputType.Fixed, "Output 2", 2, null, "#FF6000"),
-            new OutputInfo(OutputType.Fixed, "Output 3", 3, null, "#FF6000"),
-            new OutputInfo(OutputType.Fixed, "Output 4", 4, null, "#FF6000"),
-            new OutputInfo(OutputType.Fixed, "Output 5", 5, null, "#FF6000"),
-            new OutputInfo(OutputType.Fixed, "Output 6", 6, null, "#FF6000"),
-            new OutputInfo(OutputType.Dynamic, "Output 7", 7, new List<OutputType>() { OutputType.Fixed }, "#FF6000"),
-            new OutputInfo(OutputType.Dynamic, "Output 8", 8, new List<OutputType>() { OutputType.Fixed }, "#FF6000"),
+            new OutputInfo(OutputType.Digital, "Output 1", 1, null, "#FF6000"),
+            new OutputInfo(OutputType.Digital, "Output 2", 2, null, "#FF6000"),
+            new OutputInfo(OutputType.Digital, "Output 3", 3, null, "#FF6000"),
+            new OutputInfo(OutputType.Digital, "Output 4", 4, null, "#FF6000"),
+            new OutputInfo(OutputType.Digital, "Output 5", 5, null, "#FF6000"),
+            new OutputInfo(OutputType.Digital, "Output 6", 6, null, "#FF6000"),
+            new OutputInfo(OutputType.Analog, "Output 7", 7, new List<OutputType>() { OutputType.Digital }, "#FF6000"),
+            new OutputInfo(OutputType.Analog, "Output 8", 8, new List<OutputType>() { OutputType.Digital }, "#FF6000"),
         };
 
         public List<RecordingInfo> AvailableRecordingInfo { get; set; } = new List<RecordingInfo>() {
-            new RecordingInfo(InputType.Button, KnownRecordingsIDs.Ambient.Id, KnownRecordingsIDs.Ambient.Name),
-            new RecordingInfo(InputType.Sensor, KnownRecordingsIDs.Input1.Id, KnownRecordingsIDs.Input1.Name),
-            new RecordingInfo(InputType.Sensor, KnownRecordingsIDs.Input2.Id, KnownRecordingsIDs.Input2.Name),
+            new RecordingInfo(InputType.Ambient, KnownRecordingsIDs.Ambient.Id, KnownRecordingsIDs.Ambient.Name) { MaxVariations = 1000 },
+            new RecordingInfo(InputType.Physical, KnownRecordingsIDs.Input1.Id, KnownRecordingsIDs.Input1.Name) { MaxVariations = 1000 },
+            new RecordingInfo(InputType.Physical, KnownRecordingsIDs.Input2.Id, KnownRecordingsIDs.Input2.Name) { MaxVariations = 1000 },
         };
 
         /// <summary>
@@ -196,6 +204,25 @@ namespace NortaRio.Devices.Hardware
                             ret.Add(file);
                         }
                     }
+
+                    // variations: NNN.PC8 (and NNN.mp3) in the recording's sound folder
+                    foreach (Recording variation in recording.Variations)
+                    {
+                        string number = variation.VariationNumber.ToString("000");
+                        bool hasAudio = !string.IsNullOrWhiteSpace(variation.LocalAudioFilePath) || variation.AudioData != null;
+                        ret.Add(new FileToSave()
+                        {
+                            Name = $"{number}.PC8",
+                            Path = folder,
+                            Contents = GetStreamForVariation(variation, hasAudio)
+                        });
+                        if (hasAudio)
+                        {
+                            FileToSave audio = GetAudioFile(variation.LocalAudioFilePath, folder, variation.AudioData);
+                            audio.Name = $"{number}.mp3";
+                            ret.Add(audio);
+                        }
+                    }
                 }
             }
 
@@ -254,6 +281,36 @@ namespace NortaRio.Devices.Hardware
                 stream.WriteByte(first);
                 stream.WriteByte(second);
                 stream.WriteByte(third);
+            }
+
+            return stream;
+        }
+
+        /// <summary>
+        /// A variation file: "PC8V", version 1, header length 16, UInt16 DMX channel count, UInt32
+        /// frame count and UInt32 audio flag, then per frame the 3 bytes of the main file followed
+        /// by one byte per DMX channel.
+        /// </summary>
+        private Stream GetStreamForVariation(Recording variation, bool hasAudio)
+        {
+            MemoryStream stream = new MemoryStream();
+            int channels = variation.DynamicOutputInfo.Count;
+
+            stream.Write(Encoding.ASCII.GetBytes("PC8V"), 0, 4);
+            stream.WriteByte(1);
+            stream.WriteByte(16);
+            stream.Write(BitConverter.GetBytes((ushort)channels), 0, 2);
+            stream.Write(BitConverter.GetBytes((uint)variation.FinalFrame), 0, 4);
+            stream.Write(BitConverter.GetBytes(hasAudio ? 1u : 0u), 0, 4);
+
+            byte[] fixedFrames = ((MemoryStream)GetStreamForRecording(variation)).ToArray();
+            for (int i = 0; i < variation.FinalFrame; i++)
+            {
+                stream.Write(fixedFrames, i * 3, 3);
+                for (int o = 0; o < channels; o++)
+                {
+                    stream.WriteByte((byte)variation.DynamicFrames[o][i]);
+                }
             }
 
             return stream;
@@ -635,6 +692,55 @@ namespace NortaRio.Devices.Hardware
                 }
             }
 
+            // Lines without a slot only held a data column; their placeholder channels go now.
+            foreach (Recording r in program.Recordings)
+            {
+                for (int c = r.DynamicOutputInfo.Count - 1; c >= 0; c--)
+                {
+                    if (r.DynamicOutputInfo[c].Slot < 0)
+                        r.ClearDynamicFrame(c);
+                }
+            }
+
+            #endregion
+
+            #region Variations
+
+            // Extra numbered files beside 000.mp3 are variations: NNN.PC8 holds frames, and an
+            // NNN.mp3 alone is a silent-frames variation unless MP3 Mix Mode plays it as a mix sound.
+            bool mixMode = program.GetBoolConfig(CFG_MP3_MIX_MODE);
+            for (int i = 0; i < AvailableRecordingInfo.Count; i++)
+            {
+                string folder = Path.Combine(path, i == 0 ? "AMB" : $"IN{i}");
+                Recording r = program.Recordings.Find(r => r.KnownRecordingId == AvailableRecordingInfo[i].KnownRecordingId);
+                if (r == null || !Directory.Exists(folder))
+                    continue;
+
+                var frameFiles = new SortedDictionary<int, string>();
+                var audioFiles = new SortedDictionary<int, string>();
+                foreach (string found in Directory.GetFiles(folder))
+                {
+                    string name = Path.GetFileNameWithoutExtension(found);
+                    if (name.Length != 3 || !int.TryParse(name, out int number) || number < 1)
+                        continue;
+                    if (Path.GetExtension(found).Equals(".PC8", StringComparison.OrdinalIgnoreCase))
+                        frameFiles[number] = found;
+                    else if (Path.GetExtension(found).Equals(".mp3", StringComparison.OrdinalIgnoreCase))
+                        audioFiles[number] = found;
+                }
+
+                foreach (int number in frameFiles.Keys.Union(mixMode ? [] : audioFiles.Keys).Order())
+                {
+                    Recording variation = r.AddVariation();
+                    variation.FinalFrame = r.FinalFrame;
+                    variation.FillWithBlankFrames(variation.FinalFrame);
+                    if (frameFiles.TryGetValue(number, out string frameFile))
+                        ParseVariationFile(variation, File.ReadAllBytes(frameFile));
+                    if (audioFiles.TryGetValue(number, out string audioFile))
+                        variation.AudioData = File.ReadAllBytes(audioFile);
+                }
+            }
+
             #endregion
 
             _ParseVersionAndHardwareId(path);
@@ -672,10 +778,40 @@ namespace NortaRio.Devices.Hardware
                 recording.Frames[7][i] = two;
             }
 
-            // FinalFrame is set one past the parsed count, while the writer emits exactly
-            // FinalFrame frames, so a read-then-save round trip grows the recording by one frame
-            // each time.
-            recording.FinalFrame = count + 1;
+            // The writer emits exactly FinalFrame frames.
+            recording.FinalFrame = count;
+        }
+
+        /// <summary>
+        /// Reads a variation file written by GetStreamForVariation.
+        /// </summary>
+        private void ParseVariationFile(Recording variation, byte[] file)
+        {
+            if (file.Length < 16 || Encoding.ASCII.GetString(file, 0, 4) != "PC8V")
+                return;
+
+            int headerLength = file[5];
+            int channels = BitConverter.ToUInt16(file, 6);
+            int stride = 3 + channels;
+            int frames = (int)Math.Min(Math.Min(BitConverter.ToUInt32(file, 8), (uint)MaxFrames), (uint)((file.Length - headerLength) / stride));
+
+            variation.FinalFrame = frames;
+            variation.FillWithBlankFrames(frames);
+            for (int i = 0; i < frames; i++)
+            {
+                int offset = headerLength + i * stride;
+                bool[] outputs = Bits.Dissassemble(file[offset]);
+                for (int o = 0; o < Outputs - 2; o++)
+                {
+                    variation.Frames[o][i] = outputs[o] ? 255 : 0;
+                }
+                variation.Frames[6][i] = file[offset + 1];
+                variation.Frames[7][i] = file[offset + 2];
+                for (int c = 0; c < Math.Min(channels, variation.DynamicFrames.Count); c++)
+                {
+                    variation.DynamicFrames[c][i] = file[offset + 3 + c];
+                }
+            }
         }
 
         private void ParseDMXProgramFile(IDeviceProgram program, Recording recording, byte[] file)
@@ -706,7 +842,7 @@ namespace NortaRio.Devices.Hardware
             // cut the recording short.
             if (frames > recording.FinalFrame)
             {
-                recording.FinalFrame = frames + 1;
+                recording.FinalFrame = frames;
             }
         }
 
@@ -776,7 +912,7 @@ namespace NortaRio.Devices.Hardware
 
             if (frameCount > recording.FinalFrame)
             {
-                recording.FinalFrame = frameCount + 1;
+                recording.FinalFrame = frameCount;
             }
         }
 
@@ -800,17 +936,17 @@ namespace NortaRio.Devices.Hardware
                 try
                 {
 
-                    // Blank lines are skipped without adding a channel, which also shifts the
-                    // columns of later channels.
+                    // A blank line still holds its data column, so it gets a placeholder channel
+                    // (slot -1) that AssembleFromSDCard removes once the frames are read.
                     if (string.IsNullOrWhiteSpace(lines[i].Trim()))
                     {
                         //do not parse empty properties
+                        recording.AddDynamicFrames(new DMXInfo("DMX Output", -1, "#FF6000"), MaxFrames);
                         continue;
                     }
 
-                    // A line that does not parse is skipped by the catch below, so the later
-                    // channels move up one column and no longer line up with the recorded data
-                    // columns.
+                    // A line that does not parse gets a placeholder in the catch below, so the
+                    // later channels stay on their own data columns.
                     int num = int.Parse(lines[i]);
                     DMXInfo info = new DMXInfo("DMX Output", num, "#FF6000");
 
@@ -818,6 +954,7 @@ namespace NortaRio.Devices.Hardware
                 }
                 catch (Exception)
                 {
+                    recording.AddDynamicFrames(new DMXInfo("DMX Output", -1, "#FF6000"), MaxFrames);
                 }
             }
 

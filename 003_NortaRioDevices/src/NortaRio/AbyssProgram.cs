@@ -98,7 +98,9 @@ namespace NortaRio
                         Name = output.Name,
                         Color = output.Color,
                         RenderMode = output.DisplayType,
-                        HardwareId = output.HardwareId
+                        HardwareId = output.HardwareId,
+                        RecordKey = output.RecordKey,
+                        Metadata = new Dictionary<string, string>(output.Metadata)
                     };
 
                     device.Hardware.UpsertMetadataForFixedOutput(device, output, i, outputData.Metadata);
@@ -118,6 +120,8 @@ namespace NortaRio
                     {
                         KnownRecordingId = deviceRecording.KnownRecordingId,
                         FinalFrame = deviceRecording.FinalFrame,
+                        SoundProject = deviceRecording.SoundProject,
+                        IsLengthLocked = deviceRecording.IsLengthLocked,
                     };
 
                     if (device.Hardware.HasAudio)
@@ -150,12 +154,37 @@ namespace NortaRio
                             Name = dynamicOutput.Name,
                             Color = dynamicOutput.Color,
                             RenderMode = dynamicOutput.DisplayType,
+                            HardwareId = dynamicOutput.HardwareId,
+                            RecordKey = dynamicOutput.RecordKey,
+                            Metadata = new Dictionary<string, string>(dynamicOutput.Metadata)
                         };
                         // The slot is kept as a string in metadata under "DMX.Slot"; loading
                         // parses it back with Int32.Parse, so the key must stay the same on both
                         // sides.
-                        outputData.Metadata.Add("DMX.Slot", dynamicOutput.Slot.ToString());
+                        outputData.Metadata["DMX.Slot"] = dynamicOutput.Slot.ToString();
                         recData.DynamicOutputs.Add(outputData);
+                    }
+
+                    // Variations share the main recording's DMX channels, so only their frames,
+                    // sound and names are kept.
+                    foreach (var variation in deviceRecording.Variations)
+                    {
+                        var variationData = new RecordingDataV1()
+                        {
+                            KnownRecordingId = variation.KnownRecordingId,
+                            FinalFrame = variation.FinalFrame,
+                            VariationName = variation.VariationName,
+                            SoundProject = variation.SoundProject,
+                            IsLengthLocked = variation.IsLengthLocked,
+                            LockStatus = variation.LockStatus,
+                            Frames = variation.Frames.Select(innerList => innerList.Take(variation.FinalFrame).ToList()).ToList(),
+                            DynamicFrames = variation.DynamicFrames.Select(innerList => innerList.Take(variation.FinalFrame).ToList()).ToList(),
+                        };
+                        if (device.Hardware.HasAudio && variation.AudioData != null)
+                            variationData.AudioFileData.Add(variation.AudioData);
+                        else if (device.Hardware.HasAudio && !string.IsNullOrWhiteSpace(variation.LocalAudioFilePath))
+                            variationData.AudioFileData.Add(System.IO.File.ReadAllBytes(variation.LocalAudioFilePath));
+                        recData.Variations.Add(variationData);
                     }
 
                     deviceData.Recordings.Add(recData);
@@ -176,10 +205,12 @@ namespace NortaRio
 
         /// <summary>
         /// Rebuilds a project from a version 1 save. Only data whose ids match the freshly created
-        /// device (outputs by HardwareId, recordings by KnownRecordingId) is applied; anything else
-        /// in the file is dropped.
+        /// device (outputs by HardwareId, recordings by KnownRecordingId) is applied; unknown
+        /// devices, recordings and DMX channels without a slot are skipped and reported in
+        /// warnings, unknown settings are skipped silently. A file whose devices are all unknown
+        /// throws InvalidDataException.
         /// </summary>
-        public static AbyssProgram ParseProgram(SaveFileV1 saveFile)
+        public static AbyssProgram ParseProgram(SaveFileV1 saveFile, ICollection<string>? warnings = null)
         {
             // we must always use HardwareFactory to generate the initial program
             // so our new program can contain additional objects & data if we've updated our hardware devices.
@@ -195,8 +226,12 @@ namespace NortaRio
             {
                 // generate a new hardware and device program (this is the point of change for new code updates)
                 var hardware = HardwareFactory.GetHardware(deviceData.KnownHardwareId, deviceData.DeviceId);
-                // GetHardware returns null for an unknown KnownHardwareId, and AddDevice would
-                // then fail on the null device.
+                // GetHardware returns null for an unknown KnownHardwareId; such a device is skipped.
+                if (hardware == null)
+                {
+                    warnings?.Add($"The device \"{deviceData.Name}\" is of a kind this version does not know (hardware {deviceData.KnownHardwareId}) and was left out.");
+                    continue;
+                }
                 var device = program.AddDevice(hardware);
                 device.FriendlyName = deviceData.Name;
 
@@ -231,6 +266,10 @@ namespace NortaRio
                         output.Name = savedOutput.Name;
                         output.Color = savedOutput.Color;
                         output.DisplayType = savedOutput.RenderMode;
+                        // A null key comes from a file written before keys were saved.
+                        if (savedOutput.RecordKey != null)
+                            output.RecordKey = savedOutput.RecordKey;
+                        output.Metadata = new Dictionary<string, string>(savedOutput.Metadata);
 
                     }
                 }
@@ -243,39 +282,84 @@ namespace NortaRio
                     var deviceRec = device.Recordings.FirstOrDefault(r => r.KnownRecordingId == savedRec.KnownRecordingId);
                     if (deviceRec != null)
                     {
-                        deviceRec.FinalFrame = savedRec.FinalFrame;
+                        deviceRec.FinalFrame = Math.Min(savedRec.FinalFrame, hardware.MaxFrames);
                         deviceRec.LockStatus = savedRec.LockStatus;
+                        deviceRec.SoundProject = savedRec.SoundProject;
+                        deviceRec.IsLengthLocked = savedRec.IsLengthLocked;
 
                         // Only the first audio entry is used even when the list holds more.
                         if (hardware.HasAudio && savedRec.AudioFileData.Count > 0)
                             deviceRec.AudioData = savedRec.AudioFileData[0]; // load the first audio file in the list
 
                         // because the frame data is stripped before saving, we need to pad it out one extra time here.
-                        deviceRec.Frames = savedRec.Frames.Select(innerList =>
+                        // Rows past the device's outputs are dropped and missing rows stay blank.
+                        deviceRec.Frames = savedRec.Frames.Take(deviceRec.Frames.Count).Select(innerList =>
                         {
                             // Pads with zeros up to MaxFrames, e.g. 120 saved frames with
-                            // MaxFrames 600 gets 480 zeros; a list longer than MaxFrames gives a
-                            // negative count and Repeat throws.
+                            // MaxFrames 600 gets 480 zeros; a longer list is cut to MaxFrames.
+                            if (innerList.Count > hardware.MaxFrames)
+                                innerList.RemoveRange(hardware.MaxFrames, innerList.Count - hardware.MaxFrames);
                             innerList.AddRange(Enumerable.Repeat(0, hardware.MaxFrames - innerList.Count));
                             return innerList;
-                        }).ToList();
-                        deviceRec.DynamicFrames = savedRec.DynamicFrames.Select(innerList =>
+                        }).Concat(deviceRec.Frames.Skip(savedRec.Frames.Count)).ToList();
+
+                        // A channel without a readable "DMX.Slot" is skipped together with its
+                        // frame row.
+                        var skipped = new HashSet<int>();
+                        for (int d = 0; d < savedRec.DynamicOutputs.Count; d++)
                         {
+                            var dynamicOutput = savedRec.DynamicOutputs[d];
+                            if (!dynamicOutput.Metadata.TryGetValue("DMX.Slot", out var slotText) || !Int32.TryParse(slotText, out var slot))
+                            {
+                                skipped.Add(d);
+                                warnings?.Add($"The DMX channel \"{dynamicOutput.Name}\" of \"{device.FriendlyName}\" has no DMX slot and was left out.");
+                                continue;
+                            }
+                            var dmxInfo = new NortaRio.Contracts.Devices.Outputs.DMXInfo(dynamicOutput.Name, slot, dynamicOutput.Color);
+                            dmxInfo.DisplayType = dynamicOutput.RenderMode;
+                            // The saved id keeps the channel's lock state matched.
+                            if (!string.IsNullOrEmpty(dynamicOutput.HardwareId))
+                                dmxInfo.HardwareId = dynamicOutput.HardwareId;
+                            if (dynamicOutput.RecordKey != null)
+                                dmxInfo.RecordKey = dynamicOutput.RecordKey;
+                            dmxInfo.Metadata = dynamicOutput.Metadata.Where(m => m.Key != "DMX.Slot").ToDictionary(m => m.Key, m => m.Value);
+                            deviceRec.DynamicOutputInfo.Add(dmxInfo);
+                        }
+                        deviceRec.DynamicFrames = savedRec.DynamicFrames.Where((innerList, index) => !skipped.Contains(index)).Select(innerList =>
+                        {
+                            if (innerList.Count > hardware.MaxFrames)
+                                innerList.RemoveRange(hardware.MaxFrames, innerList.Count - hardware.MaxFrames);
                             innerList.AddRange(Enumerable.Repeat(0, hardware.MaxFrames - innerList.Count));
                             return innerList;
                         }).ToList();
 
-                        // Saved dynamic outputs are appended to whatever the new recording already
-                        // holds, and a missing "DMX.Slot" key throws.
-                        foreach (var dynamicOutput in savedRec.DynamicOutputs)
+                        // Variations are kept at their own length, sharing the channels above.
+                        foreach (var savedVariation in savedRec.Variations)
                         {
-                            var dmxInfo = new NortaRio.Contracts.Devices.Outputs.DMXInfo(dynamicOutput.Name, Int32.Parse(dynamicOutput.Metadata["DMX.Slot"]), dynamicOutput.Color);
-                            dmxInfo.DisplayType = dynamicOutput.RenderMode;
-                            deviceRec.DynamicOutputInfo.Add(dmxInfo);
+                            var variation = deviceRec.AddVariation();
+                            variation.FinalFrame = Math.Min(savedVariation.FinalFrame, hardware.MaxFrames);
+                            variation.VariationName = savedVariation.VariationName ?? "";
+                            variation.LockStatus = savedVariation.LockStatus;
+                            variation.SoundProject = savedVariation.SoundProject;
+                            variation.IsLengthLocked = savedVariation.IsLengthLocked;
+                            if (hardware.HasAudio && savedVariation.AudioFileData.Count > 0)
+                                variation.AudioData = savedVariation.AudioFileData[0];
+                            variation.Frames = savedVariation.Frames.Take(deviceRec.Frames.Count).ToList();
+                            variation.DynamicFrames = savedVariation.DynamicFrames.Where((innerList, index) => !skipped.Contains(index)).ToList();
+                            variation.PadFramesToLength(variation.FinalFrame);
+                            variation.TrimFramesToLength();
                         }
+                    }
+                    else
+                    {
+                        warnings?.Add($"A recording of \"{device.FriendlyName}\" this version does not know (recording {savedRec.KnownRecordingId}) was left out.");
                     }
                 }
             }
+
+            // Nothing could be opened from a file that does hold devices.
+            if (data.Devices.Count > 0 && program.Devices.Count == 0)
+                throw new System.IO.InvalidDataException("None of the devices in this project are known to this version.");
 
             return program;
         }

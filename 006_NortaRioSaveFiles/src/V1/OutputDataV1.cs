@@ -18,5 +18,9 @@ namespace NortaRio.SaveFiles.V1
         public string Name { get; set; }
         public bool IsLocked { get; set; }
         public string HardwareId { get; set; }
+        /// <summary>
+        /// null in files written before keys were saved; the output then keeps its default key.
+        /// </summary>
+        public string? RecordKey { get; set; }
     }
 }

@@ -12,50 +12,50 @@ public class AbyssAckMatcherTests
         // The two data bytes carry the acknowledged request type, low byte first.
         byte[] data = { low, high };
 
-        return AbyssPacket.Create(type, data, senderDevice: sender);
+        return AbyssPacket.Create(type, data, senderId: sender);
     }
 
     [Fact]
     public void MatchesAnAckCarryingBothBytes()
     {
-        AbyssPacket reply = Ack(AbyssPacketType.Ok, low: 0x51, high: 0x00);
+        AbyssPacket reply = Ack(AbyssPacketType.Ack, low: 0x51, high: 0x00);
 
-        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.Status, senderDevice: 7));
+        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.FileCreateBytes, targetId: 7));
     }
 
     [Fact]
     public void MatchesWhenTheHighByteWasLost()
     {
-        AbyssPacket reply = Ack(AbyssPacketType.Ok, low: 0x01, high: 0x00);
+        AbyssPacket reply = Ack(AbyssPacketType.Ack, low: 0x01, high: 0x00);
 
         // A high byte of zero with a matching low byte still counts as the same request.
-        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.VolumeChanged, senderDevice: 7));
+        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.CtrlTrigger, targetId: 7));
     }
 
     [Fact]
     public void RejectsAMatchingLowByteWithADifferentHighByte()
     {
-        AbyssPacket reply = Ack(AbyssPacketType.Ok, low: 0x01, high: 0x02);
+        AbyssPacket reply = Ack(AbyssPacketType.Ack, low: 0x01, high: 0x02);
 
         // A non-zero high byte that differs is enough to refuse the match.
-        Assert.False(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.VolumeChanged, senderDevice: 7));
+        Assert.False(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.CtrlTrigger, targetId: 7));
     }
 
     [Fact]
     public void RejectsAnAckFromAnotherDevice()
     {
-        AbyssPacket reply = Ack(AbyssPacketType.Ok, low: 0x06, high: 0x00, sender: 99);
+        AbyssPacket reply = Ack(AbyssPacketType.Ack, low: 0x06, high: 0x00, sender: 99);
 
-        Assert.False(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.BleTakeOver, senderDevice: 7));
+        Assert.False(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.Identify, targetId: 7));
     }
 
     [Fact]
     public void AcceptsAnyDeviceWhenBroadcasting()
     {
-        AbyssPacket reply = Ack(AbyssPacketType.Ok, low: 0x06, high: 0x00, sender: 99);
+        AbyssPacket reply = Ack(AbyssPacketType.Ack, low: 0x06, high: 0x00, sender: 99);
 
         // A sender of zero accepts an acknowledgement from any device.
-        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.BleTakeOver, senderDevice: 0));
+        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.Identify, targetId: 0));
     }
 
     [Fact]
@@ -63,7 +63,7 @@ public class AbyssAckMatcherTests
     {
         AbyssPacket reply = Ack(AbyssPacketType.BadAck, low: 0x06, high: 0x00);
 
-        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.BleTakeOver, senderDevice: 7));
+        Assert.True(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.Identify, targetId: 7));
         // A BadAck still matches its request but is also reported as a rejection.
         Assert.True(AbyssAckMatcher.IsRejection(reply));
     }
@@ -71,9 +71,9 @@ public class AbyssAckMatcherTests
     [Fact]
     public void OtherPacketTypesAreNotAcks()
     {
-        AbyssPacket reply = AbyssPacket.Create(AbyssPacketType.VersionReport, new byte[] { 0x06, 0x00 }, senderDevice: 7);
+        AbyssPacket reply = AbyssPacket.Create(AbyssPacketType.PollResponse, new byte[] { 0x06, 0x00 }, senderId: 7);
 
         // Only acknowledgement types match, even when the data bytes would fit.
-        Assert.False(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.BleTakeOver, senderDevice: 7));
+        Assert.False(AbyssAckMatcher.IsAckFor(reply, AbyssPacketType.Identify, targetId: 7));
     }
 }

@@ -10,7 +10,7 @@ public class AbyssPacketTests
     [Fact]
     public void CreatedPacketsUseTheFirmwareLayout()
     {
-        var packet = AbyssPacket.Create(AbyssPacketType.RfChannelFreqCh1, new byte[] { 1, 2, 3 },
+        var packet = AbyssPacket.Create(AbyssPacketType.CtrlTrigger, new byte[] { 1, 2, 3 },
             senderId: 0xAABB, targetId: 0xCCDD);
 
         var span = packet.AsSpan();
@@ -18,7 +18,7 @@ public class AbyssPacketTests
         // checksum fields around it.
         Assert.Equal(222, span.Length);
 
-        Assert.Equal((ushort)AbyssPacketType.RfChannelFreqCh1, BinaryPrimitives.ReadUInt16LittleEndian(span));
+        Assert.Equal((ushort)AbyssPacketType.CtrlTrigger, BinaryPrimitives.ReadUInt16LittleEndian(span));
         // Byte 2 reads as 1 here, so it is a header byte in front of the data block and not the
         // first payload byte.
         Assert.Equal(1, span[2]);
@@ -32,10 +32,10 @@ public class AbyssPacketTests
     [Fact]
     public void ParseRoundTripsEveryField()
     {
-        var original = AbyssPacket.Create(AbyssPacketType.SyncSuccessful, new byte[] { 9, 8 }, 42, 0);
+        var original = AbyssPacket.Create(AbyssPacketType.Boot, new byte[] { 9, 8 }, 42, 0);
 
         Assert.True(AbyssPacket.TryParse(original.AsSpan(), out var parsed));
-        Assert.Equal(AbyssPacketType.SyncSuccessful, parsed.Type);
+        Assert.Equal(AbyssPacketType.Boot, parsed.Type);
         Assert.Equal(42UL, parsed.SenderId);
         Assert.Equal(0UL, parsed.TargetId);
         Assert.Equal(9, parsed.Data.Span[0]);
@@ -45,7 +45,7 @@ public class AbyssPacketTests
     [Fact]
     public void DataIsPaddedToTheFullLength()
     {
-        var packet = AbyssPacket.Create(AbyssPacketType.WhoAreYou, ReadOnlySpan<byte>.Empty, 1, 0);
+        var packet = AbyssPacket.Create(AbyssPacketType.Poll, ReadOnlySpan<byte>.Empty, 1, 0);
         // Data shorter than 200 bytes is padded, so Data always reports the full 200 here, even
         // for empty input.
         Assert.Equal(200, packet.Data.Length);
@@ -63,13 +63,13 @@ public class AbyssPacketTests
     [Fact]
     public void AnAckIsShortAndStillCarriesEverythingThatMatters()
     {
-        var ack = AbyssPacket.CreateAck(AbyssPacketType.ChannelFrequencyAck,
-            AbyssPacketType.ReadSubFileNoCrc, 7, 9);
+        var ack = AbyssPacket.CreateAck(AbyssPacketType.Ack,
+            AbyssPacketType.PullReadFile, 7, 9);
 
         // An ack is 24 bytes instead of 222 because it carries only the acknowledged type as two
         // data bytes.
         Assert.Equal(24, ack.AsSpan().Length);
-        Assert.Equal(AbyssPacketType.ChannelFrequencyAck, ack.Type);
+        Assert.Equal(AbyssPacketType.Ack, ack.Type);
         Assert.Equal(7UL, ack.SenderId);
         Assert.Equal(9UL, ack.TargetId);
         Assert.True(ack.IsCrcValid);
@@ -78,11 +78,11 @@ public class AbyssPacketTests
     [Fact]
     public void AShortAckRoundTripsThroughParsing()
     {
-        var ack = AbyssPacket.CreateAck(AbyssPacketType.GetFrequencyResponse,
-            AbyssPacketType.RfChannelFreqCh1, 42, 0);
+        var ack = AbyssPacket.CreateAck(AbyssPacketType.Ack,
+            AbyssPacketType.CtrlTrigger, 42, 0);
 
         Assert.True(AbyssPacket.TryParse(ack.AsSpan(), out var parsed));
-        Assert.Equal(AbyssPacketType.GetFrequencyResponse, parsed.Type);
+        Assert.Equal(AbyssPacketType.Ack, parsed.Type);
         Assert.Equal(2, parsed.Data.Length);
         Assert.True(parsed.IsCrcValid);
         // The ack's two data bytes hold the acknowledged packet type, here read back as 1 and 1.
@@ -93,7 +93,7 @@ public class AbyssPacketTests
     [Fact]
     public void CorruptedPacketsFailTheirCrc()
     {
-        var bytes = AbyssPacket.Create(AbyssPacketType.AckResponse, new byte[] { 1 }, 5, 0).AsSpan().ToArray();
+        var bytes = AbyssPacket.Create(AbyssPacketType.Ack, new byte[] { 1 }, 5, 0).AsSpan().ToArray();
         // Flipping a single header byte still parses, but the checksum no longer matches.
         bytes[2] ^= 0xFF;
 
@@ -107,6 +107,6 @@ public class AbyssPacketTests
         // 201 bytes is one more than the 200-byte data block, so Create throws instead of
         // truncating.
         Assert.Throws<ArgumentException>(() =>
-            AbyssPacket.Create(AbyssPacketType.ReadSubFileNoCrc, new byte[201], 1, 0));
+            AbyssPacket.Create(AbyssPacketType.PullReadFile, new byte[201], 1, 0));
     }
 }

@@ -29,7 +29,7 @@ public class BusCrcTests
 
         var packet = AbyssPacket.CreateCompact((AbyssPacketType)0x63, new byte[8], ControllerId);
         // Flipping byte 4 breaks the checksum; the service must count it and raise no event.
-        transport.SendUnsolicited(WrapperType.AbyssBus, Corrupt(packet, 4));
+        transport.SendUnsolicited(WrapperType.Abyss, Corrupt(packet, 4));
 
         // The packet is handled off the test thread, so this waits before checking the count.
         await Task.Delay(50);
@@ -48,7 +48,7 @@ public class BusCrcTests
         service.AbyssPacketReceived += (_, _) => Interlocked.Increment(ref seen);
 
         var packet = AbyssPacket.CreateCompact((AbyssPacketType)0x63, new byte[8], ControllerId);
-        transport.SendUnsolicited(WrapperType.AbyssBus, packet.AsSpan().ToArray());
+        transport.SendUnsolicited(WrapperType.Abyss, packet.AsSpan().ToArray());
 
         await Task.Delay(50);
 

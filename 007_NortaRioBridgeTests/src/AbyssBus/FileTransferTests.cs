@@ -23,19 +23,19 @@ public class FileTransferTests
         var sent = new List<AbyssPacket>();
         transport.FrameSent += frame =>
         {
-            var isChunk = frame.RequestType == WrapperType.PRFC;
-            if ((frame.RequestType != WrapperType.PRSP && !isChunk)
+            var isChunk = frame.RequestType == WrapperType.AbyssQuiet;
+            if ((frame.RequestType != WrapperType.Abyss && !isChunk)
                 || !AbyssPacket.TryParse(frame.Payload, out var packet))
                 return;
             lock (sent) sent.Add(packet);
             // The wrapper reply is sent even when the packet's acknowledgement is later swallowed
             // or rejected. Only the protocol-level answer is affected.
-            if (!isChunk) transport.ReplyWith(WrapperType.PRSP, [0]);
+            if (!isChunk) transport.ReplyWith(WrapperType.Abyss, [0]);
             if (swallowAck?.Invoke(packet) == true) return;
-            var type = reject?.Invoke(packet) == true ? AbyssPacketType.REJD : AbyssPacketType.RQAK;
+            var type = reject?.Invoke(packet) == true ? AbyssPacketType.BadAck : AbyssPacketType.Ack;
             // The acknowledgement's data names the packet type it answers, followed by a zero.
             var ack = AbyssPacket.Create(type, [(byte)packet.Type, 0], ControllerId, 0);
-            transport.SendUnsolicited(WrapperType.PRSP, ack.AsSpan().ToArray());
+            transport.SendUnsolicited(WrapperType.Abyss, ack.AsSpan().ToArray());
         };
         return sent;
     }
@@ -52,11 +52,11 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1/000.mp3", contents, ControllerId);
 
-        var chunks = sent.Where(p => p.Type == AbyssPacketType.STRM).ToList();
+        var chunks = sent.Where(p => p.Type == AbyssPacketType.FileStreamBytes).ToList();
         var offsets = chunks.Select(OffsetIn).ToList();
 
         // Nothing went out as an acknowledged chunk or compressed...
-        Assert.DoesNotContain(sent, p => p.Type is AbyssPacketType.FILE or AbyssPacketType.CMPR);
+        Assert.DoesNotContain(sent, p => p.Type is AbyssPacketType.FileCreateBytes or AbyssPacketType.FileStreamRle);
         // ...every chunk went once, in order...
         Assert.Equal(41, chunks.Count);
         // Streamed chunks carry no acknowledgement, so the order they leave in is the only order
@@ -64,7 +64,7 @@ public class FileTransferTests
         Assert.Equal(offsets.OrderBy(o => o), offsets);
         // ...and the file came down the way it went up.
         Assert.Equal(contents, received);
-        Assert.Equal(AbyssPacketType.NDRQ, sent[^1].Type);
+        Assert.Equal(AbyssPacketType.FileCreateEnd, sent[^1].Type);
     }
 
     [Fact]
@@ -81,7 +81,7 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1/000.mp3", contents, ControllerId);
 
-        var offsets = sent.Where(p => p.Type == AbyssPacketType.STRM).Select(OffsetIn).ToList();
+        var offsets = sent.Where(p => p.Type == AbyssPacketType.FileStreamBytes).Select(OffsetIn).ToList();
 
         // The lost chunk went out a second time, and all twelve chunks of the file went out.
         Assert.True(offsets.Count > 12, $"expected the lost chunk to go again, only {offsets.Count} went out");
@@ -110,14 +110,14 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1/000.mp3", contents, ControllerId);
 
-        var offsets = sent.Where(p => p.Type == AbyssPacketType.STRM).Select(OffsetIn).ToList();
+        var offsets = sent.Where(p => p.Type == AbyssPacketType.FileStreamBytes).Select(OffsetIn).ToList();
 
         // Every chunk of the file went out...
         Assert.Equal(20, offsets.Distinct().Count());
 
         // ...and the file came down the way it went up.
         Assert.Equal(contents, received);
-        Assert.Equal(AbyssPacketType.NDRQ, sent[^1].Type);
+        Assert.Equal(AbyssPacketType.FileCreateEnd, sent[^1].Type);
     }
 
     [Fact]
@@ -133,13 +133,13 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1.PC8", contents, ControllerId);
 
-        var chunks = sent.Count(p => p.Type is AbyssPacketType.STRM or AbyssPacketType.CMPR);
+        var chunks = sent.Count(p => p.Type is AbyssPacketType.FileStreamBytes or AbyssPacketType.FileStreamRle);
         // 50 000 bytes would need (50 000 + 194) / 195 = 257 plain chunks. The check below wants
         // fewer than 26 packets in all.
         var uncompressed = (contents.Length + 195 - 1) / 195;
 
         // It went out as fewer packets - which is the whole point - and it is the same, byte for byte.
-        Assert.Contains(sent, p => p.Type == AbyssPacketType.CMPR);
+        Assert.Contains(sent, p => p.Type == AbyssPacketType.FileStreamRle);
         Assert.True(chunks * 10 < uncompressed, $"{chunks} chunks went out for what is {uncompressed} uncompressed");
         Assert.Equal(contents, received);
     }
@@ -160,7 +160,7 @@ public class FileTransferTests
         await AbyssFileTransfer.SendFileAsync(service, "DMX1.PC8", contents, ControllerId);
 
         // A short chunk really did go out compressed...
-        Assert.Contains(sent, p => p.Type == AbyssPacketType.CMPR && p.Data.Length < 200);
+        Assert.Contains(sent, p => p.Type == AbyssPacketType.FileStreamRle && p.Data.Length < 200);
         // ...and it is the same, byte for byte.
         Assert.Equal(contents, received);
     }
@@ -173,7 +173,7 @@ public class FileTransferTests
         await using var service = await TestService.ConnectedAsync(transport);
         var received = new List<byte>();
         StreamingController(transport, lose: packet =>
-            packet.Type == AbyssPacketType.CMPR && Interlocked.Increment(ref compressedSeen) == 2, file: received);
+            packet.Type == AbyssPacketType.FileStreamRle && Interlocked.Increment(ref compressedSeen) == 2, file: received);
 
         var contents = MostlyRepeated(50_000);
 
@@ -195,8 +195,8 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1.PC8", contents, ControllerId);
 
-        Assert.Contains(sent, p => p.Type == AbyssPacketType.CMPR);
-        Assert.Contains(sent, p => p.Type == AbyssPacketType.STRM);
+        Assert.Contains(sent, p => p.Type == AbyssPacketType.FileStreamRle);
+        Assert.Contains(sent, p => p.Type == AbyssPacketType.FileStreamBytes);
         Assert.Equal(contents, received);
     }
 
@@ -221,13 +221,13 @@ public class FileTransferTests
         var transport = new ScriptedTransport();
         await using var service = await TestService.ConnectedAsync(transport);
         // It acknowledges everything, but never answers a question.
-        var sent = AutoAck(transport, swallowAck: packet => packet.Type == AbyssPacketType.QFIR);
+        var sent = AutoAck(transport, swallowAck: packet => packet.Type == AbyssPacketType.FileStreamWhere);
 
         await AbyssFileTransfer.SendFileAsync(service, "DMX1.PC8", new byte[300], ControllerId);
 
         // The file still goes, one acknowledged chunk at a time, and nothing is streamed.
-        Assert.Equal(2, sent.Count(p => p.Type == AbyssPacketType.FILE));
-        Assert.DoesNotContain(sent, p => p.Type == AbyssPacketType.STRM);
+        Assert.Equal(2, sent.Count(p => p.Type == AbyssPacketType.FileCreateBytes));
+        Assert.DoesNotContain(sent, p => p.Type == AbyssPacketType.FileStreamBytes);
     }
 
     [Fact]
@@ -268,7 +268,7 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1.PC8", new byte[250], ControllerId);
 
-        var chunks = sent.Where(p => p.Type == AbyssPacketType.FILE).ToList();
+        var chunks = sent.Where(p => p.Type == AbyssPacketType.FileCreateBytes).ToList();
         Assert.Equal(2, chunks.Count);
 
         // A chunk's data starts with its offset as a little-endian uint32, then one length byte.
@@ -300,7 +300,7 @@ public class FileTransferTests
         var transport = new ScriptedTransport();
         await using var service = await TestService.ConnectedAsync(transport);
         // The controller turns every chunk away.
-        var sent = AutoAck(transport, packet => packet.Type == AbyssPacketType.FILE);
+        var sent = AutoAck(transport, packet => packet.Type == AbyssPacketType.FileCreateBytes);
 
         var rejected = await Assert.ThrowsAsync<BridgeException>(
             () => AbyssFileTransfer.SendFileAsync(service, "DMX1.PC8", new byte[300], ControllerId));
@@ -309,7 +309,7 @@ public class FileTransferTests
         Assert.IsType<AbyssBadAckException>(rejected.InnerException);
 
         // The file was opened, so it is closed - the connection is never left mid-file.
-        Assert.Contains(sent, p => p.Type == AbyssPacketType.NDRQ);
+        Assert.Contains(sent, p => p.Type == AbyssPacketType.FileCreateEnd);
     }
 
     [Fact]
@@ -322,11 +322,11 @@ public class FileTransferTests
         // The assignment latches rejected, so only the first FILE packet is turned away and its
         // resend succeeds.
         var sent = AutoAck(transport, packet =>
-            packet.Type == AbyssPacketType.FILE && !rejected && (rejected = true));
+            packet.Type == AbyssPacketType.FileCreateBytes && !rejected && (rejected = true));
 
         await AbyssFileTransfer.SendFileAsync(service, "DMX1.PC8", new byte[100], ControllerId);
 
-        Assert.Equal(2, sent.Count(p => p.Type == AbyssPacketType.FILE));
+        Assert.Equal(2, sent.Count(p => p.Type == AbyssPacketType.FileCreateBytes));
     }
 
     [Fact]
@@ -334,7 +334,7 @@ public class FileTransferTests
     {
         var transport = new ScriptedTransport();
         await using var service = await TestService.ConnectedAsync(transport);
-        var sent = AutoAck(transport, packet => packet.Type == AbyssPacketType.FILE);
+        var sent = AutoAck(transport, packet => packet.Type == AbyssPacketType.FileCreateBytes);
 
         var rejected = await Assert.ThrowsAsync<BridgeException>(
             () => AbyssFileTransfer.SendFileAsync(service, "DMX1.PC8", new byte[100], ControllerId));
@@ -342,7 +342,7 @@ public class FileTransferTests
         Assert.IsType<AbyssBadAckException>(rejected.InnerException);
 
         // Retried a few times, not forever.
-        Assert.Equal(5, sent.Count(p => p.Type == AbyssPacketType.FILE));
+        Assert.Equal(5, sent.Count(p => p.Type == AbyssPacketType.FileCreateBytes));
     }
 
     [Fact]
@@ -354,7 +354,7 @@ public class FileTransferTests
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1/000.mp3", new byte[3900], ControllerId);
 
-        var chunks = sent.Where(p => p.Type == AbyssPacketType.FILE).ToList();
+        var chunks = sent.Where(p => p.Type == AbyssPacketType.FileCreateBytes).ToList();
         var offsets = chunks.Select(OffsetIn).ToList();
 
         Assert.Equal(20, chunks.Count);
@@ -370,11 +370,11 @@ public class FileTransferTests
         await using var service = await TestService.ConnectedAsync(transport);
         // The acknowledgement of the third chunk is lost once.
         var sent = AutoAck(transport, swallowAck: packet =>
-            !swallowed && packet.Type == AbyssPacketType.FILE && OffsetIn(packet) == 2 * 195 && (swallowed = true));
+            !swallowed && packet.Type == AbyssPacketType.FileCreateBytes && OffsetIn(packet) == 2 * 195 && (swallowed = true));
 
         await AbyssFileTransfer.SendFileAsync(service, "IN1/000.mp3", new byte[1560], ControllerId);
 
-        var chunks = sent.Where(p => p.Type == AbyssPacketType.FILE).ToList();
+        var chunks = sent.Where(p => p.Type == AbyssPacketType.FileCreateBytes).ToList();
 
         // 1560 / 195 = 8 chunks. More than 8 sends shows that at least the missing chunk went
         // again.
@@ -393,8 +393,8 @@ public class FileTransferTests
         // Even with no data, the file is started (REQF first) and closed (NDRQ last).
         await AbyssFileTransfer.SendFileAsync(service, "EMPTY.PC8", ReadOnlyMemory<byte>.Empty, ControllerId);
 
-        Assert.Equal(AbyssPacketType.REQF, sent[0].Type);
-        Assert.Equal(AbyssPacketType.NDRQ, sent[^1].Type);
+        Assert.Equal(AbyssPacketType.FileCreateStart, sent[0].Type);
+        Assert.Equal(AbyssPacketType.FileCreateEnd, sent[^1].Type);
     }
 
     private static uint OffsetIn(AbyssPacket chunk) =>
@@ -418,16 +418,16 @@ public class FileTransferTests
         var written = file ?? [];
         transport.FrameSent += frame =>
         {
-            var isChunk = frame.RequestType == WrapperType.PRFC;
-            if ((frame.RequestType != WrapperType.PRSP && !isChunk)
+            var isChunk = frame.RequestType == WrapperType.AbyssQuiet;
+            if ((frame.RequestType != WrapperType.Abyss && !isChunk)
                 || !AbyssPacket.TryParse(frame.Payload, out var packet))
                 return;
             lock (sent) sent.Add(packet);
             // Only wrapper-level PRSP frames get the immediate one-byte reply. PRFC chunks get
             // none, which is what lets them stream without waiting.
-            if (!isChunk) transport.ReplyWith(WrapperType.PRSP, [0]);
+            if (!isChunk) transport.ReplyWith(WrapperType.Abyss, [0]);
 
-            if (packet.Type is AbyssPacketType.STRM or AbyssPacketType.CMPR)
+            if (packet.Type is AbyssPacketType.FileStreamBytes or AbyssPacketType.FileStreamRle)
             {
                 // A chunk is written only where its offset equals what has already arrived. After
                 // a loss, later chunks fall on the floor until the gap is filled. The answer to a
@@ -438,27 +438,27 @@ public class FileTransferTests
                     written.AddRange(content);
                 return;
             }
-            if (packet.Type == AbyssPacketType.QFIR && rejectQuestion?.Invoke(packet) == true)
+            if (packet.Type == AbyssPacketType.FileStreamWhere && rejectQuestion?.Invoke(packet) == true)
             {
                 // The controller turns the question away.
-                var reject = AbyssPacket.Create(AbyssPacketType.REJD, [(byte)packet.Type, 0], ControllerId, 0);
-                transport.SendUnsolicited(WrapperType.PRSP, reject.AsSpan().ToArray());
+                var reject = AbyssPacket.Create(AbyssPacketType.BadAck, [(byte)packet.Type, 0], ControllerId, 0);
+                transport.SendUnsolicited(WrapperType.Abyss, reject.AsSpan().ToArray());
                 return;
             }
-            if (packet.Type == AbyssPacketType.QFIR)
+            if (packet.Type == AbyssPacketType.FileStreamWhere)
             {
                 var wanted = new byte[4];
                 BinaryPrimitives.WriteUInt32LittleEndian(wanted, (uint)written.Count);
-                transport.SendUnsolicited(WrapperType.PRSP,
-                    AbyssPacket.Create(AbyssPacketType.OKDY, wanted, ControllerId, 0).AsSpan().ToArray());
+                transport.SendUnsolicited(WrapperType.Abyss,
+                    AbyssPacket.Create(AbyssPacketType.FileStreamAt, wanted, ControllerId, 0).AsSpan().ToArray());
                 return;
             }
             // A start begins the file again, so anything kept from an earlier attempt would
             // otherwise be counted towards the new one.
-            if (packet.Type == AbyssPacketType.REQF) written.Clear();
+            if (packet.Type == AbyssPacketType.FileCreateStart) written.Clear();
 
-            var ack = AbyssPacket.Create(AbyssPacketType.RQAK, [(byte)packet.Type, 0], ControllerId, 0);
-            transport.SendUnsolicited(WrapperType.PRSP, ack.AsSpan().ToArray());
+            var ack = AbyssPacket.Create(AbyssPacketType.Ack, [(byte)packet.Type, 0], ControllerId, 0);
+            transport.SendUnsolicited(WrapperType.Abyss, ack.AsSpan().ToArray());
         };
         return sent;
     }
@@ -469,7 +469,7 @@ public class FileTransferTests
     private static byte[]? Decode(AbyssPacket chunk)
     {
         var packet = chunk.Data.Span;
-        if (chunk.Type == AbyssPacketType.STRM) return packet[5..(5 + packet[4])].ToArray();
+        if (chunk.Type == AbyssPacketType.FileStreamBytes) return packet[5..(5 + packet[4])].ToArray();
 
         // The decoded length (little-endian) followed by pairs of a count and a byte to repeat - a
         // zero count, a pair cut short or a total that disagrees with the length makes it unreadable.

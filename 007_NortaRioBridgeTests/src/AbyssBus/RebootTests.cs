@@ -38,7 +38,7 @@ public sealed class RebootTests
         transport.FrameSent += f =>
         {
             // Frames of other wrapper types, or payloads that do not parse, are left unanswered.
-            if (f.RequestType != Protocol.WrapperType.Abyss
+            if (f.RequestType != NortaRio.Bridge.Protocol.WrapperType.Abyss
                 || !AbyssPacket.TryParse(f.Payload, out var sent))
             {
                 return;
@@ -46,9 +46,9 @@ public sealed class RebootTests
 
             // Every bus request gets a transport-level reply first; without it the service would
             // wait on the frame itself, before any reboot answer matters.
-            transport.ReplyWith(Protocol.WrapperType.Abyss, [0]);
+            transport.ReplyWith(NortaRio.Bridge.Protocol.WrapperType.Abyss, [0]);
 
-            if (sent.Type != AbyssPacketType.ResetDevice)
+            if (sent.Type != AbyssPacketType.Reboot)
             {
                 return;
             }
@@ -60,17 +60,17 @@ public sealed class RebootTests
             var reply = answer switch
             {
                 Answer.Ack => AbyssPacket.CreateAck(
-                    AbyssPacketType.Ack, AbyssPacketType.ResetDevice, ControllerId, 0),
+                    AbyssPacketType.Ack, AbyssPacketType.Reboot, ControllerId, 0),
                 Answer.Reject => AbyssPacket.CreateAck(
-                    AbyssPacketType.NackRejected, AbyssPacketType.ResetDevice, ControllerId, 0),
+                    AbyssPacketType.BadAck, AbyssPacketType.Reboot, ControllerId, 0),
                 Answer.NoAckButBoots => AbyssPacket.Create(
-                    AbyssPacketType.DeviceBootedUp, default, ControllerId, 0),
+                    AbyssPacketType.Boot, default, ControllerId, 0),
                 _ => null
             };
 
             if (reply != null)
             {
-                transport.SendUnsolicited(Protocol.WrapperType.Abyss, reply.AsSpan().ToArray());
+                transport.SendUnsolicited(NortaRio.Bridge.Protocol.WrapperType.Abyss, reply.AsSpan().ToArray());
             }
         };
 
@@ -167,15 +167,15 @@ public sealed class RebootTests
         var reboots = 0;
         transport.FrameSent += f =>
         {
-            if (f.RequestType != Protocol.WrapperType.Abyss
+            if (f.RequestType != NortaRio.Bridge.Protocol.WrapperType.Abyss
                 || !AbyssPacket.TryParse(f.Payload, out var sent))
             {
                 return;
             }
 
-            transport.ReplyWith(Protocol.WrapperType.Abyss, [0]);
+            transport.ReplyWith(NortaRio.Bridge.Protocol.WrapperType.Abyss, [0]);
 
-            if (sent.Type is not AbyssPacketType.ResetDevice)
+            if (sent.Type is not AbyssPacketType.Reboot)
             {
                 return;
             }
@@ -186,15 +186,15 @@ public sealed class RebootTests
             {
                 // Another controller's boot, not the one the reboot was sent to.
                 transport.SendUnsolicited(
-                    Protocol.WrapperType.Abyss,
-                    AbyssPacket.Create(AbyssPacketType.DeviceBootedUp, default, 0x1E5E0800_00000002UL, 0).AsSpan().ToArray());
+                    NortaRio.Bridge.Protocol.WrapperType.Abyss,
+                    AbyssPacket.Create(AbyssPacketType.Boot, default, 0x1E5E0800_00000002UL, 0).AsSpan().ToArray());
             }
             else
             {
                 transport.SendUnsolicited(
-                    Protocol.WrapperType.Abyss,
+                    NortaRio.Bridge.Protocol.WrapperType.Abyss,
                     AbyssPacket.CreateAck(
-                        AbyssPacketType.Ack, AbyssPacketType.ResetDevice, ControllerId, 0).AsSpan().ToArray());
+                        AbyssPacketType.Ack, AbyssPacketType.Reboot, ControllerId, 0).AsSpan().ToArray());
             }
         };
 

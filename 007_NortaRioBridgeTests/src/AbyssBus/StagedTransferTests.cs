@@ -30,8 +30,8 @@ public class StagedTransferTests
         transport.FrameSent += frame =>
         {
             // Frames of any other request type are neither recorded nor answered.
-            bool isStage = frame.RequestType == WrapperType.DirectoryStageTransfer;
-            if (frame.RequestType != WrapperType.DirectoryTransfer && !isStage)
+            bool isStage = frame.RequestType == WrapperType.AbyssQuiet;
+            if (frame.RequestType != WrapperType.Abyss && !isStage)
             {
                 return;
             }
@@ -47,30 +47,30 @@ public class StagedTransferTests
             // gets only the ack.
             if (!isStage)
             {
-                transport.ReplyWith(WrapperType.DirectoryTransfer, new byte[1]);
+                transport.ReplyWith(WrapperType.Abyss, new byte[1]);
             }
 
             // Refusing the question of whether a file is already on the card is what still lets
             // each test file be written. Staged checks are refused only when the caller's rule
             // says so.
             bool refused = (reject?.Invoke(packet) ?? false) || AsksIfAlreadyThere(packet);
-            AbyssPacketType fate = refused ? AbyssPacketType.TransferErrorAlreadyInFolder
-                                           : AbyssPacketType.TransferCompleted;
-            transport.SendUnsolicited(WrapperType.DirectoryTransfer,
+            AbyssPacketType fate = refused ? AbyssPacketType.BadAck
+                                           : AbyssPacketType.Ack;
+            transport.SendUnsolicited(WrapperType.Abyss,
                 AbyssPacket.CreateAck(fate, packet.Type, ControllerId, 0).AsSpan().ToArray());
         };
         return sent;
     }
 
     private static bool AsksIfAlreadyThere(AbyssPacket packet)
-        => packet.Type == AbyssPacketType.TransferCheck && !IsStagedCheck(packet);
+        => packet.Type == AbyssPacketType.FileVerify && !IsStagedCheck(packet);
 
     /// <summary>
     /// A staged check holds a 4-byte size and a 4-byte CRC ahead of the path, so the path starts at
     /// offset 8.
     /// </summary>
     private static bool IsStagedCheck(AbyssPacket packet)
-        => packet.Type == AbyssPacketType.TransferCheck && PathIn(packet, 8).StartsWith("_STAGE/");
+        => packet.Type == AbyssPacketType.FileVerify && PathIn(packet, 8).StartsWith("_STAGE/");
 
     /// <summary>The path within <paramref name="packet"/>, which by then is a NUL-terminated string.</summary>
     private static string PathIn(AbyssPacket packet, int from = 0)
@@ -84,7 +84,7 @@ public class StagedTransferTests
         var transfer = await AbyssStagedTransfer.BeginAsync(service, ControllerId);
         foreach ((string path, byte[] contents) in files)
         {
-            await transfer.SendAsync(path, contents, progress: null, prune: true);
+            await transfer.SendAsync(path, contents, progress: null, askCardFirst: true);
         }
         // Unstaging runs only after every file has been sent and checked.
         await transfer.UnstageAllAsync();
@@ -102,18 +102,18 @@ public class StagedTransferTests
             ("IN1/000.mp3", new byte[10]));
 
         // Every file is written and checked before either of them is unstaged.
-        List<AbyssPacketType> types = sent.Select(p => p.Type).Where(t => t != AbyssPacketType.VFSCheck).ToList();
+        List<AbyssPacketType> types = sent.Select(p => p.Type).Where(t => t != AbyssPacketType.FileCreateEnd).ToList();
         // Per file the order is: ask the card, write into the stage, probe, stage transfer, then
         // the staged check. So the first file's staged check and the second file's card check sit
         // side by side, and both StageTransfers come only at the end.
         Assert.Equal(new List<AbyssPacketType>
         {
-            AbyssPacketType.ClaimStage, AbyssPacketType.TransferCheck,
-            AbyssPacketType.WriteToFile, AbyssPacketType.StageProbe, AbyssPacketType.DirectoryStageTransfer,
-            AbyssPacketType.TransferCheck, AbyssPacketType.TransferCheck,
-            AbyssPacketType.WriteToFile, AbyssPacketType.StageProbe, AbyssPacketType.DirectoryStageTransfer,
-            AbyssPacketType.TransferCheck,
-            AbyssPacketType.StageTransfer, AbyssPacketType.StageTransfer,
+            AbyssPacketType.FileStageBegin, AbyssPacketType.FileVerify,
+            AbyssPacketType.FileCreateStart, AbyssPacketType.FileStreamWhere, AbyssPacketType.FileCreateBytes,
+            AbyssPacketType.FileVerify, AbyssPacketType.FileVerify,
+            AbyssPacketType.FileCreateStart, AbyssPacketType.FileStreamWhere, AbyssPacketType.FileCreateBytes,
+            AbyssPacketType.FileVerify,
+            AbyssPacketType.FileUnstage, AbyssPacketType.FileUnstage,
         }, types);
     }
 
@@ -125,10 +125,10 @@ public class StagedTransferTests
         List<AbyssPacket> sent = AutoAck(transport);
 
         AbyssStagedTransfer transfer = await AbyssStagedTransfer.BeginAsync(service, ControllerId);
-        bool stayed = await transfer.SendAsync("IN1/000.mp3", new byte[10], progress: null, prune: false);
+        bool stayed = await transfer.SendAsync("IN1/000.mp3", new byte[10], progress: null, askCardFirst: false);
         Assert.True(stayed);
 
-        // With prune off, the card is never asked beforehand, yet the staged check still happens
+        // With askCardFirst off, the card is never asked beforehand, yet the staged check still happens
         // once.
         Assert.DoesNotContain(sent, AsksIfAlreadyThere);
         Assert.Single(sent, IsStagedCheck);
@@ -143,8 +143,8 @@ public class StagedTransferTests
 
         await SendAsync(service, ("IN1/000.mp3", new byte[10]));
 
-        Assert.Equal("_STAGE/IN1/000.mp3", PathIn(sent.Single(p => p.Type == AbyssPacketType.WriteToFile)));
-        Assert.Equal("IN1/000.mp3", PathIn(sent.Single(p => p.Type == AbyssPacketType.StageTransfer)));
+        Assert.Equal("_STAGE/IN1/000.mp3", PathIn(sent.Single(p => p.Type == AbyssPacketType.FileCreateStart)));
+        Assert.Equal("IN1/000.mp3", PathIn(sent.Single(p => p.Type == AbyssPacketType.FileUnstage)));
     }
 
     [Fact]
@@ -170,7 +170,7 @@ public class StagedTransferTests
         await using AbyssBridgeService service = await TestService.ConnectedAsync(transport);
         // Every check is refused, the staged one included. So CONFIG.PC8 fails its own check, and
         // IN1.PC8 is never written.
-        List<AbyssPacket> sent = AutoAck(transport, packet => packet.Type == AbyssPacketType.TransferCheck);
+        List<AbyssPacket> sent = AutoAck(transport, packet => packet.Type == AbyssPacketType.FileVerify);
 
         BridgeException ex = await Assert.ThrowsAsync<BridgeException>(() =>
             SendAsync(service,
@@ -178,9 +178,9 @@ public class StagedTransferTests
                 ("IN1.PC8", new byte[10])));
 
         Assert.Contains("CONFIG.PC8", ex.Message);
-        Assert.DoesNotContain(sent, p => p.Type == AbyssPacketType.StageTransfer);
+        Assert.DoesNotContain(sent, p => p.Type == AbyssPacketType.FileUnstage);
         // EndsWith, because the written path carries the "_STAGE/" prefix.
-        Assert.DoesNotContain(sent, p => p.Type == AbyssPacketType.WriteToFile &&
+        Assert.DoesNotContain(sent, p => p.Type == AbyssPacketType.FileCreateStart &&
                                          PathIn(p).EndsWith("IN1.PC8"));
     }
 
@@ -203,7 +203,7 @@ public class StagedTransferTests
 
         // The refused check is asked again, and the file is still unstaged only once.
         Assert.Equal(2, sent.Count(IsStagedCheck));
-        Assert.Single(sent, p => p.Type == AbyssPacketType.StageTransfer);
+        Assert.Single(sent, p => p.Type == AbyssPacketType.FileUnstage);
     }
 
     [Fact]
@@ -216,7 +216,7 @@ public class StagedTransferTests
         AbyssStagedTransfer transfer = await AbyssStagedTransfer.BeginAsync(service, ControllerId);
         await transfer.PruneVariationsAsync("IN1", 4, true);
 
-        AbyssPacket request = Assert.Single(sent, p => p.Type == AbyssPacketType.PruneVariations);
+        AbyssPacket request = Assert.Single(sent, p => p.Type == AbyssPacketType.FilePruneVariations);
         ReadOnlySpan<byte> data = request.Data.Span;
         // Layout: a 2-byte little-endian count to keep, one flag byte for sounds, then the folder,
         // NUL-terminated, from offset 3.

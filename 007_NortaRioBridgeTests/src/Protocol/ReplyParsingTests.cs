@@ -43,7 +43,7 @@ public class ReplyParsingTests
         {
             // Any non-success status makes the whole ping reply unusable, whatever the other bytes
             // hold.
-            payload[0] = (byte)WrapperStatus.WrongPayloadSize;
+            payload[0] = (byte)WrapperStatus.BadCrc;
         }
 
         Assert.Null(BridgeInfo.FromPingReply(Reply(WrapperType.Ping, payload)));
@@ -71,7 +71,7 @@ public class ReplyParsingTests
                 BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(45 + (i * 4)), (uint)(200 + i));
         }
 
-        BridgeStats? stats = BridgeStats.From(Reply(WrapperType.GetStats, payload));
+        BridgeStats? stats = BridgeStats.From(Reply(WrapperType.Stats, payload));
 
         Assert.NotNull(stats);
         Assert.Equal(100u, stats.BusPacketsSent);
@@ -94,7 +94,7 @@ public class ReplyParsingTests
             BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(41), 23);
         }
 
-        BridgeStats? stats = BridgeStats.From(Reply(WrapperType.GetStats, payload));
+        BridgeStats? stats = BridgeStats.From(Reply(WrapperType.Stats, payload));
 
         Assert.NotNull(stats);
         Assert.Equal(23, stats.PeerMtu);
@@ -140,6 +140,6 @@ public class ReplyParsingTests
     {
         // Each parser checks the reply's request type and returns null for any other type.
         Assert.Null(BridgeStats.From(Reply(WrapperType.Ping, new byte[61])));
-        Assert.Null(SelfTestResult.From(Reply(WrapperType.GetStats, new byte[15])));
+        Assert.Null(SelfTestResult.From(Reply(WrapperType.Stats, new byte[15])));
     }
 }

@@ -18,12 +18,12 @@ public class AbyssTrafficTests
         // With a 120 ms retry interval, the send only completes after a retry, so it cannot finish
         // in under about 100 ms.
         var bridge = new SimulatedBridge(deviceId: 0xA0B1_C2D3_E4F5UL,
-            abyssRetryInterval: TimeSpan.FromMilliseconds(120));
+            busTime: TimeSpan.FromMilliseconds(120));
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = await TestService.ConnectedAsync(transport);
 
         var started = System.Diagnostics.Stopwatch.StartNew();
-        await service.SendAbyssPacketAsync(AbyssPacketType.Heartbeat);
+        await service.SendAbyssPacketAsync(AbyssPacketType.CtrlTick, ReadOnlyMemory<byte>.Empty);
         // The 100 ms bound sits below the 120 ms interval to leave room for timer coarseness.
         Assert.True(started.ElapsedMilliseconds >= 100, $"Returned after only {started.ElapsedMilliseconds}ms");
     }
@@ -35,11 +35,11 @@ public class AbyssTrafficTests
         // A zero retry interval makes sends go out at once, so the test waits only on the
         // controller's ack.
         var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, [controller],
-            abyssRetryInterval: TimeSpan.Zero);
+            busTime: TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = await TestService.ConnectedAsync(transport);
 
-        AbyssPacket ack = await service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Sync, target: ControllerId);
+        AbyssPacket ack = await service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Identify, ReadOnlyMemory<byte>.Empty, ControllerId);
 
         Assert.Equal(AbyssPacketType.Ack, ack.Type);
         Assert.Equal(ControllerId, ack.SenderId);
@@ -53,18 +53,18 @@ public class AbyssTrafficTests
 
         transport.FrameSent += frame =>
         {
-            if (frame.RequestType != WrapperType.SendAbyssPacket) return;
+            if (frame.RequestType != WrapperType.Abyss) return;
             // The transmit itself succeeds, so the failure the test sees can come only from the
             // NAK that follows.
-            transport.ReplyWith(WrapperType.SendAbyssPacket, [(byte)AbyssTransmitResult.Success]);
+            transport.ReplyWith(WrapperType.Abyss, [(byte)WrapperStatus.Ok]);
             // The NAK names the Sync packet it refuses and comes from the same controller the Sync
             // was sent to.
-            AbyssPacket nak = AbyssPacket.Create(AbyssPacketType.Nak, [(byte)AbyssPacketType.Sync, 0], ControllerId);
-            transport.SendUnsolicited(WrapperType.SendAbyssPacket, nak.AsSpan().ToArray());
+            AbyssPacket nak = AbyssPacket.Create(AbyssPacketType.BadAck, [(byte)AbyssPacketType.Identify, 0], ControllerId);
+            transport.SendUnsolicited(WrapperType.Abyss, nak.AsSpan().ToArray());
         };
 
         await Assert.ThrowsAsync<AbyssBadAckException>(() =>
-            service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Sync, target: ControllerId));
+            service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Identify, ReadOnlyMemory<byte>.Empty, ControllerId));
     }
 
     [Fact]
@@ -77,19 +77,19 @@ public class AbyssTrafficTests
         {
             // The transmit is confirmed but no ack is ever sent, so only the ack timeout can end
             // the call.
-            if (frame.RequestType == WrapperType.SendAbyssPacket)
-                transport.ReplyWith(WrapperType.SendAbyssPacket, [(byte)AbyssTransmitResult.Success]);
+            if (frame.RequestType == WrapperType.Abyss)
+                transport.ReplyWith(WrapperType.Abyss, [(byte)WrapperStatus.Ok]);
         };
 
         await Assert.ThrowsAsync<BridgeTimeoutException>(() =>
-            service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Sync, target: ControllerId));
+            service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Identify, ReadOnlyMemory<byte>.Empty, ControllerId));
     }
 
     [Fact]
     public async Task BusTrafficIsHandedToSubscribers()
     {
         var controller = new SimulatedPc800(ControllerId);
-        var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, [controller], abyssRetryInterval: TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, [controller], busTime: TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = await TestService.ConnectedAsync(transport);
 

@@ -14,7 +14,7 @@ public class ConnectTests
     /// </summary>
     private static AbyssBridgeServiceOptions Options(IBridgeTransport transport) => new()
     {
-        TransportProviders = [new FixedTransportProvider(transport, BridgeTransportKind.WebSerial)],
+        TransportProviders = [new FixedTransportProvider(transport, BridgeTransportKind.Serial)],
         HandshakeReplyTimeout = TimeSpan.FromMilliseconds(300),
         ReplyTimeout = TimeSpan.FromMilliseconds(300),
         DefaultAckTimeout = TimeSpan.FromMilliseconds(300),
@@ -24,7 +24,7 @@ public class ConnectTests
     [Fact]
     public async Task ConnectingReportsWhatTheBridgeSaid()
     {
-        var bridge = new SimulatedBridge(0x1234, null, abyssRetryInterval: TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0x1234, null, busTime: TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = new(Options(transport));
 
@@ -41,7 +41,7 @@ public class ConnectTests
     [Fact]
     public async Task StateChangesAreAnnounced()
     {
-        var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, abyssRetryInterval: TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, busTime: TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = new(Options(transport));
 
@@ -82,7 +82,7 @@ public class ConnectTests
     public async Task ADifferentProtocolVersionIsRefused()
     {
         var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, protocolVersion: 2,
-            abyssRetryInterval: TimeSpan.Zero);
+            busTime: TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = new(Options(transport));
 
@@ -134,7 +134,7 @@ public class ConnectTests
     [Fact]
     public async Task DisconnectingDoesNotLookLikeALostLink()
     {
-        var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, abyssRetryInterval: TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xA0B1_C2D3_E4F5UL, busTime: TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using AbyssBridgeService service = new(Options(transport));
 

@@ -24,7 +24,7 @@ public class DeviceTrackingTests
         var controller = new SimulatedPc800(FirstId);
         // Zero latency keeps the simulated bridge from adding delay, so the waits below depend
         // only on the service.
-        var bridge = new SimulatedBridge(0xA0B1C2D3E4F5, new[] { controller }, Latency: System.TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xA0B1C2D3E4F5, new[] { controller }, busTime: System.TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using var service = await TestService.ConnectedAsync(transport);
 
@@ -50,7 +50,7 @@ public class DeviceTrackingTests
         var bridge = new SimulatedBridge(
             0xA0B1C2D3E4F5,
             new[] { new SimulatedPc800(FirstId), new SimulatedPc800(SecondId) },
-            Latency: System.TimeSpan.Zero);
+            busTime: System.TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using var service = await TestService.ConnectedAsync(transport);
 
@@ -67,14 +67,14 @@ public class DeviceTrackingTests
     {
         // Nothing replies, so the loop stays quiet. Packets that carry our own source id, or no source id
         // at all, must never be turned into a device.
-        var bridge = new SimulatedBridge(0xBEEF, null, Latency: System.TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xBEEF, null, busTime: System.TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using var service = await TestService.ConnectedAsync(transport);
 
         // 0xBEEF is the simulated bridge's own id, so this packet looks like one the service sent
         // itself.
-        bridge.DeliverFromBus(AbyssPacket.Create(AbyssPacketType.Boot, new byte[0], source: 0xBEEF));
-        bridge.DeliverFromBus(AbyssPacket.Create(AbyssPacketType.Boot, new byte[0], source: 0));
+        bridge.DeliverFromBus(AbyssPacket.Create(AbyssPacketType.Boot, new byte[0], senderId: 0xBEEF));
+        bridge.DeliverFromBus(AbyssPacket.Create(AbyssPacketType.Boot, new byte[0], senderId: 0));
 
         // There is no positive signal to wait for here, so a fixed pause gives the service time to
         // wrongly add a device.
@@ -87,7 +87,7 @@ public class DeviceTrackingTests
     public async Task DevicesCanBeCleared()
     {
         var controller = new SimulatedPc800(FirstId);
-        var bridge = new SimulatedBridge(0xA0B1C2D3E4F5, new[] { controller }, Latency: System.TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xA0B1C2D3E4F5, new[] { controller }, busTime: System.TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using var service = await TestService.ConnectedAsync(transport);
 
@@ -103,7 +103,7 @@ public class DeviceTrackingTests
     public async Task SeeingADeviceAgainDoesNotAnnounceItAgain()
     {
         var controller = new SimulatedPc800(FirstId);
-        var bridge = new SimulatedBridge(0xA0B1C2D3E4F5, new[] { controller }, Latency: System.TimeSpan.Zero);
+        var bridge = new SimulatedBridge(0xA0B1C2D3E4F5, new[] { controller }, busTime: System.TimeSpan.Zero);
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using var service = await TestService.ConnectedAsync(transport);
 

@@ -89,8 +89,8 @@ public class DiscoveryTests
         var working = Answering("COM3");
         var provider = new MultiTransportProvider().Add(working);
         var failing = new FailingTransportProvider(
-            BridgeTransportKind.BleSpp,
-            new BlePlatformUnavailableException(BleUnavailableReason.AdapterOff, "Bluetooth is switched off"));
+            BridgeTransportKind.Ble,
+            new BlePlatformUnavailableException(BleUnavailableReason.BluetoothOff, "Bluetooth is switched off"));
 
         await using var service = new AbyssBridgeService(Options(provider, failing));
 
@@ -99,7 +99,7 @@ public class DiscoveryTests
         Assert.Single(result.Endpoints);
         // A provider that throws is recorded under its transport kind, while endpoints from the
         // other providers are still returned.
-        Assert.True(result.Failures.ContainsKey(BridgeTransportKind.BleSpp));
+        Assert.True(result.Failures.ContainsKey(BridgeTransportKind.Ble));
     }
 
     [Fact]

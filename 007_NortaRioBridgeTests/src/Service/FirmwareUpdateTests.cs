@@ -46,7 +46,7 @@ public class FirmwareUpdateTests
    /// begin frame.
    /// </summary>
    private static List<WrapperFrame> UpdateFrames(ScriptedTransport transport) =>
-      transport.Sent.Where(f => f.RequestType is WrapperType.DfuBegin or WrapperType.DfuChunk or WrapperType.DfuEnd)
+      transport.Sent.Where(f => f.RequestType is WrapperType.UpdateBegin or WrapperType.UpdateData or WrapperType.UpdateEnd)
          .ToList();
 
    [Fact]
@@ -66,7 +66,7 @@ public class FirmwareUpdateTests
             $"A write of {transport.LargestWriteSeen} bytes would have been split");
          // Each chunk payload starts with a 4-byte prefix, so the data carried is its length minus
          // 4; for the 600-byte image these must add up to exactly 600.
-         var received = UpdateFrames(transport).Where(f => f.RequestType == WrapperType.DfuChunk)
+         var received = UpdateFrames(transport).Where(f => f.RequestType == WrapperType.UpdateData)
             .Sum(f => f.Payload.Length - 4);
          Assert.Equal(image.Length, received);
       }
@@ -100,7 +100,7 @@ public class FirmwareUpdateTests
          await service.UpdateFirmwareAsync(transport.Endpoint, Image(length: 100));
 
          // The only way out for such a bridge.
-         Assert.Contains(transport.Sent, f => f.RequestType == WrapperType.DfuEnd);
+         Assert.Contains(transport.Sent, f => f.RequestType == WrapperType.UpdateEnd);
       }
    }
 
@@ -113,7 +113,7 @@ public class FirmwareUpdateTests
 
       var (service, transport) = Bridge(frame =>
       {
-         if (frame.RequestType != WrapperType.DfuChunk || answeredFirst)
+         if (frame.RequestType != WrapperType.UpdateData || answeredFirst)
             return [0];
 
          answeredFirst = true;
@@ -125,7 +125,7 @@ public class FirmwareUpdateTests
 
          // Two chunk frames means exactly one resend: the 100-byte image fits in one chunk here,
          // and it is sent once more after going unanswered.
-         Assert.Equal(2, transport.Sent.Count(f => f.RequestType == WrapperType.DfuChunk));
+         Assert.Equal(2, transport.Sent.Count(f => f.RequestType == WrapperType.UpdateData));
       }
    }
 
@@ -142,7 +142,7 @@ public class FirmwareUpdateTests
       {
          await Assert.ThrowsAsync<BridgeUpdateUnsupportedException>(() =>
             service.UpdateFirmwareAsync(transport.Endpoint, Image(length: 100)));
-         Assert.DoesNotContain(transport.Sent, f => f.RequestType == WrapperType.DfuChunk);
+         Assert.DoesNotContain(transport.Sent, f => f.RequestType == WrapperType.UpdateData);
       }
    }
 
@@ -151,7 +151,7 @@ public class FirmwareUpdateTests
    {
       // DATA_DENIED + the SDK's own reason.
       var (service, transport) = Bridge(frame =>
-         frame.RequestType == WrapperType.DfuEnd ? [4, 0x05] : [0]);
+         frame.RequestType == WrapperType.UpdateEnd ? [4, 0x05] : [0]);
       await using (service)
       {
          var e = await Assert.ThrowsAsync<BridgeException>(() =>

@@ -28,8 +28,8 @@ public class RequestTests
 
       transport.FrameSent += frame =>
       {
-         if (frame.RequestType == WrapperType.GetStats)
-            transport.ReplyWith(WrapperType.GetStats, StatsPayload(busPacketsSent: 17, mtu: 247));
+         if (frame.RequestType == WrapperType.Stats)
+            transport.ReplyWith(WrapperType.Stats, StatsPayload(busPacketsSent: 17, mtu: 247));
       };
 
       var stats = await service.GetStatsAsync();
@@ -76,12 +76,12 @@ public class RequestTests
 
       transport.FrameSent += frame =>
       {
-         if (frame.RequestType == WrapperType.GetStats)
-            transport.ReplyWith(WrapperType.GetStats, [(byte)WrapperStatus.Invalid]);
+         if (frame.RequestType == WrapperType.Stats)
+            transport.ReplyWith(WrapperType.Stats, [(byte)WrapperStatus.Failed]);
       };
 
       var e = await Assert.ThrowsAsync<BridgeProtocolException>(() => service.GetStatsAsync());
-      Assert.Equal(WrapperStatus.Invalid, e.Status);
+      Assert.Equal(WrapperStatus.Failed, e.Status);
    }
 
    /// <summary>
@@ -98,7 +98,7 @@ public class RequestTests
 
       transport.FrameSent += frame =>
       {
-         if (frame.RequestType != WrapperType.GetStats)
+         if (frame.RequestType != WrapperType.Stats)
             return;
 
          // Answered later on the notification thread, like a real stack — and only once the
@@ -113,7 +113,7 @@ public class RequestTests
             // Decremented before the reply is delivered, so the next request may only go out after
             // this counter is back at zero.
             Interlocked.Decrement(ref inFlight);
-            transport.ReplyWith(WrapperType.GetStats, StatsPayload(busPacketsSent: 1, mtu: 23));
+            transport.ReplyWith(WrapperType.Stats, StatsPayload(busPacketsSent: 1, mtu: 23));
          });
       };
 
@@ -122,7 +122,7 @@ public class RequestTests
       await Task.WhenAll(Enumerable.Range(0, count: 10).Select(_ => service.GetStatsAsync()));
 
       Assert.Equal(1, highWater);
-      Assert.Equal(10, transport.CountSent(WrapperType.GetStats));
+      Assert.Equal(10, transport.CountSent(WrapperType.Stats));
    }
 
    [Fact]
@@ -151,7 +151,7 @@ public class RequestTests
       await Assert.ThrowsAsync<BridgeTimeoutException>(() => service.GetStatsAsync());
 
       // The first one shows up now.
-      transport.ReplyWith(WrapperType.GetStats, StatsPayload(busPacketsSent: 99, mtu: 247));
+      transport.ReplyWith(WrapperType.Stats, StatsPayload(busPacketsSent: 99, mtu: 247));
       // Gives the stray reply time to be delivered before the next request starts.
       await Task.Delay(TimeSpan.FromMilliseconds(100));
 

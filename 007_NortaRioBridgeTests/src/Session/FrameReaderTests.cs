@@ -13,7 +13,7 @@ public class FrameReaderTests
     {
         FrameReadResult result = FrameReader.Read(Encoded(WrapperType.Ping), out WrapperFrame frame, out byte[] leftover);
 
-        Assert.Equal(FrameReadResult.FrameFound, result);
+        Assert.Equal(FrameReadResult.Frame, result);
         Assert.Equal(WrapperType.Ping, frame.RequestType);
         // A frame with nothing before it leaves no leftover, which shows as null rather than as an
         // empty array.
@@ -24,12 +24,12 @@ public class FrameReaderTests
     public void ResyncsPastBootTextStuckToTheFront()
     {
         byte[] text = System.Text.Encoding.ASCII.GetBytes("ESP-ROM:esp32c3");
-        byte[] encoded = [.. text, .. Encoded(WrapperType.ReadMemory, 1, 2, 3)];
+        byte[] encoded = [.. text, .. Encoded(WrapperType.SelfTest, 1, 2, 3)];
 
         FrameReadResult result = FrameReader.Read(encoded, out WrapperFrame frame, out byte[] leftover);
 
-        Assert.Equal(FrameReadResult.FrameFound, result);
-        Assert.Equal(WrapperType.ReadMemory, frame.RequestType);
+        Assert.Equal(FrameReadResult.Frame, result);
+        Assert.Equal(WrapperType.SelfTest, frame.RequestType);
         // Bytes before the frame come back as leftover instead of being dropped, so the caller can
         // still show or log the boot text.
         Assert.Equal(text, leftover);
@@ -38,14 +38,14 @@ public class FrameReaderTests
     [Fact]
     public void ReportsAFrameWhoseCrcDoesNotMatch()
     {
-        byte[] core = WrapperFrame.Build(WrapperType.ReadDefective, [7, 7, 7]);
+        byte[] core = WrapperFrame.Build(WrapperType.SetName, [7, 7, 7]);
         // Flipping every bit of a byte inside the frame leaves it decodable, so the CRC check is
         // what rejects it.
         core[1] ^= 0xFF;
 
         FrameReadResult result = FrameReader.Read(Cobs.Encode(core), out WrapperFrame frame, out _);
 
-        Assert.Equal(FrameReadResult.BadFrame, result);
+        Assert.Equal(FrameReadResult.BadCrc, result);
         // A bad frame is still handed back, so callers can see what arrived.
         Assert.NotNull(frame);
     }
@@ -59,7 +59,7 @@ public class FrameReaderTests
 
         // Text with no frame in it is kept whole as leftover in case a frame follows in a later
         // read.
-        Assert.Equal(FrameReadResult.NeedMore, result);
+        Assert.Equal(FrameReadResult.NotAFrame, result);
         Assert.Equal(text, leftover);
     }
 }

@@ -19,9 +19,9 @@ public sealed class ScriptedTransport : IBridgeTransport
 	private readonly List<WrapperFrame> _sent = new();
 	private readonly TaskCompletionSource _disposed = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-	public ScriptedTransport(string id = "scripted", bool isUsbSerial = true)
+	public ScriptedTransport(string id = "scripted", bool opensFreeSerialPorts = true)
 	{
-		Endpoint = new BridgeEndpoint(BridgeTransportKind.Serial, id, "Scripted transport (" + id + ")") { IsUsbSerial = isUsbSerial };
+		Endpoint = new BridgeEndpoint(BridgeTransportKind.Serial, id, "Scripted transport (" + id + ")") { IsUsbSerial = opensFreeSerialPorts };
 		IsConnected = true;
 	}
 
@@ -121,7 +121,7 @@ public sealed class ScriptedTransport : IBridgeTransport
 		payload[1] = protocolVersion;
 		payload[2] = firmwareVersion;
 		BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(3), deviceId);
-		ReplyWith(WrapperType.LINK_STATUS, payload);
+		ReplyWith(WrapperType.Ping, payload);
 	}
 
 	public void Drop(string reason = "The scripted transport was dropped")

@@ -24,7 +24,7 @@ public static class TestService
 
 	/// <summary>Creates a service on <paramref name="transport"/> and connects it, with a LINK_STATUS
 	/// reply scripted (sent whenever the service asks for one).</summary>
-	public static async Task<AbyssBridgeService> ConnectedAsync(ScriptedTransport transport, TimeSpan? lateReplyGrace = null)
+	public static async Task<AbyssBridgeService> ConnectedAsync(ScriptedTransport transport, TimeSpan? requestTimeout = null)
 	{
 		// Subscribed before connecting so the ping sent during ConnectAsync is answered only once
 		// it has been written.
@@ -32,12 +32,12 @@ public static class TestService
 		{
 			// Only requests raise this: frames come from the service's own output, which carries
 			// no replies here.
-			if (frame.RequestType == WrapperType.LINK_STATUS)
+			if (frame.RequestType == WrapperType.Ping)
 			{
 				transport.ReplyToPing();
 			}
 		};
-		var service = new AbyssBridgeService(Options(transport, lateReplyGrace));
+		var service = new AbyssBridgeService(Options(transport, requestTimeout));
 		await service.ConnectAsync(transport.Endpoint);
 		return service;
 	}

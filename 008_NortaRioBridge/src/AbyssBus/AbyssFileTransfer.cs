@@ -45,6 +45,9 @@ public static class AbyssFileTransfer
 	/// <summary>How many times to ask about one chunk before the file is abandoned.</summary>
 	private const int ChunkAttempts = 5;
 
+	/// <summary>How many times a single acknowledged step is asked before it is given up.</summary>
+	private const int StepAttempts = 3;
+
 	/// <summary>
 	/// The most chunks sent before any of their acknowledgements come back.
 	/// </summary>
@@ -392,6 +395,34 @@ public static class AbyssFileTransfer
 		}
 
 		return true;
+	}
+
+	/// <summary>
+	/// Sends one packet and waits for its ACK, asking again when the device refuses it or doesn't
+	/// answer, up to <see cref="StepAttempts"/> times; the last failure is thrown.
+	/// </summary>
+	internal static async Task SendWithRetriesAsync(
+		IAbyssBridgeService service,
+		AbyssPacketType type,
+		ReadOnlyMemory<byte> data,
+		ulong targetId,
+		TimeSpan ackTimeout,
+		CancellationToken cancellationToken)
+	{
+		for (int attempt = 1; ; attempt++)
+		{
+			try
+			{
+				await service.SendAbyssPacketAndWaitForAckAsync(
+					type, data, targetId, ackTimeout, cancellationToken).ConfigureAwait(false);
+				return;
+			}
+			catch (Exception exception) when (
+				exception is BridgeTimeoutException or AbyssBadAckException && attempt < StepAttempts)
+			{
+				await Task.Delay(RetryPause * attempt, cancellationToken).ConfigureAwait(false);
+			}
+		}
 	}
 
 	/// <summary>Ends a send whose data is not being sent, without minding what it says or whether it is heard.</summary>

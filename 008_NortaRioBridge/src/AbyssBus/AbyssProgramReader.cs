@@ -60,7 +60,7 @@ public sealed class AbyssProgramReader
 
         try
         {
-            await _service.SendAbyssPacketAsync(AbyssPacketType.ReadRequest,
+            await _service.SendAbyssPacketAsync(AbyssPacketType.PullBegin,
                 new[] { includeSounds ? WantSounds : (byte)0x00 },
                 _targetId, cancellationToken).ConfigureAwait(false);
 
@@ -87,7 +87,7 @@ public sealed class AbyssProgramReader
     /// Tells the controller the read is over and waits for its ack.
     /// </summary>
     public Task EndAsync(CancellationToken cancellationToken = default)
-        => _service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.ReadEnd,
+        => _service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.PullEnd,
             ReadOnlyMemory<byte>.Empty, _targetId, QuietTimeout, cancellationToken);
 
     private async Task RepairAsync(Transfer transfer, Incoming file, CancellationToken cancellationToken)
@@ -114,7 +114,7 @@ public sealed class AbyssProgramReader
                 // Expect must come before the send, so that an answer arriving quickly completes
                 // the new wait and not the old one.
                 transfer.Expect(file);
-                await _service.SendAbyssPacketAsync(AbyssPacketType.ReadRepair, request,
+                await _service.SendAbyssPacketAsync(AbyssPacketType.PullReadFile, request,
                     _targetId, cancellationToken).ConfigureAwait(false);
                 await transfer.WaitAsync(QuietTimeout, cancellationToken).ConfigureAwait(false);
             }

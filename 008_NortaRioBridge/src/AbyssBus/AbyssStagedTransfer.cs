@@ -89,7 +89,7 @@ public sealed class AbyssStagedTransfer
         var timeout = StepTimeout + TimeSpan.FromSeconds(size / VerifyBytesPerSecond);
         try
         {
-            await _service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.FileCardVerify,
+            await _service.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.FileVerify,
                 AbyssPacketData.FileVerify(path, size, crc), _targetId, timeout, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is AbyssBadAckException or BridgeTimeoutException)

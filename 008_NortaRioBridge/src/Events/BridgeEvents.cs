@@ -9,13 +9,13 @@ namespace NortaRio.Bridge.Events;
 /// </summary>
 public sealed class BridgeConnectionStateChangedEventArgs : EventArgs
 {
-    public BridgeConnectionStateChangedEventArgs(BridgeConnectionState state, BridgeEndpoint endpoint)
+    public BridgeConnectionStateChangedEventArgs(BridgeConnectionState state, BridgeEndpoint? endpoint)
     {
         State = state;
         Endpoint = endpoint;
     }
     public BridgeConnectionState State { get; }
-    public BridgeEndpoint Endpoint { get; }
+    public BridgeEndpoint? Endpoint { get; }
 }
 
 public sealed class BridgeConnectionLostEventArgs : EventArgs

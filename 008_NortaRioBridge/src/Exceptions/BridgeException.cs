@@ -29,6 +29,13 @@ public sealed class BridgeNotConnectedException : BridgeException
 /// <summary>The bridge did not answer in time.</summary>
 public sealed class BridgeTimeoutException : BridgeException
 {
+    public BridgeTimeoutException(string operation, TimeSpan timeout)
+        : base($"Timed out after {timeout.TotalSeconds:0.###} s waiting for {operation}")
+    {
+        Operation = operation;
+        Timeout = timeout;
+    }
+
     public string Operation { get; }
     public TimeSpan Timeout { get; }
 }
@@ -36,6 +43,14 @@ public sealed class BridgeTimeoutException : BridgeException
 /// <summary>The bridge answered, and the answer was an error.</summary>
 public sealed class BridgeProtocolException : BridgeException
 {
+    public BridgeProtocolException(WrapperType request, WrapperStatus status, byte[]? extra)
+        : base($"The Bridge answered {request} with {status}")
+    {
+        Request = request;
+        Status = status;
+        Extra = extra;
+    }
+
     public WrapperType Request { get; }
     public WrapperStatus Status { get; }
 
@@ -48,6 +63,13 @@ public sealed class BridgeProtocolException : BridgeException
 /// </summary>
 public sealed class BridgeVersionMismatchException : BridgeException
 {
+    public BridgeVersionMismatchException(byte bridgeVersion, byte supportedVersion)
+        : base($"The Bridge speaks protocol version {bridgeVersion}, and this version of NortaRio speaks {supportedVersion}")
+    {
+        BridgeVersion = bridgeVersion;
+        SupportedVersion = supportedVersion;
+    }
+
     public byte BridgeVersion { get; }
     public byte SupportedVersion { get; }
 }
@@ -66,6 +88,12 @@ public sealed class BridgeUpdateUnsupportedException : BridgeException
 /// <summary>The endpoint never answered the wrapper protocol.</summary>
 public sealed class BridgeNotRespondingException : BridgeException
 {
+    public BridgeNotRespondingException(BridgeEndpoint endpoint)
+        : base($"{endpoint.DisplayName} didn't answer as an Abyss Bridge")
+    {
+        Endpoint = endpoint;
+    }
+
     /// <summary>
     /// Identifies which endpoint stayed silent, so callers can try another.
     /// </summary>
@@ -99,6 +127,13 @@ public sealed class BlePlatformUnavailableException : BridgeException
 /// <summary>A bus device rejected a packet.</summary>
 public sealed class AbyssBadAckException : BridgeException
 {
+    public AbyssBadAckException(AbyssBusPacketType packetType, ulong senderId)
+        : base($"Device {senderId} refused {packetType}")
+    {
+        PacketType = packetType;
+        SenderId = senderId;
+    }
+
     /// <summary>
     /// Type of the rejected packet and the id of the device that rejected it.
     /// </summary>

@@ -13,10 +13,10 @@ public sealed class CobsStreamDecoder
     private readonly List<byte> _buffer = new();
     private long _lastByteAt;
 
-    public CobsStreamDecoder(int maxLength = 1024, Func<long>? timestamp = null)
+    public CobsStreamDecoder(int maxFrameBytes = 1024, Func<long>? now = null)
     {
-        _maxLength = maxLength;
-        _timestamp = timestamp ?? System.Diagnostics.Stopwatch.GetTimestamp;
+        _maxLength = maxFrameBytes;
+        _timestamp = now ?? System.Diagnostics.Stopwatch.GetTimestamp;
         _lastByteAt = _timestamp();
     }
 

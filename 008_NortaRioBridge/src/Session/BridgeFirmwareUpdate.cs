@@ -64,7 +64,7 @@ internal static class BridgeFirmwareUpdate
         {
             try
             {
-                await session.SendRequestAsync(WrapperType.UpdateChunk, data, timeout, cancellationToken).ConfigureAwait(false);
+                await session.SendRequestAsync(WrapperType.UpdateData, data, timeout, cancellationToken).ConfigureAwait(false);
                 return;
             }
             catch (BridgeTimeoutException) when (attempt + 1 < ChunkAttempts)
@@ -97,11 +97,11 @@ internal static class BridgeFirmwareUpdate
     /// The Bridge's reason for turning an update down, in words; a reason without its own
     /// sentence gets a general one.
     /// </summary>
-    private static string Describe(byte[] extra)
+    private static string Describe(byte[]? extra)
     {
         // A refusal that comes with no extra bytes is treated as reason 0 and gets the general
         // sentence.
-        var reason = extra.Length == 0 ? 0 : extra[0];
+        var reason = extra is null or { Length: 0 } ? 0 : extra[0];
         return reason switch
         {
             1 => "The Bridge lost track of the update part way through",

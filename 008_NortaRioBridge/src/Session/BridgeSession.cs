@@ -57,7 +57,7 @@ namespace NortaRio.Bridge.Session
 
             // The decoder is shared between the receive callback and the stale timer, so every
             // call into it below is taken under lock (decoder).
-            decoder = new CobsStreamDecoder(capacity: 1024);
+            decoder = new CobsStreamDecoder(maxFrameBytes: 1024);
 
             // SingleReader matches the one DispatchAsync loop that drains the channel. Unbounded
             // means a slow event handler grows the queue rather than blocking the receive path.

@@ -63,11 +63,11 @@ public sealed class SimulatedBridge
     /// <summary>Handles one complete wrapper frame the host sent.</summary>
     public void Handle(WrapperFrame frame, bool crcOk)
     {
-        // A bad CRC is answered with the Overflow status for that request type, and the frame is
+        // A bad CRC is answered with the BadCrc status for that request type, and the frame is
         // not counted among host packets.
         if (!crcOk)
         {
-            Reply(frame.RawType, WrapperStatus.Overflow);
+            Reply(frame.RawType, WrapperStatus.BadCrc);
             return;
         }
 
@@ -107,11 +107,11 @@ public sealed class SimulatedBridge
                 break;
 
             case WrapperType.Abyss:
-                // An Abyss request with no packet is answered with TooLarge and nothing goes on
+                // An Abyss request with no packet is answered with BadLength and nothing goes on
                 // the bus.
                 if (frame.Payload.Length == 0)
                 {
-                    Reply(frame.RawType, WrapperStatus.TooLarge);
+                    Reply(frame.RawType, WrapperStatus.BadLength);
                     return;
                 }
 

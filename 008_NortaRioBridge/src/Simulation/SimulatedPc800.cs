@@ -15,17 +15,17 @@ public sealed class SimulatedPc800
 {
     /// <summary>The model the simulator reports when none is given.</summary>
     public static readonly ModelInfo DefaultModel = new ModelInfo(
-        Architecture: 0,
-        PedalArchitecture: 1,
-        SampleRateHz: 800,
-        Bit: 4,
-        Waves: 8,
-        Channels: 2,
-        Rate: 60,
-        Biring: true,
-        TxBuffer: 512,
-        Echo: true,
-        FileInterface: true);
+        BusVersion: 0,
+        DeviceType: 1,
+        ModelNumber: 800,
+        FirmwareVersion: 4,
+        Outputs: 8,
+        Inputs: 2,
+        Fps: 60,
+        HasDmx: true,
+        DmxChannels: 512,
+        HasSdCard: true,
+        HasSound: true);
 
     /// <summary>
     /// Bytes accepted so far in the current stream; a stream packet only advances it when its

@@ -33,11 +33,11 @@ public sealed partial class ApcMiniMk2 : MidiPad
         // actions; the remaining five stay usable as ordinary buttons.
         MidiPadAction[] sceneActions =
         [
-            MidiPadAction.GoToStart,
             MidiPadAction.Play,
             MidiPadAction.Record,
+            MidiPadAction.GoToStart,
         ];
-        string[] sceneNames = ["Go to Start", "Play", "Record"];
+        string[] sceneNames = ["Play", "Record", "Go to Start"];
 
         for (int scene = 0; scene < 8; scene++)
         {

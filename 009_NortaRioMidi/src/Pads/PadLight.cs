@@ -2,8 +2,23 @@ using System.Globalization;
 
 namespace NortaRio.Midi.Pads;
 
-public readonly record struct PadLight(byte R, byte G, byte B, bool IsOn, bool Blink = false)
+public readonly record struct PadLight
 {
+    public PadLight(byte r, byte g, byte b, bool isOn = true, bool blink = false)
+    {
+        R = r;
+        G = g;
+        B = b;
+        IsOn = isOn;
+        Blink = blink;
+    }
+
+    public byte R { get; init; }
+    public byte G { get; init; }
+    public byte B { get; init; }
+    public bool IsOn { get; init; }
+    public bool Blink { get; init; }
+
     public static readonly PadLight Off = new(0, 0, 0, false);
     public static readonly PadLight On = new(255, 255, 255, true);
     public static readonly PadLight Blinking = new(255, 255, 255, true, true);

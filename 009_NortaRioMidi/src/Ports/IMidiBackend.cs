@@ -7,5 +7,5 @@ public interface IMidiBackend
     /// <summary>
     /// Opens one input and one output, named as Inputs and Outputs list them.
     /// </summary>
-    IMidiPort Open(string input, string output);
+    IMidiPort Open(string input, string? output);
 }

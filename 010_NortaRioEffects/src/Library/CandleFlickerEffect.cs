@@ -20,7 +20,7 @@ public class CandleFlickerEffect : EffectBase
 
     public override string Description => "A candle flame, gently wavering or nervously jittering, that can be blown out at the end";
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.ColorLED];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {

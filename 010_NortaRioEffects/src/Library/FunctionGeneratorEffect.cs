@@ -26,7 +26,7 @@ public class FunctionGeneratorEffect : EffectBase
 
     public override string Description => "A repeating waveform - sine, square, triangle, sawtooth or random steps";
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.ColorLED];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {

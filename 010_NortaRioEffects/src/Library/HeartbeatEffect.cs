@@ -19,7 +19,7 @@ public class HeartbeatEffect : EffectBase
 
     public override string Description => "Two quick beats, then a rest";
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital, OutputType.ColorLED];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital, OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {
@@ -28,7 +28,7 @@ public class HeartbeatEffect : EffectBase
                 "How long the light stays off after each pair of beats", 1.5)
             .SetMin(0.5).SetMax(5).SetIncrement(0.25).SetDecimals(2).SetUnit("seconds");
 
-        if (outputType == OutputType.ColorLED)
+        if (outputType == OutputType.Analog)
         {
             yield return LevelOption(OPT_BRIGHTNESS,
                 "Brightness",

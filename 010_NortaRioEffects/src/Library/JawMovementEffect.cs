@@ -46,11 +46,11 @@ public class JawMovementEffect : EffectBase
 
     public override bool RequiresAudio => true;
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital, OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {
-        if (outputType == OutputType.ColorLED)
+        if (outputType == OutputType.Analog)
         {
             // Driving a servo to either end pushes it against its end stop, so the defaults stay short of both ends.
             yield return new DropDownConfig(OPT_STYLE,

@@ -17,7 +17,7 @@ public class PowerOutageEffect : EffectBase
 
     public override string Description => "The light sputters and dies, and can sputter back to life at the end";
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.ColorLED];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {
@@ -35,7 +35,7 @@ public class PowerOutageEffect : EffectBase
                 "Power Returns",
                 "Sputter back on at the end of the effect instead of staying dark", false);
 
-        if (outputType == OutputType.ColorLED)
+        if (outputType == OutputType.Analog)
         {
             yield return LevelOption(OPT_BRIGHTNESS,
                 "Brightness",

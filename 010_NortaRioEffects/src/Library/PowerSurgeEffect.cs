@@ -39,11 +39,11 @@ public class PowerSurgeEffect : EffectBase
     /// </summary>
     private const double BurstJumpSeconds = 0.03333333333333333;
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Keyboard, OutputType.Mouse];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital, OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {
-        if (outputType == OutputType.Mouse)
+        if (outputType == OutputType.Analog)
         {
             yield return new DropDownConfig(OPT_STYLE, "Style", "Which way the power jumps", STYLE_BROWNOUT)
                 .AddOption("Brownout (full light stutters dim)", STYLE_BROWNOUT)
@@ -53,7 +53,7 @@ public class PowerSurgeEffect : EffectBase
         yield return new NumberConfig(OPT_LONGEST_GAP, "Longest Gap", "The most time that can pass between bursts. Each gap is a random length up to this.", 2)
             .SetMin(ShortestGapSeconds).SetMax(25).SetIncrement(0.5).SetDecimals(1).SetUnit("seconds");
 
-        if (outputType == OutputType.Mouse)
+        if (outputType == OutputType.Analog)
         {
             yield return LevelOption(OPT_BRIGHTNESS, "Brightness", "Scales the whole effect");
         }

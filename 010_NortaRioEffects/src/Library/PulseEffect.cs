@@ -22,7 +22,7 @@ public class PulseEffect : EffectBase
     private const int SHAPE_SMOOTH = 0;
     private const int SHAPE_LINEAR = 1;
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Mouse];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {

@@ -18,7 +18,7 @@ public class StrobeEffect : EffectBase
     private const string OPT_FLASH_LENGTH = "Strobe.FlashLength";
     private const string OPT_BRIGHTNESS = "Strobe.Brightness";
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Keyboard, OutputType.Mouse];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital, OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {
@@ -28,7 +28,7 @@ public class StrobeEffect : EffectBase
         yield return new SliderConfig(OPT_FLASH_LENGTH, "Flash Length", "How much of each flash the light spends on", 30)
             .SetMin(1).SetMax(90).SetUnit("%");
 
-        if (outputType == OutputType.Mouse)
+        if (outputType == OutputType.Analog)
         {
             yield return LevelOption(OPT_BRIGHTNESS, "Brightness", "How bright each flash is");
         }

@@ -33,11 +33,11 @@ public class TwinkleEffect : EffectBase
     private const int StepSize = 51;
     private const int Steps = 10;
 
-    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Keyboard, OutputType.Mouse];
+    public override IReadOnlyList<OutputType> SupportedOutputTypes { get; } = [OutputType.Digital, OutputType.Analog];
 
     protected override IEnumerable<ConfigBase> DefineOptions(OutputType outputType)
     {
-        if (outputType == OutputType.Mouse)
+        if (outputType == OutputType.Analog)
         {
             yield return new DropDownConfig(OPT_STYLE, "Style", "What the light does between twinkles", STYLE_GLOW)
                 .AddOption("Glow (rests dimly lit)", STYLE_GLOW)
@@ -47,7 +47,7 @@ public class TwinkleEffect : EffectBase
         yield return new NumberConfig(OPT_LONGEST_GAP, "Longest Gap", "The most time that can pass between twinkles. Each gap is a random length up to this.", 2.5)
             .SetMin(0.3).SetMax(5).SetIncrement(ShortestGapSeconds).SetDecimals(2).SetUnit("seconds");
 
-        if (outputType == OutputType.Mouse)
+        if (outputType == OutputType.Analog)
         {
             yield return LevelOption(OPT_BRIGHTNESS, "Brightness", "How bright each twinkle gets");
         }

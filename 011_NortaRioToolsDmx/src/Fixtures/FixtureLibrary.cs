@@ -14,9 +14,9 @@ public sealed class FixtureLibrary
     /// A null file keeps the custom library in memory only: nothing is loaded and saves are not
     /// written.
     /// </summary>
-    public FixtureLibrary(string? customFile)
+    public FixtureLibrary(string? path)
     {
-        _customFile = customFile;
+        _customFile = path;
         // Loads in the constructor, so Custom is filled before any caller sees the library.
         LoadCustom();
     }
@@ -66,20 +66,20 @@ public sealed class FixtureLibrary
 
     /// <summary>
     /// Puts a fixture from a file into your library. When you already have one that is the same fixture, keeps
-    /// it and replaces it if <paramref name="replaceExisting"/>; otherwise brings a copy in under a name that
+    /// it and replaces it if <paramref name="replace"/>; otherwise brings a copy in under a name that
     /// isn't taken, so nothing is overwritten without being asked.
     /// </summary>
-    public FixtureProfile ImportCustom(FixtureProfile imported, bool replaceExisting)
+    public FixtureProfile ImportCustom(FixtureProfile imported, bool replace = false)
     {
         // Works on a copy so the profile read from the file stays as it was.
         var copy = imported.Clone();
         var existing = FindExisting(copy);
-        bool replace = existing is not null && replaceExisting;
+        bool replacing = existing is not null && replace;
 
         // Clearing the id makes SaveCustom mint a new one, so a kept copy never shares an id with
         // your fixture or a built-in one.
-        if (!replace && (existing is not null || BuiltInProfiles.Any(p => p.Id == copy.Id))) copy.Id = "";
-        if (!replace) copy.Name = UniqueName(copy.Name);
+        if (!replacing && (existing is not null || BuiltInProfiles.Any(p => p.Id == copy.Id))) copy.Id = "";
+        if (!replacing) copy.Name = UniqueName(copy.Name);
         SaveCustom(copy);
         return copy;
     }

@@ -37,7 +37,7 @@ public sealed class FixtureChannel
     public int Led { get; set; }
 
     public FixtureChannel() { }
-    public FixtureChannel(string name, ChannelRole role, int defaultValue = 0, params FixtureRange[] ranges)
+    public FixtureChannel(string name, ChannelRole role = ChannelRole.Generic, int defaultValue = 0, params FixtureRange[] ranges)
     {
         Name = name; Role = role; Default = defaultValue;
         // ranges is taken as passed; FixtureBuilder hands each channel a new array from its range
@@ -80,7 +80,7 @@ public sealed class FixtureProfile
     /// <summary>
     /// Also the cap LedCount applies, so a channel naming a higher LED is drawn on this one.
     /// </summary>
-    public const int MaxLeds = 2;
+    public const int MaxLeds = 8;
 
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

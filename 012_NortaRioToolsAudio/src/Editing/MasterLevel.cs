@@ -10,4 +10,7 @@ public enum MasterLevel
 
     /// <summary>The loudest moment is made the loudest the file allows</summary>
     Normalize,
+
+    /// <summary>Left at the level the mix has</summary>
+    None,
 }

@@ -157,11 +157,12 @@ public sealed class ProjectRenderer
 
         // -1 dB is a gain of about 0.891.
         var ceiling = (float)AudioFormat.DbToGain(NormalizeCeilingDb);
-        // Normalize scales the mix up or down until its peak reaches the ceiling; any other mode
-        // only turns it down when the peak is above the ceiling.
+        // Normalize scales the mix up or down until its peak reaches the ceiling; None leaves it;
+        // any other mode only turns it down when the peak is above the ceiling.
         float scale = mode switch
         {
             MasterLevel.Normalize => ceiling / peak,
+            MasterLevel.None => 1f,
             _ => peak > ceiling ? ceiling / peak : 1f,
         };
 

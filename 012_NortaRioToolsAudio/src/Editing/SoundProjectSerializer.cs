@@ -136,7 +136,7 @@ public static class SoundProjectSerializer
     {
         SoundProject project = new()
         {
-            MasterLevel = Enum.TryParse(data.MasterLevel, out MasterLevel level) ? level : MasterLevel.Normal
+            MasterLevel = Enum.TryParse(data.MasterLevel, out MasterLevel level) ? level : MasterLevel.PreventClipping
         };
 
         // A source that fails to decode (eg. a codec that's not installed) is dropped together

@@ -152,9 +152,8 @@ public sealed class ElevenLabsClient : IDisposable
             token = dto.NextPageToken;
         }
 
-        // Pre-made voices are the ones ElevenLabs gives every account and the ones people expect
-        // to see first; voices of your own make up the rest.
-        return voices.OrderBy(v => v.Category == "premade" ? 0 : 1)
+        // Voices of your own come first; the pre-made ones ElevenLabs gives every account follow.
+        return voices.OrderBy(v => v.Category == "premade" ? 1 : 0)
                      .ThenBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase)
                      .ToList();
     }
@@ -187,11 +186,11 @@ public sealed class ElevenLabsClient : IDisposable
     /// Makes a sound from a description — "old wooden door creaking" rather than a recording of one.
     ///
     /// <paramref name="seconds"/> of null lets the model pick a length to suit the wording; a value
-    /// is clamped to what the service accepts. <paramref name="promptInfluence"/> is how literally
+    /// is clamped to what the service accepts. <paramref name="influence"/> is how literally
     /// it follows the description (0–1).
     /// </summary>
-    public Task<byte[]> SoundEffectAsync(string description, double? seconds, double promptInfluence,
-                                         bool loop, CancellationToken cancel = default)
+    public Task<byte[]> SoundEffectAsync(string description, double? seconds = null, double influence = 0.3,
+                                         bool loop = false, CancellationToken cancel = default)
     {
         if (string.IsNullOrWhiteSpace(description))
         {
@@ -205,11 +204,11 @@ public sealed class ElevenLabsClient : IDisposable
         var length = seconds is { } s ? Math.Round(Math.Clamp(s, MinSoundSeconds, MaxSoundSeconds), 1) : (double?)null;
         // The influence is clamped to 0..1 and then rounded to two decimals, so 0.456 gives 0.46
         // and 1.7 gives 1.
-        var influence = Math.Round(Math.Clamp(promptInfluence, 0, 1), 2);
+        var clamped = Math.Round(Math.Clamp(influence, 0, 1), 2);
 
         var request = new HttpRequestMessage(HttpMethod.Post, $"v1/sound-generation?output_format={OutputFormat}")
         {
-            Content = JsonContent.Create(new SoundDto(text, length, influence, loop), options: Json),
+            Content = JsonContent.Create(new SoundDto(text, length, clamped, loop), options: Json),
         };
         return AudioAsync(request, cancel);
     }
@@ -225,7 +224,7 @@ public sealed class ElevenLabsClient : IDisposable
     ///
     /// <paramref name="text"/> is the line each take says; left null, ElevenLabs writes one.
     /// </summary>
-    public async Task<VoiceDesign> DesignVoiceAsync(string description, string? text,
+    public async Task<VoiceDesign> DesignVoiceAsync(string description, string? text = null,
                                                     CancellationToken cancel = default)
     {
         description = (description ?? "").Trim();

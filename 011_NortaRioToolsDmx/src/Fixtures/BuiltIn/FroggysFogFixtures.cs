@@ -84,7 +84,7 @@ public static class FroggysFogFixtures
         .SetManufacturer("Froggy's Fog"),
 
         FixtureBuilder.Profile("froggys-boreas-s4", "Boreas S4 Snow Machine", "Froggy's Fog", "Snow Machine",
-            new("Fluid", ChannelRole.Fog, 11, new FixtureRange("Off", 0, 10), new FixtureRange("On", 11, 255)))
+            new FixtureChannel("Fluid", ChannelRole.Fog, 11, new FixtureRange("Off", 0, 10), new FixtureRange("On", 11, 255)))
         .SetManufacturer("Froggy's Fog"),
 
         FixtureBuilder.Profile("froggys-fobbles-f8", "Fobbles F8 Pro", "Froggy's Fog", "Fog filled bubbles",
@@ -95,7 +95,7 @@ public static class FroggysFogFixtures
         .SetManufacturer("Froggy's Fog"),
 
         FixtureBuilder.Profile("froggys-venus-eb4", "Venus EB4 Bubbles", "Froggy's Fog", "Bubble Machine",
-            new("Fan", ChannelRole.Fan, 0, new FixtureRange("Off", 0, 10), new FixtureRange("On", 11, 255)))
+            new FixtureChannel("Fan", ChannelRole.Fan, 0, new FixtureRange("Off", 0, 10), new FixtureRange("On", 11, 255)))
         .SetManufacturer("Froggy's Fog"),
 
         FixtureBuilder.Profile("froggys-aquaflame6", "Poseidon Aqua Flame Multicolored", "Froggy's Fog", "Ultrasonic simulated flame machine",

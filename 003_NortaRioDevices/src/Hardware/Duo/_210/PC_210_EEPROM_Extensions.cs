@@ -90,6 +90,8 @@ public static class PC_210_EEPROM_Extensions
         program.SetBoolConfig(PC210.CFG_IN1_INVERT, byte3[0]);
         program.SetBoolConfig(PC210.CFG_NO_LOOP, byte3[1]);
 
+        program.SetDropDownConfig(PC210.CFG_EO_MODE, bytes[5]);
+
         var byte6 = Bits.Dissassemble(bytes[6]);
         program.SetBoolConfig(PC210.CFG_EO_INVERT, byte6[0]);
         program.SetBoolConfig(PC210.CFG_EO_LASTACTION, byte6[1]);

@@ -115,7 +115,7 @@ public static class PC_410_EEPROM_Extensions
     }
 
     /// <summary>
-    /// Bit positions must match GetEEPROMFile. Bytes written at Positions 1, 3, 6, 9 and 40 are
+    /// Bit positions must match GetEEPROMFile. Bytes written at Positions 1, 3, 5, 6, 9 and 40 are
     /// read back here. A file shorter than 44 bytes throws.
     /// </summary>
     public static void ReadEEPROMFile(this PC410 controller, IDeviceProgram program, string cfgFilePath)
@@ -129,6 +129,8 @@ public static class PC_410_EEPROM_Extensions
         var byte3 = Bits.Dissassemble(bytes[3]);
         program.SetBoolConfig(PC410.CFG_IN1_INVERT, byte3[0]);
         program.SetBoolConfig(PC410.CFG_NO_LOOP, byte3[1]);
+
+        program.SetDropDownConfig(PC410.CFG_EO_MODE, bytes[5]);
 
         var byte6 = Bits.Dissassemble(bytes[6]);
         program.SetBoolConfig(PC410.CFG_EO_INVERT, byte6[0]);

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using NortaRio.Contracts.Devices;
+using NortaRio.ViewModels;
+using NortaRio.Views;
+
+[assembly: AvaloniaTestApplication(typeof(NortaRio.Tests.TestApp))]
+
+namespace NortaRio.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // Settings, logs and recovery files of the run go to a folder of its own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "nortario-tests-" + Guid.NewGuid()));
+        return AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+}
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public void NewProjectWithAChosenDeviceOpensItsTimeline()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        Application.Current!.ApplicationLifetime = lifetime;
+        Application.Current.OnFrameworkInitializationCompleted();
+
+        var boot = Assert.IsType<BootWindow>(lifetime.MainWindow);
+        boot.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        boot.NewProgram(boot, new RoutedEventArgs());
+        var select = WaitFor(() => boot.OwnedWindows.OfType<SelectDeviceDialog>().FirstOrDefault());
+        var tile = select.GetVisualDescendants().OfType<Button>()
+            .First(b => b.Tag is IAbyssDevice device && device.ProductName.Contains("PC-410"));
+        tile.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        select.FindControl<Button>("ContinueButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var main = WaitFor(() => lifetime.MainWindow as MainProgram);
+        var vm = Assert.IsType<MainProgramViewModel>(main.DataContext);
+        var device = Assert.Single(vm.Program.Devices);
+        Assert.Contains("PC-410", device.Hardware.ProductName);
+        var timeline = WaitFor(() => main.GetVisualDescendants().OfType<DeviceTimeline>().FirstOrDefault());
+        Assert.Same(device, Assert.IsType<NortaRio.ViewModels.Controls.DeviceTimelineViewModel>(timeline.DataContext).DeviceProgramInfo);
+        Assert.False(boot.IsVisible);
+    }
+
+    // runs the UI until the value shows up
+    private static T WaitFor<T>(Func<T?> find) where T : class
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            if (find() is { } found)
+                return found;
+            System.Threading.Thread.Sleep(10);
+        }
+        throw new TimeoutException("The expected window or control didn't show up");
+    }
+}

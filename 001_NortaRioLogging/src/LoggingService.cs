@@ -19,7 +19,7 @@ public static class LoggingService
         {
             LogFileDirectory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Pelnovio Props",
+                "FentaVel",
                 "NortaRio"
             );
 

@@ -10,7 +10,7 @@ public class LedTests
     /// <summary>An RGB fixture with two rings: a master, then a ring per led.</summary>
     private static List<FixtureChannel> TwoRings() =>
     [
-        new("Master", Intensity, 255),                               // all
+        new("Master", Intensity, 255),                            // all
         new FixtureChannel("Inner Red", Red).OnLed(1), new FixtureChannel("Inner Green", Green).OnLed(1), new FixtureChannel("Inner Blue", Blue).OnLed(1),
         new FixtureChannel("Outer Red", Red).OnLed(2), new FixtureChannel("Outer Green", Green).OnLed(2), new FixtureChannel("Outer Blue", Blue).OnLed(2),
         new FixtureChannel("Outer Dimmer", Intensity, 255).OnLed(2)                 // only the outer ring

@@ -159,8 +159,8 @@ namespace NortaRio
                             Metadata = new Dictionary<string, string>(dynamicOutput.Metadata)
                         };
                         // The slot is kept as a string in metadata under "DMX.Slot"; loading
-                        // parses it back with Int32.Parse, so the key must stay the same on both
-                        // sides.
+                        // parses it back and leaves out a channel without it, so the key must stay
+                        // the same on both sides.
                         outputData.Metadata["DMX.Slot"] = dynamicOutput.Slot.ToString();
                         recData.DynamicOutputs.Add(outputData);
                     }

@@ -83,7 +83,9 @@ public sealed class ElevenLabsClient : IDisposable
         // When a handler is passed in, disposeHandler is false, so Dispose releases the HttpClient
         // but leaves the handler to whoever supplied it.
         _http = handler is null ? new HttpClient() : new HttpClient(handler, false);
-        _http.BaseAddress = new Uri("https://api.elevenlabs.io/");
+        // NORTARIO_ELEVENLABS_URL points the client at another server, such as the local stand-in
+        // in stubs/ElevenLabsStandIn; unset, it talks to ElevenLabs itself.
+        _http.BaseAddress = new Uri(Environment.GetEnvironmentVariable("NORTARIO_ELEVENLABS_URL") ?? "https://api.elevenlabs.io/");
         _http.Timeout = TimeSpan.FromMinutes(2);
         // The key is trimmed so whitespace pasted around it is not sent in the header. It is set
         // once as a default header and goes out on every request.

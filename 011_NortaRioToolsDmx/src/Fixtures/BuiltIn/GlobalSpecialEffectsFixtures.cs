@@ -38,7 +38,7 @@ public static class GlobalSpecialEffectsFixtures
         },
         FixtureBuilder.Profile("gse-cold-spark", "Cold Sparks Machine", "Global Special Effects", "A machine that produces safe sparks",
             new FixtureChannel("Sparks", ChannelRole.Generic, 0,
-                new FixtureRange("Off", 0, 178),
+                new FixtureRange("Off", 0, 177),
                 new FixtureRange("On", 178, 255)))
             .SetManufacturer("Global Special Effects"),
 

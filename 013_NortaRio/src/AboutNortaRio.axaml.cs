@@ -173,7 +173,8 @@ public partial class AboutNortaRio : Window
         }
         else
         {
-            UpdateText.Text = "You are using the latest version";
+            // A copy that wasn't installed can't update itself, and no check was made, so it says so.
+            UpdateText.Text = UpdateService.Manager?.IsInstalled == false ? "Updates come only to an installed copy" : "You are using the latest version";
         }
     }
 

@@ -17,7 +17,7 @@ using NortaRio.Bridge.Transports;
 using NortaRio.Contracts.Devices;
 using NortaRio.Logging;
 using NortaRio.Services;
-using static NortaRio.Bridge.AbyssBus;
+using NortaRio.Bridge.AbyssBus;
 
 namespace NortaRio
 {
@@ -173,7 +173,7 @@ namespace NortaRio
         {
             // The RSSI is shown in dBm, usually a negative number, where a value nearer zero means
             // a stronger signal. For example, -55 dBm is stronger than -80 dBm.
-            return endpoint.Kind == BridgeTransportKind.BluetoothLowEnergy
+            return endpoint.Kind == BridgeTransportKind.Ble
                 ? $"Bluetooth, signal {endpoint.Rssi} dBm"
                 : endpoint.IsConfirmedBridge ? "USB, answered" : "USB";
         }
@@ -431,7 +431,7 @@ namespace NortaRio
 
             try
             {
-                await Bridge.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.AbyssHardwareIdentify, ReadOnlyMemory<byte>.Empty, deviceId);
+                await Bridge.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.Identify, ReadOnlyMemory<byte>.Empty, deviceId);
                 StatusText.Text = "That device should have flashed blue.";
             }
             catch (Exception error)
@@ -742,7 +742,7 @@ namespace NortaRio
             var transport = Bridge.CurrentEndpoint;
             // The "faster over USB" hint appears only when the current link is Bluetooth. With no
             // endpoint, the note leaves the hint out.
-            var overBluetooth = transport is { Kind: BridgeTransportKind.BluetoothLowEnergy };
+            var overBluetooth = transport is { Kind: BridgeTransportKind.Ble };
             SoundsNote.Text = "Sounds are far bigger than the rest of a program and take a while to read." + (overBluetooth ? " This would be faster over USB." : "");
             SoundsPanel.IsVisible = true;
         }

@@ -5,7 +5,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Messaging;
-using NortaRio.Messages;
 using NortaRio.Views;
 using NortaRio.ViewModels;
 using NortaRio.Services;

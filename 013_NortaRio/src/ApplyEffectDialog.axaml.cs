@@ -33,6 +33,10 @@ public partial class ApplyEffectDialog : Window
         ShowPicker();
     }
 
+    /// <summary>Parameterless ctor kept for Avalonia designer tooling (the XAML compiler needs one with compiled bindings).</summary>
+    public ApplyEffectDialog() : this(DesignData.Output, DesignData.Output.Name, "",
+        new EffectTarget(DesignData.Output.DisplayType, 30, 0, DesignData.Recording.FinalFrame, DesignData.OutputFrames.Count)) { }
+
     // First page — pick an effect.
     void ShowPicker()
     {

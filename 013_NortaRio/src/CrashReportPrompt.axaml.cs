@@ -119,6 +119,8 @@ public partial class CrashReportPrompt : Window
                 attachments.Add(new ContactFileAttachment { FileName = System.IO.Path.GetFileName(Report.OpenedProgram), Data = Convert.ToBase64String(data) });
             }
             var res = await ContactSupport.SubmitContactForm(Name, Email, additional, Name + " - " + NortaRio.Resources.WhiteLabel.ProductName + " Crash Report", attachments);
+            // A refused submit throws here, so it is handled below like any other failure.
+            res.EnsureSuccessStatusCode();
             LoadingPanel.IsVisible = false;
             // The crash is cleared only after a successful submit. On failure it is kept, so Retry
             // still has the crash file to send.

@@ -1,11 +1,8 @@
-using AbyssBridge.Models;
-using NortaRio.Contracts.Bridge;
 using NortaRio.Contracts.Devices;
 using NortaRio.Contracts.Devices.Outputs;
 using NortaRio.Contracts.Devices.Recordings;
 using NortaRio.Devices;
 using NortaRio.Devices.Hardware;
-using NortaRio.Dialogs;
 using NortaRio.Models;
 using NortaRio.Resources;
 using NortaRio.Services;
@@ -132,7 +129,7 @@ public partial class DeviceTimeline : UserControl
       {
         // Each row knows whether its output is a fixed output or a DMX channel, so it
         // only redraws when its own kind of output was among the ones written.
-        IReadOnlyList<int> changed = row.IsFixedOutput ? written.Outputs : written.DynamicOutputs;
+        IReadOnlyCollection<int> changed = row.IsFixedOutput ? written.Outputs : written.DynamicOutputs;
         if (changed.Contains(row.OutputIndex))
           row.RedrawFrames();
       }

@@ -256,8 +256,8 @@ public partial class DeviceTimelineOutputRow : UserControl
             Fps:         Program.Hardware.FPS,
             CursorFrame: MyTimelineState.CursorFrame,
             FinalFrame:  MyTimelineState.FinalFrame,
-            MaxFrames:   Math.Min(frames.Count, Program.Hardware.MaxFrames),
-            AudioData:   GetDecodedAudio());
+            FrameCount:  Math.Min(frames.Count, Program.Hardware.MaxFrames),
+            Audio:       GetDecodedAudio());
 
         var selection = MyTimelineState.Selection;
         // With a selection, the effect starts at the selection rather than at the cursor and

@@ -19,7 +19,7 @@ public partial class FileTransferProgressModal : UserControl
         TitleText.Text = reading ? "Importing from \"" + deviceName + "\"" : "Exporting to \"" + deviceName + "\"";
     }
 
-    public void Update(string file, double fraction, string detail)
+    public void Update(string file, double fraction, string detail = "")
     {
         FileText.Text = file;
         // Clamped because the bar's range is 0 to 1; a fraction of 1.3 shows as full.

@@ -14,18 +14,13 @@ using Avalonia;
 using NortaRio.Services;
 using NortaRio.Models;
 using NortaRio.Utils;
-using NortaRio.ViewModels.Popups;
 using NortaRio.Resources;
 using DialogHostAvalonia;
-using static NortaRio.Resources.Helpers.MessageBoxHelpers;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using NortaRio.CommandLine;
 using NortaRio.Contracts.Devices;
 using NortaRio.Contracts.Devices.Outputs;
-using NortaRio.Contracts.Effects;
-using NortaRio.Contracts.Devices.Timelines;
 using NortaRio.Services.History;
 using NortaRio.Tools;
 using NortaRio.Tools.DmxCreator;
@@ -71,7 +66,7 @@ namespace NortaRio
         {
             var vm = DataContext as MainProgramViewModel;
             var program = vm?.Program;
-            var dialog = new AbyssBridgeDialog(deviceProgram: null, program);
+            var dialog = new AbyssBridgeDialog(device: null, program);
             await dialog.ShowDialog<bool>(this);
         }
 

@@ -9,7 +9,6 @@ using NortaRio.Services;
 using NortaRio.Models;
 using NortaRio.Utils;
 using Avalonia.Interactivity;
-using static NortaRio.Resources.Helpers.MessageBoxHelpers;
 
 namespace NortaRio;
 

@@ -77,7 +77,7 @@ public partial class OutputSettingsModal : UserControl
         }
 
         // Shared record key is stored on OutputInfo, not in IO, so it lives in the modal where it has its backing data.
-        RecordKeyContainer.Children.Add(new NortaRio.Controls.OutputControlButton(_draft, editable: false));
+        RecordKeyContainer.Children.Add(new NortaRio.Controls.OutputControlButton(_draft, marksUnsaved: false));
 
         Loaded += (s, e) => {
             InputBox.Focus();
@@ -91,7 +91,7 @@ public partial class OutputSettingsModal : UserControl
     /// Default constructor for XAML previewing and other scenarios where no output info is provided.
     /// </summary>
     public OutputSettingsModal()
-        : this(new OutputInfo(OutputType.OnOff, "Output", 0, null, "#FF6000")) { }
+        : this(new OutputInfo(OutputType.Digital, "Output", 0, null, "#FF6000")) { }
 
     /// <summary>
     /// Saves the modal inputs to the output info opon clicking save.

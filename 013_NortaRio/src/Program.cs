@@ -6,7 +6,6 @@ using NortaRio.Services;
 using NortaRio.Utils;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
-using NuGet.Versioning;
 using Serilog;
 using Velopack;
 

@@ -306,7 +306,7 @@ namespace NortaRio
                 cell.Children.Add(slider);
             }
 
-            var controlButton = new OutputControlButton(output, isNameDisplayed: true)
+            var controlButton = new OutputControlButton(output)
             {
                 Width = 124,
                 FontSize = 11,

@@ -24,7 +24,7 @@ namespace NortaRio
 
             var list = new List<IAbyssDevice>();
             // Each listed device type is instantiated once so its tile can bind to the instance's
-            // IconResource and DeviceFullName; the random Guid only gives each sample a distinct
+            // ProductImage and ProductName; the random Guid only gives each sample a distinct
             // id.
             foreach (var (Id, Type) in HardwareFactory.AvailableHardware)
             {

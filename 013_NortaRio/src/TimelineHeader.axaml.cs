@@ -73,10 +73,10 @@ public partial class TimelineHeader : UserControl
     {
         _resizeTimer = new DebounceTimer(
             interval: TimeSpan.FromMilliseconds(100),
-            relayLimit: 10);
+            breakthroughCount: 10);
         _drawCursorsTimer = new DebounceTimer(
             interval: TimeSpan.FromMilliseconds(100),
-            relayLimit: 10000);
+            breakthroughCount: 10000);
         _endDragKey = new object();
 
         InitializeComponent();

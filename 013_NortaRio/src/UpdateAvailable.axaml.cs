@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using NortaRio.Services;
-using NortaRio.SaveFiles.Config;
 using NortaRio.Utils;
 
 namespace NortaRio

@@ -3,15 +3,16 @@ using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using NortaRio.Contracts.Devices;
+using NortaRio.Utils;
 using NortaRio.ViewModels;
 using NortaRio.Views;
+using Velopack;
 
 [assembly: AvaloniaTestApplication(typeof(NortaRio.Tests.TestApp))]
 
@@ -22,7 +23,12 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         // Settings, logs and recovery files of the run go to a folder of its own.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "nortario-tests-" + Guid.NewGuid()));
+        // The folder must exist, or the program's data folder resolves to the working directory.
+        var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nortario-tests-" + Guid.NewGuid()));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data.FullName);
+        // What Program.Main does before the UI starts.
+        VelopackApp.Build().Run();
+        ProgramSettingsUtils.LoadSettings();
         return AppBuilder.Configure<App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
@@ -34,11 +40,11 @@ public class StartTests
     [AvaloniaFact]
     public void NewProjectWithAChosenDeviceOpensItsTimeline()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        Application.Current!.ApplicationLifetime = lifetime;
-        Application.Current.OnFrameworkInitializationCompleted();
-
-        var boot = Assert.IsType<BootWindow>(lifetime.MainWindow);
+        // The session built the program's App from App.axaml; the boot window is then made as
+        // App makes it for a desktop run.
+        Assert.IsType<App>(Application.Current);
+        var boot = new BootWindow { DataContext = new BootWindowViewModel() };
+        NortaRio.Services.DialogService.Initialize(boot);
         boot.Show();
         Dispatcher.UIThread.RunJobs();
 
@@ -49,7 +55,8 @@ public class StartTests
         tile.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         select.FindControl<Button>("ContinueButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-        var main = WaitFor(() => lifetime.MainWindow as MainProgram);
+        // The main window puts its snackbar in WindowUtils when it is made.
+        var main = WaitFor(() => WindowUtils.Snackbar is { } snackbar ? TopLevel.GetTopLevel(snackbar) as MainProgram : null);
         var vm = Assert.IsType<MainProgramViewModel>(main.DataContext);
         var device = Assert.Single(vm.Program.Devices);
         Assert.Contains("PC-410", device.Hardware.ProductName);

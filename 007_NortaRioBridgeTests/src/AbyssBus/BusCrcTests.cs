@@ -31,8 +31,9 @@ public class BusCrcTests
         // Flipping byte 4 breaks the checksum; the service must count it and raise no event.
         transport.SendUnsolicited(WrapperType.Abyss, Corrupt(packet, 4));
 
-        // The packet is handled off the test thread, so this waits before checking the count.
-        await Task.Delay(50);
+        // The packet is handled off the test thread, so this waits for it to be counted; the same
+        // step that counts it decides the event, so nothing can be raised for it afterwards.
+        await Wait.Until(() => service.Counters.BusCrcErrors == 1, "the bad packet to be counted");
 
         Assert.Equal(0, Volatile.Read(ref seen));
         Assert.Equal(1, service.Counters.BusCrcErrors);
@@ -50,6 +51,7 @@ public class BusCrcTests
         var packet = AbyssPacket.CreateCompact((AbyssPacketType)0x63, new byte[8], ControllerId);
         transport.SendUnsolicited(WrapperType.Abyss, packet.AsSpan().ToArray());
 
+        await Wait.Until(() => Volatile.Read(ref seen) > 0, "the packet to arrive");
         await Task.Delay(50);
 
         // The same uncorrupted packet is delivered exactly once and adds nothing to the error

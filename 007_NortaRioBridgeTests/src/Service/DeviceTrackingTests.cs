@@ -35,8 +35,8 @@ public class DeviceTrackingTests
 
         bridge.DeliverFromBus(controller.Boot());
         // Packets are handled off the test thread, so the test waits for the device rather than
-        // checking at once.
-        await Wait.Until(() => service.BusDevices.Count == 1, "the device to be tracked");
+        // checking at once; the announcement is raised just after the device is listed.
+        await Wait.Until(() => service.BusDevices.Count == 1 && Volatile.Read(ref announced) > 0, "the device to be tracked");
 
         var device = service.BusDevices[0];
         Assert.Equal(FirstId, device.Id);

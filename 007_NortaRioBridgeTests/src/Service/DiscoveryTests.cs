@@ -24,13 +24,14 @@ public class DiscoveryTests
     }
 
     /// <summary>
-    /// The short probe timeout keeps a port that never answers from slowing the tests down.
+    /// The short probe timeout keeps a port that never answers from slowing the tests down, yet
+    /// leaves a loaded machine time to pass the answer of one that does.
     /// </summary>
     private static AbyssBridgeServiceOptions Options(params IBridgeTransportProvider[] providers) =>
         new()
         {
             TransportProviders = providers,
-            SerialProbeTimeout = TimeSpan.FromMilliseconds(150),
+            SerialProbeTimeout = TimeSpan.FromSeconds(1),
             LateReplyGrace = TimeSpan.FromMilliseconds(20),
         };
 

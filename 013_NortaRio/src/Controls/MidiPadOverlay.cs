@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -116,6 +117,15 @@ public sealed partial class MidiPadOverlay : UserControl
 			// 63/127 ≈ 29.8.
 			thumb.Margin = new Thickness(0, FaderTravel * (1 - at / 127.0), 0, 0);
 		}
+	}
+
+	/// <summary>The colour a control's light shows now; null when it is dark or blinking off.</summary>
+	private Color? ColourOf(MidiPadControl control, PadLight light)
+	{
+		if (light.IsOff || (light.Blink && !_blinkOn))
+			return null;
+
+		return Color.FromRgb(light.R, light.G, light.B);
 	}
 
 	private void Build(MidiPad pad)
@@ -304,7 +314,7 @@ public sealed partial class MidiPadOverlay : UserControl
 	private static string IconOf(MidiPadAction action) => action switch
 	{
 		MidiPadAction.Play => "M6,4.5 L20,12 L6,19.5 Z",
-		MidiPadAction.Stop => "M5,4.5 H7.5 V19.5 H5 Z M19,4.5 L8.5,12 L19,19.5 Z",
+		MidiPadAction.GoToStart => "M5,4.5 H7.5 V19.5 H5 Z M19,4.5 L8.5,12 L19,19.5 Z",
 		MidiPadAction.Record => "M5,12 A7,7 0 1 0 19,12 A7,7 0 1 0 5,12 Z",
 		_ => ""
 	};

@@ -506,7 +506,7 @@ public static class LiveRecordingService
 
         // Holding an output overrides its slider level. A level set on a non-slider output is kept
         // but never recorded.
-        return output.DisplayType == OutputType.Slider && Levels.TryGetValue(output, out int level) ? level : 0;
+        return output.DisplayType == OutputType.Analog && Levels.TryGetValue(output, out int level) ? level : 0;
     }
 
     private static bool IsBound(Key key, AbyssProgram program)

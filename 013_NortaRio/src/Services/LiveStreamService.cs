@@ -256,7 +256,7 @@ public static class LiveStreamService
         {
             // Devices are released one at a time, each waiting for its acknowledgement; a failure
             // is logged and the rest still go.
-            try { await BridgeServiceHost.Instance.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.LiveControlExit, ReadOnlyMemory<byte>.Empty, id).ConfigureAwait(false); }
+            try { await BridgeServiceHost.Instance.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.LiveExit, ReadOnlyMemory<byte>.Empty, id).ConfigureAwait(false); }
             catch (Exception e) { LoggingService.GetLogger().Debug(e, "Couldn't tell {Id} that live control finished", id); }
         }
     }
@@ -281,7 +281,7 @@ public static class LiveStreamService
         {
             try
             {
-                await BridgeServiceHost.Instance.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.LiveControlEnter, ReadOnlyMemory<byte>.Empty, id);
+                await BridgeServiceHost.Instance.SendAbyssPacketAndWaitForAckAsync(AbyssPacketType.EnterRemoteFullControl, ReadOnlyMemory<byte>.Empty, id);
                 // A pause that began during the handshake wins: the device is released at once
                 // instead of being marked live.
                 if (IsPaused) { await HandBackAsync([id]).ConfigureAwait(false); return; }
@@ -492,7 +492,7 @@ public static class LiveStreamService
             try
             {
                 // Each packet is addressed to the device with this host's sender id.
-                var packet = AbyssPacket.CreateCompact(AbyssPacketType.LiveControlFrame, payload, BridgeServiceHost.Instance.SenderId, id);
+                var packet = AbyssPacket.CreateCompact(AbyssPacketType.LiveFrame, payload, BridgeServiceHost.Instance.SenderId, id);
                 await BridgeServiceHost.Instance.SendAbyssPacketQuietlyAsync(packet, cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { return false; }

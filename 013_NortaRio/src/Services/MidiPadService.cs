@@ -211,26 +211,26 @@ public static class MidiPadService
         {
             // Pressing. A control with an action acts on the program instead of recording.
             // Otherwise learning gets the first look, then the recorders.
-            case MidiMessageKind.Down when from.Pad.Find(address) is { Action: not MidiPadAction.None } control:
+            case MidiMessageKind.NoteOn when from.Pad.Find(address) is { Action: not MidiPadAction.None } control:
                 Do(control.Action);
                 break;
 
             // Reached only for controls without a transport action, so learning can never claim a
             // transport button.
-            case MidiMessageKind.Down when Learn?.Invoke(address) == true:
+            case MidiMessageKind.NoteOn when Learn?.Invoke(address) == true:
                 break;
 
-            case MidiMessageKind.Down:
+            case MidiMessageKind.NoteOn:
                 LiveRecordingService.MidiDown(address, _program);
                 break;
 
             // Releases go to the recorders even while learning, so a note pressed before learning
             // began can still be let go.
-            case MidiMessageKind.Up:
+            case MidiMessageKind.NoteOff:
                 LiveRecordingService.MidiUp(address);
                 break;
 
-            case MidiMessageKind.Fader:
+            case MidiMessageKind.ControlChange:
                 // Stored even when learning takes the message, so the position is applied once the
                 // fader is bound.
                 Faders[address] = message.Value;
@@ -248,13 +248,13 @@ public static class MidiPadService
     {
         switch (action)
         {
-            case MidiPadAction.Restart:
+            case MidiPadAction.GoToStart:
                 // The flag passed with time zero is the one the timeline uses for a cursor move
                 // the user made.
                 SharedTimelineState.SetCursorTime(0L, true);
                 break;
             
-            case MidiPadAction.PlayPause:
+            case MidiPadAction.Play:
                 // Toggle rather than two buttons.
                 PubSubService.Publish(_isPlaying
                     ? PubSubService.PAUSE_PLAYING
@@ -278,7 +278,7 @@ public static class MidiPadService
 
         // Only the channels this fader is bound to.
         foreach (var output in OutputsOn(address))
-            if (output.DisplayType == OutputType.Fader)
+            if (output.DisplayType == OutputType.Analog)
                 LiveRecordingService.SetLevel(output, level);
     }
     #endregion
@@ -377,9 +377,9 @@ public static class MidiPadService
         {
             lights[control] = control.Action switch
             {
-                MidiPadAction.Restart => PadLight.On,
+                MidiPadAction.GoToStart => PadLight.On,
 
-                MidiPadAction.PlayPause =>
+                MidiPadAction.Play =>
                     _isPlaying ? Playing : PadLight.Off,
 
                 MidiPadAction.Record =>

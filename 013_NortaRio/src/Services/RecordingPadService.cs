@@ -172,7 +172,7 @@ public sealed class MidiControlProvider : IOutputControlProvider
 		{
 			// A fader can bind only to a Double output; false tells the pad service the press was
 			// not taken.
-			if (address.Kind == MidiAddressKind.Analog && assignment.Output.DisplayType is not OutputType.Double)
+			if (address.Kind == MidiAddressKind.Control && assignment.Output.DisplayType is not OutputType.Analog)
 			{
 				assignment.Hint("faders are analog only");
 				return false;

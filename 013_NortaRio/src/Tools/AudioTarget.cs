@@ -1,4 +1,3 @@
-using NortaRio.Audio.Models;
 using NortaRio.Contracts.Devices;
 using NortaRio.Contracts.Devices.Recordings;
 using NortaRio.Contracts.Audio;

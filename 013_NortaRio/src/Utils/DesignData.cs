@@ -28,8 +28,8 @@ public static class DesignData
             FriendlyName = "Octo 1"
         };
 
-        program.OutputInfo.Add(new OutputInfo(OutputType.LED, "Eyes", 0, null, "#FF6000"));
-        program.OutputInfo.Add(new OutputInfo(OutputType.Solenoid, "Air Cylinder", 1, null, "#FF6000"));
+        program.OutputInfo.Add(new OutputInfo(OutputType.Analog, "Eyes", 0, null, "#FF6000"));
+        program.OutputInfo.Add(new OutputInfo(OutputType.Digital, "Air Cylinder", 1, null, "#FF6000"));
 
         var recording = new Recording
         {
@@ -71,7 +71,7 @@ public static class DesignData
 
     public static DMXInfo DmxOutput { get; } = new DMXInfo(
         "Fog Machine",
-        channelOffset: 12,
+        slot: 12,
         color: "#FF6000"
     );
 

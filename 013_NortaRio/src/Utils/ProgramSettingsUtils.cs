@@ -13,7 +13,7 @@ namespace NortaRio.Utils
         /// <summary>
         /// Resolved on every access; the settings file and temp folder both live under this path.
         /// </summary>
-        public static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelnovio Props", "NortaRio");
+        public static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), NortaRio.Resources.WhiteLabel.Company, NortaRio.Resources.WhiteLabel.ProductName);
 
         public static string TempFolder
         {

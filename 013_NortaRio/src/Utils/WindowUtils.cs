@@ -1,7 +1,4 @@
-using NortaRio.Audio.Models;
 using NortaRio.Contracts.Devices;
-using NortaRio.Controls.Views.Dialogs;
-using NortaRio.Contracts.Extensions;
 using NortaRio.Logging;
 using NortaRio.Services;
 using Avalonia.Threading;

@@ -117,7 +117,7 @@ public partial class MainProgramViewModel : ViewModelBase
         // A recording of the Buttons input type is preferred as the first one shown; otherwise the
         // first available recording, or null when there are none.
         SelectedProgram =
-            Program.AvailableRecordings.FirstOrDefault(r => r.Type == Contracts.Devices.Inputs.InputType.Buttons);
+            Program.AvailableRecordings.FirstOrDefault(r => r.Type == Contracts.Devices.Inputs.InputType.Ambient);
         if (SelectedProgram == null)
             SelectedProgram = Program.AvailableRecordings.FirstOrDefault();
 
@@ -256,15 +256,16 @@ public partial class MainProgramViewModel : ViewModelBase
 
         if (response != true) return false;
 
+        // The history entry is pushed before the removal, like AddDevice, so it records the device
+        // list as it was before this change.
+        var edit = new NortaRio.Services.History.TimelineEdit("Remove " + device.FriendlyName);
+        edit.Parts.Add(new NortaRio.Services.History.DeviceListPart(Program));
+        NortaRio.Services.History.TimelineHistory.Push(edit);
+
         Program.Devices.Remove(device);
         WindowUtils.UnsavedChanges = true;
         RefreshBusDevices();
         NortaRio.Services.DeviceBinding.Recheck();
-
-        // Here the history entry is pushed after the removal, the opposite order to AddDevice.
-        var edit = new NortaRio.Services.History.TimelineEdit("Remove " + device.FriendlyName);
-        edit.Parts.Add(new NortaRio.Services.History.DeviceListPart(Program));
-        NortaRio.Services.History.TimelineHistory.Push(edit);
 
         WindowUtils.UnsavedChanges = true;
         return true;

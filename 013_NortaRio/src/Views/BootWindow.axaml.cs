@@ -226,7 +226,7 @@ public partial class BootWindow : Window
     {
         try
         {
-            var dialog = new AbyssBridgeDialog(readOnly: true);
+            var dialog = new AbyssBridgeDialog(forReading: true);
             var result = await dialog.ShowDialog<object?>(this);
             // Anything but a ReadChoice, including closing the dialog, means the user backed out.
             if (result is not AbyssBridgeDialog.ReadChoice choice)

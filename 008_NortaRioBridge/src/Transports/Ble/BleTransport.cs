@@ -111,13 +111,14 @@ internal sealed class BleTransport : IBridgeTransport
             }
             catch (Exception e)
             {
+                // Any failed write ends the link; Fail completes the channel so nothing further is
+                // accepted. It runs before the sender is released, so whoever sees the failure
+                // already finds the link down.
+                Fail($"A Bluetooth write failed: {e.Message}");
                 if (job.Done.TrySetException(e))
                     // Nobody here looks at it until they are watching; that must not turn into an
                     // unobserved exception for the runtime to report.
                     _ = job.Done.Task.Exception;
-                // Any failed write ends the link; Fail completes the channel so nothing further is
-                // accepted.
-                Fail($"A Bluetooth write failed: {e.Message}");
             }
         }
 

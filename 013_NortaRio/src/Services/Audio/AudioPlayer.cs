@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using NortaRio.Logging;
 using NortaRio.Tools.Audio;
 using NortaRio.Tools.Audio.Decoding;
-using NortaRio.Utils.WindowUtils;
+using static NortaRio.Utils.WindowUtils;
 using Avalonia.Threading;
 using Silk.NET.OpenAL;
 

@@ -503,8 +503,8 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
         for (int i = 0; i < look.Length; i++)
         {
             ChannelRole role = _primary.Channels[i].Role;
-            bool level = role == ChannelRole.Dimmer;
-            bool mix = !_primary.HasColor && role is ChannelRole.Intensity or ChannelRole.Amber or ChannelRole.Master;
+            bool level = role == ChannelRole.Intensity;
+            bool mix = !_primary.HasColor && role is ChannelRole.Intensity or ChannelRole.Amber;
             if (level || mix) look[i] = 255;
         }
 
@@ -758,7 +758,7 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
                     .Select(x => x.i).DefaultIfEmpty(-1).First();
 
             if (match >= 0 && match < Controls.Count) map[i] = match;
-            else if (role is ChannelRole.Intensity or ChannelRole.Dimmer or ChannelRole.Master) map[i] = -2;
+            else if (role is ChannelRole.Intensity) map[i] = -2;
         }
 
         return map;
@@ -1792,7 +1792,7 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
             // Dimmers not tied to an LED, or any dimmer when all LEDs are being coloured, count as
             // on the LED.
             bool onLed = channel.Led == 0 || led == 0 || channel.Led == led;
-            if (channel.Role == ChannelRole.Dimmer && onLed && look[i] == 0) look[i] = 255;
+            if (channel.Role == ChannelRole.Intensity && onLed && look[i] == 0) look[i] = 255;
         }
 
         // Guarded so the controls changing don't read the colour back into the picker mid-change.
@@ -2027,7 +2027,7 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        EffectTarget target = new(OutputType.DMX, Fps, PlayheadFrame, data?.FinalFrame ?? 0, Math.Max(1, MaxFrames), data?.DecodedAudioData);
+        EffectTarget target = new(OutputType.Analog, Fps, PlayheadFrame, data?.FinalFrame ?? 0, Math.Max(1, MaxFrames), data?.DecodedAudioData);
         Effects.Clear();
         foreach (DmxLookEffect effect in DmxLookEffect.CreateAll(target)) Effects.Add(effect);
         SelectedEffect = Effects.FirstOrDefault(e => e.Name == previous) ?? Effects.FirstOrDefault();

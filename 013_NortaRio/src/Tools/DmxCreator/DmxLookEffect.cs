@@ -45,7 +45,7 @@ public abstract class DmxLookEffect
 		var effects = new List<DmxLookEffect> { new SteadyLook() };
 		foreach (var effect in EffectCatalog.CreateAll())
 		{
-			if (!effect.Supports(OutputType.DMX))
+			if (!effect.Supports(OutputType.Analog))
 			{
 				continue;
 			}

@@ -86,7 +86,7 @@ public static class FixturePatch
                 var ordered = group.Channels.OrderBy(c => c.Index).ToList();
                 result.Add(new PatchedFixture(
                     group.Id,
-                    IsLoose: false,
+                    isLoose: false,
                     group.Name,
                     group.Model,
                     group.Profile,
@@ -102,12 +102,12 @@ public static class FixturePatch
             {
                 result.Add(new PatchedFixture(
                     output.HardwareId,
-                    IsLoose: true,
+                    isLoose: true,
                     output.Name,
-                    Model: "Timeline channel",
-                    Profile: "",
+                    model: "Timeline channel",
+                    profileId: "",
                     Rgb.FromHex(output.Color),
-                    [new FixtureChannel(output.Name, ChannelRole.Manual)],
+                    [new FixtureChannel(output.Name, ChannelRole.Generic)],
                     [output],
                     [frames],
                     recording));
@@ -152,7 +152,7 @@ public static class FixturePatch
     /// <summary>The colour a channel displays: its own lane colour for a colour or shutter lane,
     /// the unit's tint for the rest, so a saturation or shape channel reads as the whole unit.</summary>
     public static string ChannelColor(FixtureChannel channel, Rgb tint)
-        => ChannelRoles.IsColor(channel.Role) || channel.Role == ChannelRole.Shutter
+        => ChannelRoles.IsColor(channel.Role) || channel.Role == ChannelRole.Strobe
             ? ChannelRoles.LaneColor(channel.Role)
             : ToHex(tint);
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using NortaRio.Models;
-using NortaRio.Controls.Devices;
 using NortaRio.Services;
 using NortaRio.Services.Audio;
 using NortaRio.Tools.Audio;
@@ -187,7 +186,7 @@ public partial class SoundEditorViewModel : ObservableObject, ITimelineView, IDi
         return Math.Abs(nearest - seconds) <= SnapPixels / PixelsPerSecond ? nearest : seconds;
     }
 
-    public static string FormatTime(double seconds, bool precise) => TimeRuler.FormatTime(seconds, precise);
+    public static string FormatTime(double seconds, bool precise = true) => TimeRuler.FormatTime(seconds, precise);
 
     // -- property changes -----------------------------------------------------
 

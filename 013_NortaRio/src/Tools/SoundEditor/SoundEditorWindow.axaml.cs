@@ -33,6 +33,9 @@ public partial class SoundEditorWindow : Window
         editor.Attach(this);
         Timeline.Editor = editor;
         Ruler.View = editor;
+        // The track headers stay level with their lanes, whichever of the two is scrolled.
+        TimelineScroller.ScrollChanged += (_, _) => TrackHeadersScroller.Offset = TrackHeadersScroller.Offset.WithY(TimelineScroller.Offset.Y);
+        TrackHeadersScroller.ScrollChanged += (_, _) => TimelineScroller.Offset = TimelineScroller.Offset.WithY(TrackHeadersScroller.Offset.Y);
 
         // Tunnel routing lets the window see shortcut keys before focused controls such as buttons
         // or sliders consume them.

@@ -1,6 +1,5 @@
 using NortaRio.Contracts.Devices;
 using NortaRio.Devices;
-using NortaRio.Controls.Views.Dialogs;
 using NortaRio.Services;
 using Avalonia.Threading;
 using System;
@@ -45,7 +44,7 @@ namespace NortaRio.Utils.Extensions
         /// Opens the setup dialog for <paramref name="device"/> when it has options worth configuring.
         /// </summary>
         /// <returns>Whether the device is ready to be used; false means the user backed out of the dialog.</returns>
-        public static async Task<bool> AskSetupOptions(IAbyssDevice device)
+        public static async Task<bool> AskSetupOptions(this IAbyssDevice device)
         {
             // A null device gives false; a device with no options counts as ready without asking.
             if (device == null || device.SetupOptions.Count == 0)

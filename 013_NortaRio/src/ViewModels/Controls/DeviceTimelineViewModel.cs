@@ -744,7 +744,7 @@ namespace NortaRio.ViewModels.Controls
             try
             {
                 var answer = await bridge.WaitForAbyssPacketAsync(
-                    packet => packet.Type == AbyssPacketType.Discover && packet.SenderId == target,
+                    packet => packet.Type == AbyssPacketType.Boot && packet.SenderId == target,
                     FirmwareRestartWait);
 
                 // A Discover answer from the target after the restart carries the firmware version

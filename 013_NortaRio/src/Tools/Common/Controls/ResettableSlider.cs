@@ -6,6 +6,11 @@ namespace NortaRio.Tools.Common.Controls
 {
     public class ResettableSlider : Slider
     {
+        public ResettableSlider()
+        {
+            AddHandler(DoubleTappedEvent, DockPanel_DoubleTapped);
+        }
+
         public double DefaultValue
         {
             get => GetValue(DefaultValueProperty);

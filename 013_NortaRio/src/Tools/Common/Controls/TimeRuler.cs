@@ -126,7 +126,7 @@ public sealed class TimeRuler : Control
     /// <summary>
     /// Time as people write it, since 60 gets 1:00 and not 0:60.
     /// </summary>
-    public static string FormatTime(double seconds, bool precise)
+    public static string FormatTime(double seconds, bool precise = true)
     {
         // Negative times show as 0:00. For example, 75.5 s gives "1:15.500" when precise and
         // "1:15" otherwise.

@@ -99,7 +99,7 @@ namespace NortaRio.Tools.DmxCreator.Dialogs
                            "on this device.";
                 // Refuse rather than overwrite.
                 var clash = _editor.FindSlotUser(StartAddress, Total,
-                    includeOtherRecordings: AllRecordings && HasOtherRecordings);
+                    allRecordings: AllRecordings && HasOtherRecordings);
                 if (clash != null)
                 {
                     // A clash on another recording is fixable there, so say where it is.

@@ -48,7 +48,7 @@ public sealed partial class CustomChannelRow : ObservableObject
     {
         _name = channel?.Name ?? "";
         // With no channel given, the role starts as Off.
-        _role = RoleChoice.All.First(c => c.Role == (channel?.Role ?? ChannelRole.Off));
+        _role = RoleChoice.All.First(c => c.Role == (channel?.Role ?? ChannelRole.Generic));
         _default = channel?.Default ?? 0;
         _rangesText = channel == null
             ? "" : string.Join(", ", channel.Ranges.Select(r => $"{r.Name} {r.From}-{r.To}"));
@@ -98,7 +98,7 @@ public sealed partial class CustomChannelRow : ObservableObject
         // A name equal to any role's display name counts as not yet renamed, so switching roles
         // keeps replacing it.
         if (string.IsNullOrWhiteSpace(Name) || RoleChoice.All.Any(r => r.Name == Name))
-            Name = value.Role == ChannelRole.Off ? "" : value.Name;
+            Name = value.Role == ChannelRole.Generic ? "" : value.Name;
         // Only a default still at 0 is raised, so a default the person set is kept.
         if (value.Role == ChannelRole.Intensity && Default == 0) Default = 255;
     }

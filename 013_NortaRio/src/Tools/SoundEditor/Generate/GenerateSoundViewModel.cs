@@ -155,6 +155,14 @@ public partial class GenerateSoundViewModel : ObservableObject, IDisposable
 
     public string InfluenceText => PromptInfluence < 0.34 ? "Creative" : PromptInfluence < 0.67 ? "Balanced" : "Literal";
 
+    /// <summary>What the showing tab's Generate costs, beside the button.</summary>
+    public string CostText => SelectedTab switch
+    {
+        VoiceTab => SpeechCostText,
+        SoundTab => SoundCostText,
+        _ => "",
+    };
+
     /// <summary>
     /// A saved key connects on its own, early, so the pane shows a voice list rather than
     /// asking for the key again. A saved key that's refused is removed.
@@ -314,8 +322,8 @@ public partial class GenerateSoundViewModel : ObservableObject, IDisposable
             // Decoding happens off the UI thread, like a load.
             var source = await Task.Run(() => SoundSource.FromFile(name, bytes));
             // Into its own lane rather than a gap between the others, which is the point of a track.
-            _editor.AddGeneratedSound(source, at);
-            Status = $"Added \"{name}\" at {SoundEditorViewModel.FormatTime(at, fine: true)}.";
+            var clip = _editor.AddGeneratedSound(source, at);
+            Status = $"Added \"{name}\" at {SoundEditorViewModel.FormatTime(clip.Start, precise: true)}.";
             if (tab == VoiceTab)
             {
                 // Remembered only after speech was added, so a failed or cancelled request leaves
@@ -560,20 +568,24 @@ public partial class GenerateSoundViewModel : ObservableObject, IDisposable
                 break;
             case nameof(SpeechText) or nameof(SelectedModel):
                 OnPropertyChanged(nameof(SpeechCostText));
+                OnPropertyChanged(nameof(CostText));
                 OnPropertyChanged(nameof(CanGenerate));
                 break;
             case nameof(LengthSeconds):
                 OnPropertyChanged(nameof(LengthText));
                 OnPropertyChanged(nameof(SoundCostText));
+                OnPropertyChanged(nameof(CostText));
                 break;
             case nameof(ChooseLength):
                 OnPropertyChanged(nameof(SoundCostText));
+                OnPropertyChanged(nameof(CostText));
                 break;
             case nameof(PromptInfluence):
                 OnPropertyChanged(nameof(InfluenceText));
                 break;
             case nameof(SelectedTab):
                 OnPropertyChanged(nameof(GenerateText));
+                OnPropertyChanged(nameof(CostText));
                 OnPropertyChanged(nameof(CanGenerate));
                 OnPropertyChanged(nameof(ShowGenerateBar));
                 break;

@@ -25,11 +25,6 @@ public partial class GenerateSoundWindow : Window
     /// </summary>
     private static readonly Uri AssetBase = new("avares://NortaRio/");
 
-    public GenerateSoundWindow()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         Title = "Generate a Sound";
@@ -46,7 +41,7 @@ public partial class GenerateSoundWindow : Window
 
         AddStyles();
 
-        var soundCompanyTemplate = new FuncDataTemplate<object>((_, _) => BuildSoundCompanyItem());
+        var soundCompanyTemplate = CreateCompanyTemplate();
         Resources.Add("SoundCompany", soundCompanyTemplate);
 
         var header = BuildHeader();
@@ -156,7 +151,7 @@ public partial class GenerateSoundWindow : Window
                     Spacing = 10,
                     Children =
                     {
-                        new Svg(AssetBase) { Path = "/Assets/svg/sparkles.svg", Width = 30, Height = 30 },
+                        new Avalonia.Svg.Skia.Svg(AssetBase) { Path = "/Assets/svg/sparkles.svg", Width = 30, Height = 30 },
                         new TextBlock
                         {
                             Text = "Generate a Sound",
@@ -201,7 +196,7 @@ public partial class GenerateSoundWindow : Window
             PasswordChar = '•',
             Watermark = "sk_...",
             [!TextBox.TextProperty] = new Binding("ApiKeyInput"),
-            [!TextBox.RevealPasswordProperty] = new Binding("ShowKey"),
+            [!TextBox.RevealPasswordProperty] = new Binding("RevealKey"),
         };
 
         var showKeyToggle = new ToggleButton
@@ -209,7 +204,7 @@ public partial class GenerateSoundWindow : Window
             Content = "Show",
             Margin = new Thickness(6, 0, 0, 0),
             Cursor = HandCursor(),
-            [!ToggleButton.IsCheckedProperty] = new Binding("ShowKey"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("RevealKey"),
         };
         Grid.SetColumn(showKeyToggle, 1);
 
@@ -248,7 +243,7 @@ public partial class GenerateSoundWindow : Window
         // has to keep those two flags opposed.
         return new ScrollViewer
         {
-            [!Visual.IsVisibleProperty] = new Binding("ShowSetup"),
+            [!Visual.IsVisibleProperty] = new Binding("NotConnected"),
             Content = new StackPanel
             {
                 Spacing = 6,
@@ -281,7 +276,7 @@ public partial class GenerateSoundWindow : Window
                         Header = "Find a Human",
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         Margin = new Thickness(0, 14, 0, 0),
-                        [!Visual.IsVisibleProperty] = new Binding("HasSoundCompanies"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasCompanies"),
                         Content = BuildFindHumanPanel(soundCompanyTemplate),
                     },
                 },
@@ -301,7 +296,7 @@ public partial class GenerateSoundWindow : Window
         {
             Padding = new Thickness(0, 8, 0, 0),
             [!Visual.IsVisibleProperty] = new Binding("IsConnected"),
-            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("SelectedTabIndex"),
+            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("SelectedTab"),
             Items =
             {
                 new TabItem
@@ -326,7 +321,7 @@ public partial class GenerateSoundWindow : Window
                 {
                     Header = "Find a Human",
                     FontSize = 15,
-                    [!Visual.IsVisibleProperty] = new Binding("HasSoundCompanies"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasCompanies"),
                     Content = new ScrollViewer { Content = findHumanPanel },
                 },
             },
@@ -366,7 +361,7 @@ public partial class GenerateSoundWindow : Window
                     Watermark = "[whispers] You shouldn't have come here... [evil laugh]",
                     [!TextBox.TextProperty] = new Binding("SpeechText"),
                 },
-                BoundHint("SpeechHint"),
+                BoundHint("PlacementText"),
             },
         };
     }
@@ -386,7 +381,7 @@ public partial class GenerateSoundWindow : Window
                     Watermark = "An ancient swamp witch in her nineties. Raspy, cracked voice, slow and menacing, with a wicked cackle. Old recording quality.",
                     [!TextBox.TextProperty] = new Binding("VoiceDescription"),
                 },
-                BoundHint("VoiceDescriptionHint"),
+                BoundHint("DescriptionCountText"),
                 new StackPanel
                 {
                     Margin = new Thickness(0, 14, 0, 0),
@@ -419,7 +414,7 @@ public partial class GenerateSoundWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(10, 0, 0, 0),
             MinWidth = 44,
-            [!TextBlock.TextProperty] = new Binding("DurationText"),
+            [!TextBlock.TextProperty] = new Binding("LengthText"),
         };
         Grid.SetColumn(durationText, 1);
 
@@ -428,7 +423,7 @@ public partial class GenerateSoundWindow : Window
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 0, 4),
-            [!TextBlock.TextProperty] = new Binding("PromptInfluenceText"),
+            [!TextBlock.TextProperty] = new Binding("InfluenceText"),
         };
         Grid.SetColumn(influenceText, 1);
 
@@ -461,12 +456,12 @@ public partial class GenerateSoundWindow : Window
                 {
                     Content = "Choose the length",
                     Margin = new Thickness(0, 12, 0, 0),
-                    [!ToggleButton.IsCheckedProperty] = new Binding("UseDuration"),
+                    [!ToggleButton.IsCheckedProperty] = new Binding("ChooseLength"),
                 },
                 new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitions("*,Auto"),
-                    [!Visual.IsVisibleProperty] = new Binding("UseDuration"),
+                    [!Visual.IsVisibleProperty] = new Binding("ChooseLength"),
                     Children =
                     {
                         new Slider
@@ -480,7 +475,7 @@ public partial class GenerateSoundWindow : Window
                             LargeChange = 5,
                             TickFrequency = 0.5,
                             IsSnapToTickEnabled = true,
-                            [!RangeBase.ValueProperty] = new Binding("DurationSeconds"),
+                            [!RangeBase.ValueProperty] = new Binding("LengthSeconds"),
                         },
                         durationText,
                     },
@@ -501,7 +496,7 @@ public partial class GenerateSoundWindow : Window
                     },
                 },
                 influenceSlider,
-                BoundHint("PromptInfluenceHint"),
+                Hint("Lower lets ElevenLabs add its own ideas; higher follows the description word for word."),
             },
         };
     }
@@ -522,7 +517,7 @@ public partial class GenerateSoundWindow : Window
                 new ItemsControl
                 {
                     ItemTemplate = soundCompanyTemplate,
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("SoundCompanies"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Companies"),
                 },
                 new TextBlock
                 {
@@ -560,12 +555,12 @@ public partial class GenerateSoundWindow : Window
                 Spacing = 8,
                 Children =
                 {
-                    new Svg(AssetBase) { Path = "/Assets/svg/sparkles.svg", Width = 18, Height = 18 },
+                    new Avalonia.Svg.Skia.Svg(AssetBase) { Path = "/Assets/svg/sparkles.svg", Width = 18, Height = 18 },
                     new TextBlock
                     {
                         FontWeight = FontWeight.SemiBold,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!TextBlock.TextProperty] = new Binding("GenerateButtonText"),
+                        [!TextBlock.TextProperty] = new Binding("GenerateText"),
                     },
                 },
             },
@@ -607,7 +602,7 @@ public partial class GenerateSoundWindow : Window
                     Foreground = SolidBrush(0xFFFF8A80),
                     TextWrapping = TextWrapping.Wrap,
                     FontSize = 12,
-                    [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
+                    [!TextBlock.TextProperty] = new Binding("Error"),
                     [!Visual.IsVisibleProperty] = new Binding("HasError"),
                 },
                 new TextBlock
@@ -615,8 +610,8 @@ public partial class GenerateSoundWindow : Window
                     Foreground = SolidBrush(0xFFCCCCCC),
                     TextWrapping = TextWrapping.Wrap,
                     FontSize = 12,
-                    [!TextBlock.TextProperty] = new Binding("StatusMessage"),
-                    [!Visual.IsVisibleProperty] = new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty },
+                    [!TextBlock.TextProperty] = new Binding("Status"),
+                    [!Visual.IsVisibleProperty] = new Binding("Status") { Converter = StringConverters.IsNotNullOrEmpty },
                 },
                 new Grid
                 {
@@ -629,7 +624,7 @@ public partial class GenerateSoundWindow : Window
                             Foreground = SolidBrush(0xFFAABBD4),
                             FontSize = 12,
                             VerticalAlignment = VerticalAlignment.Center,
-                            [!TextBlock.TextProperty] = new Binding("CreditsText"),
+                            [!TextBlock.TextProperty] = new Binding("CostText"),
                         },
                         actions,
                     },

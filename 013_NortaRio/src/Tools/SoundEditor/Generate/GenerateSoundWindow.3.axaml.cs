@@ -55,17 +55,8 @@ public partial class GenerateSoundWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("AudioCompanyName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Company"));
         textPanel.Children.Add(nameText);
-
-        // Selectable so the description can be copied; it has no wrapping set, unlike the name.
-        var descriptionText = new SelectableTextBlock
-        {
-            FontSize = 12,
-            Foreground = new ImmutableSolidColorBrush(Color.FromArgb(255, 170, 187, 212))
-        };
-        descriptionText.Bind(TextBlock.TextProperty, new Binding("AudioCompanyDescription"));
-        textPanel.Children.Add(descriptionText);
 
         var buttonPanel = new StackPanel
         {
@@ -97,7 +88,7 @@ public partial class GenerateSoundWindow : Window
             Cursor = new Cursor(StandardCursorType.Hand)
         };
         emailButton.Click += EmailCompany_Click;
-        emailButton.Bind(Visual.IsVisibleProperty, new Binding("HasContact"));
+        emailButton.Bind(Visual.IsVisibleProperty, new Binding("HasEmail"));
         ToolTip.SetTip(emailButton, "Write to them in your email program");
         buttonPanel.Children.Add(emailButton);
 
@@ -144,5 +135,79 @@ public partial class GenerateSoundWindow : Window
         panel.Children.Add(descriptionText);
 
         return panel;
+    }
+
+    /// <summary>
+    /// One take in the Takes list: Play/Stop, its title and length, a Saved mark once kept, and
+    /// Use Voice.
+    /// </summary>
+    private Control BuildTakeItem()
+    {
+        var playButton = new Button
+        {
+            MinWidth = 58,
+            Cursor = new Cursor(StandardCursorType.Hand)
+        };
+        playButton.Bind(ContentControl.ContentProperty, new Binding("PlayText"));
+        playButton.Click += PlayTake_Click;
+
+        var titleText = new TextBlock { FontWeight = FontWeight.SemiBold };
+        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        var lengthText = new TextBlock { Foreground = new ImmutableSolidColorBrush(0xFFB7B7BA) };
+        lengthText.Bind(TextBlock.TextProperty, new Binding("LengthText"));
+        var savedText = new TextBlock { Foreground = new ImmutableSolidColorBrush(0xFF9AD59A), Text = "Saved" };
+        savedText.Bind(Visual.IsVisibleProperty, new Binding("IsSaved"));
+        var textPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Margin = new Thickness(10, 0, 10, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            Children = { titleText, lengthText, savedText }
+        };
+        Grid.SetColumn(textPanel, 1);
+
+        var useButton = new Button
+        {
+            Classes = { "magic" },
+            Content = "Use Voice",
+            Padding = new Thickness(12, 6)
+        };
+        ToolTip.SetTip(useButton, "Save this voice and give it lines under Character Voice. Takes a voice slot.");
+        useButton.Click += UseTake_Click;
+        Grid.SetColumn(useButton, 2);
+
+        return new Border
+        {
+            Background = new ImmutableSolidColorBrush(0xFF2F2F32),
+            CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(10, 6),
+            Margin = new Thickness(0, 0, 0, 6),
+            Child = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                Children = { playButton, textPanel, useButton }
+            }
+        };
+    }
+
+    /// <summary>A voice in the picker: its name, then its "accent, sex, use case" line.</summary>
+    private static Control BuildVoiceItem() => BuildNameAndDetail("Name", "Details");
+
+    /// <summary>A model in the picker: its name, then what it is good for.</summary>
+    private static Control BuildModelItem() => BuildNameAndDetail("Name", "Description");
+
+    private static Control BuildNameAndDetail(string namePath, string detailPath)
+    {
+        var nameText = new TextBlock();
+        nameText.Bind(TextBlock.TextProperty, new Binding(namePath));
+        var detailText = new TextBlock
+        {
+            FontSize = 11,
+            Foreground = new ImmutableSolidColorBrush(0xFF8899B0),
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        detailText.Bind(TextBlock.TextProperty, new Binding(detailPath));
+        return new StackPanel { Children = { nameText, detailText } };
     }
 }

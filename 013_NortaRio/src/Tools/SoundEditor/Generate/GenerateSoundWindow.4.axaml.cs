@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using NortaRio.Localization;
 using NortaRio.Tools.Audio;
 using NortaRio.Tools.Audio.Generation;
 

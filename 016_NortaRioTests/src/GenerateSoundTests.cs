@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
+using ElevenLabsStandIn;
+using NortaRio.Services.Secrets;
+using NortaRio.Tools.Common;
+using NortaRio.Tools.SoundEditor;
+using NortaRio.Tools.SoundEditor.Generate;
+
+namespace NortaRio.Tests;
+
+/// <summary>The ElevenLabs stand-in (stubs/ElevenLabsStandIn) on a free loopback port, with the client pointed at it.</summary>
+public sealed class ElevenLabsStandInFixture : IDisposable
+{
+    public const string Key = "sk_test_key";
+
+    public StandInServer Server { get; } = StandInServer.Start([Key]);
+
+    public ElevenLabsStandInFixture() =>
+        Environment.SetEnvironmentVariable("NORTARIO_ELEVENLABS_URL", Server.Address.ToString());
+
+    public void Dispose() => Server.Dispose();
+}
+
+/// <summary>Tools ▸ Sound Editor ▸ Generate, through the pane's view model, against the stand-in.</summary>
+public class GenerateSoundTests(ElevenLabsStandInFixture standIn) : IClassFixture<ElevenLabsStandInFixture>
+{
+    private static GenerateSoundViewModel Pane(string? keyName = null, SoundEditorViewModel? editor = null) =>
+        new(editor ?? new SoundEditorViewModel(new DesignToolHost())) { KeyName = keyName ?? "ElevenLabs.Test." + Guid.NewGuid().ToString("N") };
+
+    private static async Task<GenerateSoundViewModel> ConnectedPane(SoundEditorViewModel? editor = null)
+    {
+        var pane = Pane(editor: editor);
+        pane.ApiKeyInput = ElevenLabsStandInFixture.Key;
+        await pane.ConnectWithInputAsync();
+        Assert.True(pane.IsConnected, pane.Error);
+        return pane;
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    [AvaloniaFact]
+    public async Task AKeyConnectsShowsCreditsIsKeptAndForgotten()
+    {
+        var keyName = "ElevenLabs.Test." + Guid.NewGuid().ToString("N");
+        var pane = Pane(keyName);
+        pane.ApiKeyInput = "sk_not_a_key";
+        await pane.ConnectWithInputAsync();
+        Assert.False(pane.IsConnected);
+        Assert.Contains("didn't accept that API key", pane.Error);
+
+        pane.ApiKeyInput = ElevenLabsStandInFixture.Key;
+        await pane.ConnectWithInputAsync();
+        Assert.True(pane.IsConnected);
+        Assert.True(pane.CreditsLeft > 0);
+        Assert.Contains("credits left", pane.AccountText);
+        Assert.NotNull(pane.SelectedVoice);
+
+        // Where the computer keeps secrets the next pane connects by itself; elsewhere the pane said why it couldn't keep the key.
+        var next = Pane(keyName);
+        await next.StartAsync();
+        bool kept = SecretStore.Get(keyName) == ElevenLabsStandInFixture.Key;
+        Assert.Equal(kept, next.IsConnected);
+        if (!kept) Assert.Contains("couldn't be saved securely", pane.Status);
+
+        next.Disconnect();
+        Assert.False(next.IsConnected);
+        await Until(() => SecretStore.Get(keyName) == null);
+    }
+
+    [AvaloniaFact]
+    public async Task ACharacterVoiceSpeaksALineIntoANewClipAtThePlayhead()
+    {
+        var editor = new SoundEditorViewModel(new DesignToolHost());
+        var pane = await ConnectedPane(editor);
+        long before = pane.CreditsLeft!.Value;
+
+        pane.SpeechText = "   ";
+        Assert.False(pane.CanGenerate);
+
+        pane.SpeechText = "[whispers] You should not have come here.";
+        await pane.GenerateAsync();
+        editor.Playhead = 1.5;
+        await pane.GenerateAsync();
+
+        var clips = editor.Project.AllClips.ToList();
+        Assert.Equal(2, clips.Count);
+        Assert.Equal(1.5, clips[1].Start, 3);
+        Assert.InRange(clips[1].Duration, 1, 10);
+        Assert.Equal(2, editor.Project.Tracks.Count);
+        Assert.StartsWith("Added", pane.Status);
+        await Until(() => pane.CreditsLeft < before);
+    }
+}

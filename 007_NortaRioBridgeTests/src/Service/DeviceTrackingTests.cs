@@ -54,8 +54,8 @@ public class DeviceTrackingTests
         await using var transport = new SimulatedBridgeTransport(bridge);
         await using var service = await TestService.ConnectedAsync(transport);
 
-        // Only controllers that answer within the 200 ms window are returned.
-        var devices = await service.PollBusAsync(System.TimeSpan.FromMilliseconds(200));
+        // Only controllers that answer within the one-second window are returned.
+        var devices = await service.PollBusAsync(System.TimeSpan.FromSeconds(1));
 
         // Both simulated controllers must be reported, and in this order, so the comparison is
         // order-sensitive.

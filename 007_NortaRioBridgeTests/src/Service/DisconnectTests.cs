@@ -79,15 +79,15 @@ public class DisconnectTests
         // A reply that never comes and a link that never notices fail the same way. What failed has to
         // still be told, or the user ends up puzzling over a device that answers exactly half the time.
         var transport = new ScriptedTransport();
-        // A 1.5 s request timeout with the drop at 600 ms leaves the request still pending when
-        // the link goes.
+        // A 1.5 s grace after the reply timeout, with the drop as soon as the timeout is counted,
+        // leaves the request still pending when the link goes.
         await using var service = await TestService.ConnectedAsync(
             transport,
             requestTimeout: TimeSpan.FromSeconds(1.5));
 
         var request = service.GetStatsAsync();
 
-        await Task.Delay(600);
+        await Wait.Until(() => service.Counters.Timeouts == 1, "the request to time out");
         transport.Drop();
         // Waiting for the transport to be disposed makes sure the drop has been fully handled
         // before the request's outcome is checked.

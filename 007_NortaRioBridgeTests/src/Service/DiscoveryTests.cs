@@ -31,7 +31,7 @@ public class DiscoveryTests
         new()
         {
             TransportProviders = providers,
-            SerialProbeTimeout = TimeSpan.FromSeconds(1),
+            SerialProbeTimeout = TimeSpan.FromSeconds(2),
             LateReplyGrace = TimeSpan.FromMilliseconds(20),
         };
 

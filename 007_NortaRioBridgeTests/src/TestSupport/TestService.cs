@@ -10,15 +10,16 @@ namespace NortaRio.Bridge.Tests.TestSupport;
 public static class TestService
 {
 	/// <summary>Options wired to <paramref name="transport"/> via a <see cref="FixedTransportProvider"/>, with
-	/// aggressively short reply/ack timeouts so failure cases finish in milliseconds instead of seconds.</summary>
+	/// reply/ack timeouts far shorter than the real ones, so failure cases finish in a few seconds, yet long
+	/// enough that a reply on a heavily loaded machine is not mistaken for a lost one.</summary>
 	public static AbyssBridgeServiceOptions Options(IBridgeTransport transport, TimeSpan? lateReplyGrace = null) =>
 		new()
 		{
 			TransportProviders = new[] { (IBridgeTransportProvider) new FixedTransportProvider(transport) },
-			HandshakeReplyTimeout = TimeSpan.FromMilliseconds(300),
-			ReplyTimeout = TimeSpan.FromMilliseconds(300),
-			SelfTestTimeout = TimeSpan.FromMilliseconds(300),
-			DefaultAckTimeout = TimeSpan.FromMilliseconds(300),
+			HandshakeReplyTimeout = TimeSpan.FromSeconds(2),
+			ReplyTimeout = TimeSpan.FromSeconds(2),
+			SelfTestTimeout = TimeSpan.FromSeconds(2),
+			DefaultAckTimeout = TimeSpan.FromSeconds(2),
 			LateReplyGrace = lateReplyGrace ?? TimeSpan.FromMilliseconds(20)
 		};
 

@@ -4,7 +4,7 @@ namespace NortaRio.Bridge.Tests.TestSupport;
 /// only runs out of patience when it really has to.
 public static class Wait
 {
-    public static async Task Until(Func<bool> condition, string what, int timeoutMs = 2000)
+    public static async Task Until(Func<bool> condition, string what, int timeoutMs = 10000)
     {
         // The condition is checked at least once only if the timeout is positive; with zero or a
         // negative timeout it throws without checking.

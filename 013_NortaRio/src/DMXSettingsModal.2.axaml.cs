@@ -65,12 +65,17 @@ public partial class DMXSettingsModal : UserControl
     }
 
     /// <summary>
-    /// Suggests the slot after the last entry of usedSlots, wrapping to 1 when that entry is 512 or
-    /// the list is empty. Example: [1, 2, 7] gives 8. Only the last element is read, so this
-    /// assumes the list is ordered.
+    /// Suggests the first free slot after the highest one in usedSlots, wrapping round to 1 past
+    /// 512. Example: [7, 1, 2] gives 8.
     /// </summary>
-    public DMXSettingsModal(IEnumerable<int> usedSlots) : this(new DMXInfo("DMX Output", !usedSlots.Any() || usedSlots.Last() == 512 ? 1 : usedSlots.Last() + 1, "#FF6000"), usedSlots: usedSlots)
+    public DMXSettingsModal(IEnumerable<int> usedSlots) : this(new DMXInfo("DMX Output", FreeSlotAfter(usedSlots), "#FF6000"), usedSlots: usedSlots)
     {
+    }
+
+    private static int FreeSlotAfter(IEnumerable<int> usedSlots)
+    {
+        int last = usedSlots.DefaultIfEmpty(0).Max();
+        return Enumerable.Range(0, 512).Select(i => (last + i) % 512 + 1).FirstOrDefault(s => !usedSlots.Contains(s), 1);
     }
 
     private async void OnRemoveClick(object sender, RoutedEventArgs e)

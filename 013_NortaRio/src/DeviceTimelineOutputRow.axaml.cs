@@ -181,7 +181,8 @@ public partial class DeviceTimelineOutputRow : UserControl
 
         var result = IsFixedOutput
             ? await DialogHost.Show(new OutputSettingsModal(this.Output))
-            : await DialogHost.Show(new DMXSettingsModal((DMXInfo)this.Output));
+            : await DialogHost.Show(new DMXSettingsModal((DMXInfo)this.Output, showRemoveButton: true,
+                usedSlots: Recording.DynamicOutputInfo.Where(o => o != Output).Select(o => o.Slot).ToList()));
 
         // Only a true result counts as confirmed; a false, null or other dialog result leaves
         // wasAdded false and pushes no history entry.
@@ -201,7 +202,7 @@ public partial class DeviceTimelineOutputRow : UserControl
 
             wasAdded = true;
 
-        } else if (result is DMXSettingsModalResult resultDMX)
+        } else if (result is DMXSettingsModalResult resultDMX && (resultDMX.WasSaved || resultDMX.Remove))
         {
             if (resultDMX.Remove)
             {

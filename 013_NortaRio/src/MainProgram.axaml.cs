@@ -450,6 +450,10 @@ namespace NortaRio
                     if (ReferenceEquals(deviceRender.DataContext, deviceVM))
                         deviceRender.Reveal(edit.ChangesAudio);
                 }
+
+                // The player keeps the sound it was given, so the restored sound is loaded into it.
+                if (edit.ChangesAudio)
+                    PubSubService.Publish(PubSubService.AUDIO_DECODED, device.Hardware.DeviceId);
             }
 
             // An edit to an output may change what the recording pad is bound to.
@@ -481,6 +485,9 @@ namespace NortaRio
 
         private void OpenProgram(object sender, EventArgs e)
         {
+            // Ctrl+O reaches here while playing too; the File menu is off then, so Open is as well.
+            if (DataContext is MainProgramViewModel { IsPlaying: true })
+                return;
             OpenProgramFromFile();
         }
 

@@ -11,7 +11,12 @@ namespace NortaRio.Midi.Ports;
 /// </remarks>
 internal sealed partial class AlsaRawMidiBackend : IMidiBackend
 {
-    private const string DeviceFolder = "/dev/snd";
+    /// <summary>
+    /// Set, NORTARIO_ALSA_ROOT names a folder standing in for "/" (its dev/snd and proc/asound are read instead), as
+    /// for a stand-in pad; unset, the real folders are read.
+    /// </summary>
+    private static string Root => Environment.GetEnvironmentVariable("NORTARIO_ALSA_ROOT") ?? "";
+    private static string DeviceFolder => Root + "/dev/snd";
 
     [GeneratedRegex("^midiC(\\d+)D(\\d+)$")]
     private static partial Regex DeviceFile();
@@ -56,7 +61,7 @@ internal sealed partial class AlsaRawMidiBackend : IMidiBackend
     {
         try
         {
-            var firstLine = File.ReadLines($"/proc/asound/card{card}/midi{device}").FirstOrDefault()?.Trim();
+            var firstLine = File.ReadLines($"{Root}/proc/asound/card{card}/midi{device}").FirstOrDefault()?.Trim();
 
             if (!string.IsNullOrEmpty(firstLine))
                 return firstLine;

@@ -537,7 +537,7 @@ public partial class MainProgramViewModel : ViewModelBase
         var variationSuffix = recording.IsVariation ? "_" + (recording.VariationNumber).ToString("000") : "";
         var fileName = device.DeviceProgramInfo.FriendlyName + "_" + selectedProgram.Name + variationSuffix + "_audio.mp3";
 
-        var selectedDialog = await NortaRio.Services.FileDialogService.SaveFileAsync("Save Location", fileName, "Audio File", [".mp3"]);
+        var selectedDialog = await NortaRio.Services.FileDialogService.SaveFileAsync("Save Location", fileName, "Audio File", ["*.mp3"]);
         if (selectedDialog == null) return;
 
         // Any existing file at the chosen path is deleted before the audio bytes are written.

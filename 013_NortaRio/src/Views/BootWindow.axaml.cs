@@ -165,6 +165,8 @@ public partial class BootWindow : Window
             if (Program.OpeningArgs != null && Program.OpeningArgs.Length > 0)
             {
                 fileDoubleClickedToOpen = Program.OpeningArgs[0];
+                // The shell's file is opened once; Open Project afterwards asks for a file.
+                Program.OpeningArgs = null;
                 Logger.Information($"Opening file from shell: {fileDoubleClickedToOpen}");
             }
             MainProgramViewModel? vm = null;
@@ -177,15 +179,14 @@ public partial class BootWindow : Window
                 // A project that fails to open gets a backup offered for the same path; a null
                 // result means nothing was opened.
                 vm = await MainProgramViewModel.OfferBackupAsync(ex.FilePath);
+                if (vm == null)
+                    SnackbarPopup.Show("Unable to Open Project");
             }
 
+            // A null result without an exception means the picker was cancelled.
             if (vm != null)
             {
                 OpenProgram(vm);
-            }
-            else
-            {
-                SnackbarPopup.Show("Unable to Open Project");
             }
         }
         catch (Exception e)

@@ -73,6 +73,26 @@ public class DeviceConfigPart : IHistoryPart
 }
 
 /// <summary>
+/// The name a device goes by.
+/// </summary>
+public class DeviceNamePart : IHistoryPart
+{
+	private readonly string _name;
+
+	public DeviceNamePart(IDeviceProgram device)
+	{
+		Device = device;
+		_name = device.FriendlyName;
+	}
+
+	public IDeviceProgram Device { get; }
+
+	public IHistoryPart CaptureNow() => new DeviceNamePart(Device);
+
+	public void Restore() => Device.FriendlyName = _name;
+}
+
+/// <summary>
 /// Which devices a program holds, and so which recordings it offers.
 /// </summary>
 public class DeviceListPart : IHistoryPart

@@ -113,6 +113,7 @@ public static class TimelineHistory
 		(VariationListPart a, VariationListPart b) => a.Main == b.Main,
 		(OutputPart a, OutputPart b) => a.Output == b.Output,
 		(DeviceConfigPart a, DeviceConfigPart b) => a.Device == b.Device,
+		(DeviceNamePart a, DeviceNamePart b) => a.Device == b.Device,
 		(DeviceListPart a, DeviceListPart b) => a.Program == b.Program,
 		_ => false,
 	};

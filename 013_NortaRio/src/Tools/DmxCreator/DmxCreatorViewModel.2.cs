@@ -44,6 +44,7 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
     private AudioPlaybackService _player;
     private Avalonia.Controls.Window _window;
     private Task _audioReady = Task.CompletedTask;
+    private byte[] _loadedAudio;
     private DmxTake _take;
     private PatchedFixture _primary;
     private DmxTarget _loadedTarget;
@@ -1959,6 +1960,9 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
 
         // Reload, not LoadTarget, when the same target is still shown, so audio, zoom and
         // selection aren't reset.
+        // Audio changed in the main window since it was loaded loads the target again, so that
+        // audio plays and the effects that follow audio are offered.
+        if (!IsPlaying && !ReferenceEquals(Data?.AudioData, _loadedAudio)) _loadedTarget = null;
         if (!Equals(_loadedTarget, Target)) LoadTarget();
         else Reload();
     }
@@ -2044,7 +2048,7 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
         _player = new AudioPlaybackService(new AudioPlayer());
         _player.TimeUpdated += OnPlaybackTime;
 
-        byte[] bytes = Data?.AudioData;
+        byte[] bytes = _loadedAudio = Data?.AudioData;
         _audioReady = bytes is { Length: > 0 } ? _player.Initialize(bytes) : Task.CompletedTask;
     }
 

@@ -75,7 +75,8 @@ public partial class DmxCreatorWindow : Window
                     new global::Avalonia.Controls.Shapes.Ellipse { [Grid.ColumnProperty] = 1, Width = 18, Height = 18, [!global::Avalonia.Controls.Shapes.Shape.FillProperty] = new Binding("PreviewBrush"), Stroke = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x40FFFFFF), StrokeThickness = 1, Margin = new global::Avalonia.Thickness(4,0,8,0), VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center },
                     new global::Avalonia.Controls.StackPanel { [Grid.ColumnProperty] = 2, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center, Children =
                     {
-                        new global::Avalonia.Controls.TextBlock { [!global::Avalonia.Controls.TextBlock.TextProperty] = new Binding("Name"), FontSize = 13, FontWeight = global::Avalonia.Media.FontWeight.SemiBold, TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis },
+                        // A text box, so the fixture is renamed where its name shows.
+                        new global::Avalonia.Controls.TextBox { [!global::Avalonia.Controls.TextBox.TextProperty] = new Binding("Name"), FontSize = 13, FontWeight = global::Avalonia.Media.FontWeight.SemiBold, Background = global::Avalonia.Media.Brushes.Transparent, BorderThickness = new global::Avalonia.Thickness(0), Padding = new global::Avalonia.Thickness(0), MinHeight = 0, [ToolTip.TipProperty] = "Click to rename" },
                         new global::Avalonia.Controls.TextBlock { [!global::Avalonia.Controls.TextBlock.TextProperty] = new Binding("Subtitle"), FontSize = 11, Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(0xFFAABBD4), TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis }
                     }
                     },

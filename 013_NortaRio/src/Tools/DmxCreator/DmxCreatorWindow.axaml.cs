@@ -92,7 +92,7 @@ namespace NortaRio.Tools.DmxCreator
             if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
             // Meta counts like Control so the Command key works for additive selection on macOS.
             var additive = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
-            _editor.SelectFixture(fixture, additive, e.KeyModifiers.HasFlag(KeyModifiers.Alt));
+            _editor.SelectFixture(fixture, additive, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
         }
 
         private void Remove_Click(object? sender, RoutedEventArgs e) => Run(_editor.RemoveSelectedAsync);

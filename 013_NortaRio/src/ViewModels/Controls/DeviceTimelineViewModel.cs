@@ -62,6 +62,10 @@ namespace NortaRio.ViewModels.Controls
             set
             {
                 if(value == DeviceProgramInfo.FriendlyName) return;
+                // The keystrokes of one renaming merge into one step, keyed by the device.
+                var edit = new TimelineEdit("Rename " + DeviceProgramInfo.FriendlyName);
+                edit.Parts.Add(new DeviceNamePart(DeviceProgramInfo));
+                TimelineHistory.Push(edit, DeviceProgramInfo);
                 DeviceProgramInfo.FriendlyName = value;
                 OnPropertyChanged();
                 WindowUtils.UnsavedChanges = true;
@@ -321,8 +325,8 @@ namespace NortaRio.ViewModels.Controls
             if (!DeviceProgramInfo.Hardware.HasAudio) return Task.CompletedTask;
             if (CurrentRecording is not { } recording) return Task.CompletedTask;
             // Playback doesn't start at or past the end of the recording, where the end check
-            // would stop it at once.
-            if (MyTimelineState.CursorFrame >= recording.FinalFrame) return Task.CompletedTask;
+            // would stop it at once - unless recording into a length that isn't locked, which runs on past it.
+            if (MyTimelineState.CursorFrame >= recording.FinalFrame && !(LiveRecordingService.IsRecording && !recording.IsLengthLocked)) return Task.CompletedTask;
             return Audio.PlayAsync(Math.Max(0, SharedTimelineState.CursorTime));
         }
 
@@ -364,7 +368,7 @@ namespace NortaRio.ViewModels.Controls
             // The loading flag is lowered on every path out, including the one where the erase
             // dialog is cancelled.
             WindowUtils.IsLoading = true;
-            var desiredImportTypes = new string[] { "*.mp3" };
+            var desiredImportTypes = NortaRio.Tools.Audio.Decoding.AudioImporter.SupportedPatterns;
 
             var audioFilePaths = await FileDialogService.OpenFileAsync("Select Audio File", "Audio Files", desiredImportTypes, false);
             if (audioFilePaths.Count >= 1 && CurrentRecording is { } recording)
@@ -385,6 +389,21 @@ namespace NortaRio.ViewModels.Controls
                 }
 
                 var reader = File.ReadAllBytes(audioFilePaths[0]);
+                // The controllers play MP3, so a WAV or Ogg file is turned into one first.
+                if (!Path.GetExtension(audioFilePaths[0]).Equals(".mp3", StringComparison.OrdinalIgnoreCase))
+                {
+                    try
+                    {
+                        reader = await Task.Run(() => NortaRio.Tools.Audio.Encoding.Mp3Encoder.Encode(
+                            NortaRio.Tools.Audio.Decoding.AudioImporter.Load(reader)));
+                    }
+                    catch (Exception e)
+                    {
+                        WindowUtils.IsLoading = false;
+                        WindowUtils.Snackbar.Show("Couldn't use that audio file: " + e.Message, Snackbar.DURATION_LONG);
+                        return false;
+                    }
+                }
 
                 // Record before changing anything, so the whole change - file, length and
                 // any mix in progress - is one step and one undo

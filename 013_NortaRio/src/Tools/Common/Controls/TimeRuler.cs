@@ -129,8 +129,8 @@ public sealed class TimeRuler : Control
     public static string FormatTime(double seconds, bool precise = true)
     {
         // Negative times show as 0:00. For example, 75.5 s gives "1:15.500" when precise and
-        // "1:15" otherwise.
-        seconds = Math.Max(0, seconds);
+        // "1:15" otherwise. Rounding comes first, so 59.6 s shows as 1:00 rather than 0:60.
+        seconds = Math.Round(Math.Max(0, seconds), precise ? 3 : 0, MidpointRounding.AwayFromZero);
         var minutes = (int)(seconds / 60);
         var rest = seconds - (minutes * 60);
 

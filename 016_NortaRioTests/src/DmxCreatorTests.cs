@@ -132,6 +132,8 @@ public class DmxCreatorTests
     {
         var (_, host, _) = NewShow();
         var editor = Creator(host);
+        // The editor takes up the shared program cursor, which earlier tests may have left away from 0.
+        editor.Playhead = 0;
         AddFixtures(editor, "generic-dimmer", 2);
         editor.EffectsExpanded = true;
         editor.SelectedEffect = editor.Effects.First(e => e.Name == "Strobe");

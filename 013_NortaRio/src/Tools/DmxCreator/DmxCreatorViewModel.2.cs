@@ -2139,7 +2139,8 @@ public partial class DmxCreatorViewModel : ObservableObject, ITimelineView, IDis
     private void TakeProgramCursor(double seconds)
     {
         _takingProgramCursor = true;
-        try { Playhead = seconds; }
+        // No cursor in the main window is -1 ms; taken as is, Play would start before 0 and the player stays silent.
+        try { Playhead = Math.Max(0, seconds); }
         finally { _takingProgramCursor = false; }
 
         // The view scrolls only when the cursor lands off screen, putting it a quarter in from the

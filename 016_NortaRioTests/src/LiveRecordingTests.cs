@@ -151,16 +151,5 @@ public class LiveRecordingTests
     }
 
     // runs the UI until the value shows up; the pad is looked for every 2 s
-    private static T WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (int i = 0; i < 1000; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (find() is { } found)
-                return found;
-            System.Threading.Thread.Sleep(10);
-        }
-        throw new TimeoutException("What was waited for didn't happen");
-    }
+    private static T WaitFor<T>(Func<T?> find) where T : class => UiWait.For(find, 1000);
 }

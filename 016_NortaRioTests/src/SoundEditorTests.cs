@@ -184,17 +184,7 @@ public class SoundEditorTests
         window.MouseUp(to, MouseButton.Left);
     }
 
-    private static T WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (find() is { } found) return found;
-            System.Threading.Thread.Sleep(10);
-        }
-        throw new TimeoutException("The expected window or control didn't show up");
-    }
+    private static T WaitFor<T>(Func<T?> find) where T : class => UiWait.For(find, 300);
 
     private static async Task Until(Func<bool> done)
     {

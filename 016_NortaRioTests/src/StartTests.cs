@@ -66,16 +66,5 @@ public class StartTests
     }
 
     // runs the UI until the value shows up
-    private static T WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (int i = 0; i < 200; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (find() is { } found)
-                return found;
-            System.Threading.Thread.Sleep(10);
-        }
-        throw new TimeoutException("The expected window or control didn't show up");
-    }
+    private static T WaitFor<T>(Func<T?> find) where T : class => UiWait.For(find, 200);
 }

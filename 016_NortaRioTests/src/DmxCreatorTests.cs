@@ -22,6 +22,7 @@ using NortaRio.Tools.DmxCreator.Dialogs;
 using NortaRio.Tools.Dmx.Fixtures;
 using NortaRio.Utils;
 using NortaRio.ViewModels;
+using static NortaRio.Tests.UiWait;
 
 namespace NortaRio.Tests;
 
@@ -87,7 +88,7 @@ public class DmxCreatorTests
         Assert.Equal(2, dialog.SelectedProfile.Channels[0].Ranges.Count);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task FixturesAreRenamedReaddressedTintedAndRemoved()
     {
         var (_, host, device) = NewShow();
@@ -178,7 +179,7 @@ public class DmxCreatorTests
         window.Close();
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task PlaysAndRecordsATakeFromTheFaders()
     {
         var (_, host, _) = NewShow();
@@ -200,7 +201,7 @@ public class DmxCreatorTests
         Assert.Equal(200, editor.Fixtures[0].ValueAt(0, editor.Fps / 10));
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task ArtNetDrivesThePreviewAndRecordsArmedFixtures()
     {
         var (_, host, _) = NewShow();
@@ -240,7 +241,7 @@ public class DmxCreatorTests
         Assert.Equal(255, editor.Fixtures[0].ValueAt(0, 10));
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task EditsSurviveSaveAndReopen()
     {
         var (main, host, _) = NewShow();
@@ -263,8 +264,10 @@ public class DmxCreatorTests
     // A new show with one PC-800, shown as New Project shows it, and a host for its tools.
     private static (MainProgram Main, MainProgramToolHost Host, IDeviceProgram Device) NewShow()
     {
+        FreshStart();
         var main = new MainProgram { DataContext = MainProgramViewModel.CreateNewProgram(new PC800 { DeviceId = Guid.NewGuid().ToString() }) };
         main.Show();
+        DialogService.Initialize(main);
         Dispatcher.UIThread.RunJobs();
         return (main, new MainProgramToolHost(main), ((MainProgramViewModel)main.DataContext).Program.Devices[0]);
     }
@@ -295,16 +298,5 @@ public class DmxCreatorTests
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             System.Threading.Thread.Sleep(5);
         }
-    }
-
-    // runs the UI until the value shows up
-    private static T WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (int i = 0; i < 300; i++)
-        {
-            Pump(10);
-            if (find() is { } found) return found;
-        }
-        throw new TimeoutException("The expected window or value didn't show up");
     }
 }

@@ -22,6 +22,7 @@ using NortaRio.Services.History;
 using NortaRio.Tools.Audio;
 using NortaRio.Tools.Audio.Encoding;
 using NortaRio.ViewModels;
+using static NortaRio.Tests.UiWait;
 
 namespace NortaRio.Tests;
 
@@ -225,29 +226,25 @@ public class EditingTests
         File.Delete(wav);
     }
 
-    // One main window serves every test, as in the program; each test starts with File > New.
-    private static MainProgram? _main;
-
+    // Each test starts as the program does, with a main window of its own, and picks its device
+    // with File > New.
     private static (MainProgram, MainProgramViewModel) Open(int model)
     {
-        if (_main == null)
-        {
-            _main = new MainProgram { DataContext = MainProgramViewModel.CreateNewProgram(HardwareFactory.GetHardware(model, "first")!), Width = 1200, Height = 900 };
-            _main.Show();
-        }
-        DialogService.Initialize(_main);
-        var old = _main.DataContext;
-        NortaRio.Utils.WindowUtils.UnsavedChanges = false;
-        Menu(_main, "File", "New");
-        var select = WaitFor(() => _main.OwnedWindows.OfType<SelectDeviceDialog>().FirstOrDefault());
+        FreshStart();
+        var main = new MainProgram { DataContext = MainProgramViewModel.CreateNewProgram(HardwareFactory.GetHardware(model, "first")!), Width = 1200, Height = 900 };
+        main.Show();
+        DialogService.Initialize(main);
+        var old = main.DataContext;
+        Menu(main, "File", "New");
+        var select = WaitFor(() => main.OwnedWindows.OfType<SelectDeviceDialog>().FirstOrDefault());
         Click(select.GetVisualDescendants().OfType<Button>().First(b => b.Tag is IAbyssDevice d && d.ProductName.Contains("PC-" + model)));
         Click(select.FindControl<Button>("ContinueButton")!);
-        var vm = WaitFor(() => _main.DataContext != old ? _main.DataContext as MainProgramViewModel : null);
+        var vm = WaitFor(() => main.DataContext != old ? main.DataContext as MainProgramViewModel : null);
         WaitFor(() => vm.DeviceTimelines.FirstOrDefault());
         vm.SelectedDevice = vm.DeviceTimelines[0];
-        _main.Activate();
+        main.Activate();
         Run();
-        return (_main, vm);
+        return (main, vm);
     }
 
     private static PcmBuffer Sine(double seconds, double hz) =>
@@ -295,17 +292,5 @@ public class EditingTests
             Dispatcher.UIThread.RunJobs();
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         }
-    }
-
-    private static T WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (int i = 0; i < 300; i++)
-        {
-            Run();
-            if (find() is { } found)
-                return found;
-            System.Threading.Thread.Sleep(10);
-        }
-        throw new TimeoutException("What the test waited for didn't happen");
     }
 }

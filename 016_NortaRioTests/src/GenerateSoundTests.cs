@@ -7,6 +7,7 @@ using NortaRio.Services.Secrets;
 using NortaRio.Tools.Common;
 using NortaRio.Tools.SoundEditor;
 using NortaRio.Tools.SoundEditor.Generate;
+using static NortaRio.Tests.UiWait;
 
 namespace NortaRio.Tests;
 
@@ -45,13 +46,7 @@ public class GenerateSoundTests(ElevenLabsStandInFixture standIn) : IClassFixtur
         return pane;
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
-
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task AKeyConnectsShowsCreditsIsKeptAndForgotten()
     {
         var keyName = "ElevenLabs.Test." + Guid.NewGuid().ToString("N");
@@ -77,10 +72,10 @@ public class GenerateSoundTests(ElevenLabsStandInFixture standIn) : IClassFixtur
 
         next.Disconnect();
         Assert.False(next.IsConnected);
-        await Until(() => SecretStore.Get(keyName) == null);
+        await UntilAsync(() => SecretStore.Get(keyName) == null);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task ACharacterVoiceSpeaksALineIntoANewClipAtThePlayhead()
     {
         var editor = new SoundEditorViewModel(new DesignToolHost());
@@ -101,10 +96,10 @@ public class GenerateSoundTests(ElevenLabsStandInFixture standIn) : IClassFixtur
         Assert.InRange(clips[1].Duration, 1, 10);
         Assert.Equal(2, editor.Project.Tracks.Count);
         Assert.StartsWith("Added", pane.Status);
-        await Until(() => pane.CreditsLeft < before);
+        await UntilAsync(() => pane.CreditsLeft < before);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task ACharacterIsDesignedAsTakesAndTheOneKeptBecomesTheVoice()
     {
         var pane = await ConnectedPane();
@@ -127,7 +122,7 @@ public class GenerateSoundTests(ElevenLabsStandInFixture standIn) : IClassFixtur
         Assert.Same(pane.SelectedVoice, pane.Voices[0]);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task ASoundEffectHasTheChosenLength()
     {
         var editor = new SoundEditorViewModel(new DesignToolHost());
@@ -145,7 +140,7 @@ public class GenerateSoundTests(ElevenLabsStandInFixture standIn) : IClassFixtur
         Assert.StartsWith("Added", pane.Status);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task CancelStopsARequestAndAddsNothing()
     {
         var editor = new SoundEditorViewModel(new DesignToolHost());

@@ -15,6 +15,7 @@ using NortaRio.Midi;
 using NortaRio.Models;
 using NortaRio.Services;
 using NortaRio.Services.History;
+using static NortaRio.Tests.UiWait;
 
 namespace NortaRio.Tests;
 
@@ -129,6 +130,7 @@ public class LiveRecordingTests
 
     private static (AbyssProgram Program, IDeviceProgram Device) NewProgram(int model)
     {
+        FreshStart();
         var program = new AbyssProgram();
         var device = program.AddDevice(HardwareFactory.GetHardware(model, Guid.NewGuid().ToString())!);
         return (program, device);
@@ -149,7 +151,4 @@ public class LiveRecordingTests
         window.MouseUp(Middle(window, control), MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
-
-    // runs the UI until the value shows up; the pad is looked for every 2 s
-    private static T WaitFor<T>(Func<T?> find) where T : class => UiWait.For(find, 1000);
 }

@@ -17,6 +17,7 @@ using NortaRio.Services;
 using NortaRio.Utils;
 using Velopack;
 using Velopack.Locators;
+using static NortaRio.Tests.UiWait;
 
 namespace NortaRio.Tests;
 
@@ -48,19 +49,9 @@ public class MakerServicesTests
     // what Main does first: the log (and crash file) paths, then the settings
     private static void Settings()
     {
+        FreshStart();
         LoggingService.GetLogger();
         if (ProgramSettingsUtils.Settings is null) ProgramSettingsUtils.LoadSettings();
-    }
-
-    // runs the UI until the condition holds
-    private static void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            System.Threading.Thread.Sleep(20);
-        }
-        Assert.True(done());
     }
 
     private static void Click(Window window, string button) =>
@@ -126,7 +117,7 @@ public class MakerServicesTests
         Assert.Contains("Crash test", File.ReadAllText(Path.Combine(folder, "crash.txt")));
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task TheTutorialsLinkOpensAServedPage()
     {
         var dialog = new TutorialDialog();
@@ -145,7 +136,7 @@ public class MakerServicesTests
         about.Close();
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task AnInstalledBetaCopyIsPromptedWithTheBetaRelease()
     {
         Settings();

@@ -31,6 +31,7 @@ using NortaRio.Tools.Audio.Encoding;
 using NortaRio.Utils;
 using NortaRio.ViewModels;
 using NortaRio.Views;
+using static NortaRio.Tests.UiWait;
 
 // The program's windows share static state (dialog host, recovery folder, selected recording), so
 // the window tests run one at a time.
@@ -43,9 +44,10 @@ public class ProjectFileTests
     private static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nortario-files-" + Guid.NewGuid())).FullName;
     private static readonly byte[] Mp3 = Mp3Encoder.Encode(new PcmBuffer(new float[22050], 44100, 1), new Mp3EncoderOptions { Mono = true });
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task SavedShowOpensTheSame()
     {
+        FreshStart();
         var vm = MainProgramViewModel.CreateNewProgram(HardwareFactory.GetHardware(800, "a")!);
         Picker.Install(Show(new Window()));
         var device = vm.Program.Devices[0];
@@ -77,9 +79,10 @@ public class ProjectFileTests
         Assert.Null(await MainProgramViewModel.LoadSavedProgram());
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task DamagedShowOffersItsBackup()
     {
+        FreshStart();
         var path = Path.Combine(Dir, "damaged.abs");
         var vm = MainProgramViewModel.CreateNewProgram(HardwareFactory.GetHardware(410, "b")!);
         var main = Show(new MainProgram { DataContext = vm });
@@ -94,14 +97,15 @@ public class ProjectFileTests
         main.KeyBindings.First(k => k.Gesture.Key == Key.O).Command!.Execute(null);
         await Click<TwofoldDialog>(main, "Open Backup");
 
-        var backup = await WaitFor(() => main.DataContext is MainProgramViewModel { ProgramName: "Untitled Project" } b ? b : null);
+        var backup = await WaitForAsync(() => main.DataContext is MainProgramViewModel { ProgramName: "Untitled Project" } b ? b : null);
         Assert.Equal(path, backup.SaveLocation);
         Assert.True(WindowUtils.UnsavedChanges);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task UnsavedWorkIsOfferedOnTheNextStart()
     {
+        FreshStart();
         // What the autosave of a program that was closed without saving leaves behind.
         var folder = Directory.CreateDirectory(Path.Combine(ProgramSettingsUtils.SettingsFolder, "Recovery")).FullName;
         var session = Guid.NewGuid().ToString("N");
@@ -114,16 +118,17 @@ public class ProjectFileTests
         Picker.Install(Show(boot));
         await Click<TwofoldDialog>(boot, "Restore");
 
-        var main = await WaitFor(() => (Application.Current!.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainProgram);
+        var main = await WaitForAsync(() => (Application.Current!.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainProgram);
         var vm = Assert.IsType<MainProgramViewModel>(main.DataContext);
         Assert.Equal("Lost work", vm.ProgramName);
         Assert.Equal(Path.Combine(Dir, "lost.abs"), vm.SaveLocation);
         Assert.False(File.Exists(Path.Combine(folder, session + ".abs")));
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task SdCardExportOpensAsTheSameShowForEachModel()
     {
+        FreshStart();
         var vm = MainProgramViewModel.CreateNewProgram(HardwareFactory.GetHardware(800, "d")!);
         vm.Program.AddDevice(HardwareFactory.GetHardware(410, "e")!);
         vm.Program.AddDevice(HardwareFactory.GetHardware(210, "f")!);
@@ -139,7 +144,7 @@ public class ProjectFileTests
         }
         var main = Show(new MainProgram { DataContext = vm });
         Picker.Install(main);
-        await WaitFor(() => vm.DeviceTimelines.Count == 3 ? vm : null);
+        await WaitForAsync(() => vm.DeviceTimelines.Count == 3 ? vm : null);
 
         foreach (var timeline in vm.DeviceTimelines)
         {
@@ -147,7 +152,7 @@ public class ProjectFileTests
             Picker.Answer = Directory.CreateDirectory(Path.Combine(Dir, "card" + device.Hardware.ModelNumber)).FullName;
             timeline.ExportToSDCard();
             // A device behind the firmware this build has gets it offered along; take it.
-            await WaitFor(() =>
+            await WaitForAsync(() =>
             {
                 if (main.GetVisualDescendants().OfType<TwofoldDialog>().FirstOrDefault() is { } offer)
                     Press(offer, offer.PositiveText!);
@@ -161,15 +166,16 @@ public class ProjectFileTests
         }
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task AudioAndFirmwareExport()
     {
+        FreshStart();
         var vm = MainProgramViewModel.CreateNewProgram(HardwareFactory.GetHardware(800, "g")!);
         var recording = Draw(vm.Program.Devices[0]);
         var main = Show(new MainProgram { DataContext = vm });
         Picker.Install(main);
         vm.ShowRecording(vm.Program.AvailableRecordings.First(r => r.KnownRecordingId == recording.KnownRecordingId));
-        vm.SelectedDevice = (await WaitFor(() => vm.DeviceTimelines.FirstOrDefault()));
+        vm.SelectedDevice = (await WaitForAsync(() => vm.DeviceTimelines.FirstOrDefault()));
 
         Picker.Answer = Path.Combine(Dir, "audio.mp3");
         await vm.ExportAudioToPC();
@@ -230,24 +236,11 @@ public class ProjectFileTests
 
     private static async Task Click<T>(Window window, string button) where T : BaseDialog
     {
-        Press(await WaitFor(() => window.GetVisualDescendants().OfType<T>().FirstOrDefault()), button);
+        Press(await WaitForAsync(() => window.GetVisualDescendants().OfType<T>().FirstOrDefault()), button);
     }
 
     private static void Press(BaseDialog dialog, string button) =>
         dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task<T> WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (int i = 0; i < 500; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (find() is { } found)
-                return found;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected window or control didn't show up");
-    }
 
     /// <summary>
     /// Stands in for the person at the file pickers: every picker answers <see cref="Answer"/>, or is
@@ -265,12 +258,10 @@ public class ProjectFileTests
             var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!.GetValue(null)!;
             var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
             binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(binding, [new Factory()]);
-            // The pickers open over a window of the desktop lifetime, which the headless session lacks
-            // and Avalonia won't take once set up.
-            if (Application.Current!.ApplicationLifetime is null)
-                typeof(Application).GetField("_applicationLifetime", BindingFlags.Instance | BindingFlags.NonPublic)!
-                    .SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown });
-            ((ClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).MainWindow = mainWindow;
+            // The pickers open over the main window of the desktop lifetime, the dialogs over the
+            // dialog service's, as the program sets them for its main window.
+            Desktop.MainWindow = mainWindow;
+            DialogService.Initialize(mainWindow);
             WindowUtils.Snackbar ??= new Snackbar();
         }
 

@@ -22,6 +22,7 @@ using NortaRio.Tools.SoundEditor;
 using NortaRio.Tools.SoundEditor.Record;
 using NortaRio.Tools.SoundEditor.Timeline;
 using NortaRio.ViewModels;
+using static NortaRio.Tests.UiWait;
 
 namespace NortaRio.Tests;
 
@@ -63,7 +64,7 @@ public class SoundEditorTests
         Close(window);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task FilesDroppedOnTheTimelineLandWhereTheyAreDropped()
     {
         var (window, editor, timeline) = OpenEditor();
@@ -77,7 +78,7 @@ public class SoundEditorTests
         var spot = timeline.TranslatePoint(new Point(editor.TimeToX(1.25), 180), window)!.Value;
         window.DragDrop(spot, RawDragEventType.DragEnter, transfer, DragDropEffects.Copy);
         window.DragDrop(spot, RawDragEventType.Drop, transfer, DragDropEffects.Copy);
-        await Until(() => editor.Project.Tracks.Count == 2);
+        await UntilAsync(() => editor.Project.Tracks.Count == 2);
 
         var dropped = Assert.Single(editor.Project.Tracks[1].Clips);
         Assert.Equal(Path.GetFileNameWithoutExtension(file), dropped.Name);
@@ -85,10 +86,11 @@ public class SoundEditorTests
         Close(window);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task TheDevicesEditorAppliesTheMixToItsRecordingAsOneUndoStep()
     {
         // What the waveform button of a device's Audio row leads to, over the program's own host.
+        FreshStart();
         var program = new AbyssProgram();
         var device = program.AddDevice(HardwareFactory.GetHardware(410, Guid.NewGuid().ToString())!);
         var main = new Window { DataContext = new MainProgramViewModel(program) };
@@ -116,7 +118,7 @@ public class SoundEditorTests
         main.Close();
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task ARecordedTakeLandsAtThePlayhead()
     {
         // Needs a capture device: on a machine without one, the PulseAudio stand-in of the README.
@@ -129,12 +131,12 @@ public class SoundEditorTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(recorder.HasMicrophone, recorder.Error);
         // The meter moves once sound comes in.
-        await Until(() => recorder.Level > 0);
+        await UntilAsync(() => recorder.Level > 0);
 
         await recorder.ToggleRecordingAsync();
         await Task.Delay(600);
         await recorder.ToggleRecordingAsync();
-        await Until(() => editor.Project.Tracks.Count == 2);
+        await UntilAsync(() => editor.Project.Tracks.Count == 2);
 
         var take = Assert.Single(editor.Project.Tracks[1].Clips);
         Assert.Equal("Recording 1", take.Name);
@@ -153,6 +155,7 @@ public class SoundEditorTests
 
     private static (SoundEditorWindow, SoundEditorViewModel, TimelineView) OpenEditor()
     {
+        FreshStart();
         var editor = new SoundEditorViewModel(new DesignToolHost());
         var window = new SoundEditorWindow(editor);
         window.Show();
@@ -182,13 +185,5 @@ public class SoundEditorTests
         window.MouseMove(from + (to - from) / 2);
         window.MouseMove(to);
         window.MouseUp(to, MouseButton.Left);
-    }
-
-    private static T WaitFor<T>(Func<T?> find) where T : class => UiWait.For(find, 300);
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++) await Task.Delay(10);
-        Assert.True(done());
     }
 }

@@ -13,8 +13,15 @@ using NortaRio.Utils;
 using NortaRio.ViewModels;
 using NortaRio.Views;
 using Velopack;
+using static NortaRio.Tests.UiWait;
 
 [assembly: AvaloniaTestApplication(typeof(NortaRio.Tests.TestApp))]
+// One application and dispatcher for the whole run, as the program has. Remade per test, the
+// dispatcher's reset dropped the continuations of program work still under way when a test ended
+// (a write's release of SaveQueue among them, so every later save waited for ever), and the
+// disposed font manager was reached again by windows and state the program keeps in statics
+// ("fonts:SystemFonts" not found).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace NortaRio.Tests;
 
@@ -42,6 +49,7 @@ public class StartTests
     {
         // The session built the program's App from App.axaml; the boot window is then made as
         // App makes it for a desktop run.
+        FreshStart();
         Assert.IsType<App>(Application.Current);
         var boot = new BootWindow { DataContext = new BootWindowViewModel() };
         NortaRio.Services.DialogService.Initialize(boot);
@@ -64,7 +72,4 @@ public class StartTests
         Assert.Same(device, Assert.IsType<NortaRio.ViewModels.Controls.DeviceTimelineViewModel>(timeline.DataContext).DeviceProgramInfo);
         Assert.False(boot.IsVisible);
     }
-
-    // runs the UI until the value shows up
-    private static T WaitFor<T>(Func<T?> find) where T : class => UiWait.For(find, 200);
 }

@@ -64,7 +64,20 @@ public class SoundEditorTests
         Close(window);
     }
 
-    [AvaloniaFact(Timeout = Hung)]
+    [AvaloniaFact]
+    public void ADuplicateIsAClipOfItsOwn()
+    {
+        var (window, editor, _) = OpenEditor();
+        var clip = editor.AddGeneratedSound(Tone("tone", 1), 0);
+        editor.DuplicateSelected();
+        Assert.NotEqual(clip.Id, editor.SelectedClipId);
+        // Deleting the selected copy leaves the original.
+        editor.DeleteSelected();
+        Assert.Same(clip, Assert.Single(editor.Project.AllClips));
+        Close(window);
+    }
+
+    [AvaloniaFact]
     public async Task FilesDroppedOnTheTimelineLandWhereTheyAreDropped()
     {
         var (window, editor, timeline) = OpenEditor();

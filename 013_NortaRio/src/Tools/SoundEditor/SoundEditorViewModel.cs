@@ -615,7 +615,7 @@ public partial class SoundEditorViewModel : ObservableObject, ITimelineView, IDi
     {
         if (SelectedClip is not { } clip) return;
         RecordUndo();
-        SoundClip copy = clip.Clone();
+        SoundClip copy = clip.Clone(keepId: false);
         copy.Start = clip.End;
         SoundTrack track = Project.TrackOf(clip)!;
         // If the copy would overlap a clip on the same track, it goes on a new track instead.

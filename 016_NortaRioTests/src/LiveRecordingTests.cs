@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MidiPadStandIn;
+using NortaRio.Contracts;
 using NortaRio.Contracts.Devices;
 using NortaRio.Devices;
 using NortaRio.Midi;
@@ -44,6 +45,24 @@ public class LiveRecordingTests
         Assert.NotNull(TimelineHistory.Undo());
         Assert.All(recording.Frames[0].Take(6), value => Assert.Equal(0, value));
         Assert.False(TimelineHistory.CanUndo);
+    }
+
+    [AvaloniaFact]
+    public void ATakeLeavesOutputsTheRecordingExcludesAlone()
+    {
+        // A PC-210's outputs are left out of its Ambient recording.
+        var (program, device) = NewProgram(210);
+        var ambient = device.Recordings.First(r => r.KnownRecordingId == KnownRecordingsIDs.Ambient.Id);
+        int length = ambient.FinalFrame;
+
+        LiveRecordingService.Arm(device, ambient, 0);
+        LiveRecordingService.Start();
+        Assert.True(LiveRecordingService.KeyDown(Key.D1, program));
+        LiveRecordingService.WriteFrames(device, ambient, 5);
+        LiveRecordingService.Stop();
+
+        Assert.Equal(0, ambient.Frames[0][5]);
+        Assert.Equal(length, ambient.FinalFrame);
     }
 
     [AvaloniaFact]

@@ -227,7 +227,8 @@ public static class LiveRecordingService
         // This is bounded by both lists, so a recording with fewer rows than the device has
         // outputs writes only the rows it has.
         for (int output = 0; output < device.OutputInfo.Count && output < recording.Frames.Count; output++)
-            yield return (device.OutputInfo[output], recording.Frames[output], output, false);
+            if (!device.OutputInfo[output].ExcludedRecordings.Contains(recording.KnownRecordingId))
+                yield return (device.OutputInfo[output], recording.Frames[output], output, false);
 
         for (int output = 0; output < recording.DynamicOutputInfo.Count && output < recording.DynamicFrames.Count; output++)
         {

@@ -238,6 +238,8 @@ public partial class DeviceTimelineOutputRow : UserControl
             OutputTimeline.EventToRedrawEverything();
             LiveStreamService.Resend(Program, Recording);
             MidiPadService.Resend(Program, Recording);
+            // A record key set here may bind the output to a fader, whose position then applies.
+            RecordingPadService.RaiseBindingsChanged();
         }
     }
 

@@ -137,6 +137,13 @@ public class LiveRecordingTests
             Assert.Equal("midi:note:5", device.OutputInfo[1].RecordKey);
             Assert.Equal("Pad 6", MidiPadService.Label(device.OutputInfo[1].RecordKey));
 
+            // A fader learned onto an output sets it to where the fader stands.
+            learned = false;
+            RecordingPadService.Listen(new OutputAssignment(device.OutputInfo[7], new Border(), () => learned = true, _ => { }));
+            pad.MoveFader(1, 100);
+            WaitFor(() => learned ? pad : null);
+            Assert.Equal(201, LiveRecordingService.LevelOf(device.OutputInfo[7]));
+
             pad.Dispose();
             WaitFor(() => MidiPadService.Connected == null ? pad : null);
         }

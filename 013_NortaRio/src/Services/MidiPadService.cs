@@ -97,7 +97,13 @@ public static class MidiPadService
         LiveRecordingService.Changed += Invalidate;
 
         RecordingPadService.Register(new MidiControlProvider());
-        RecordingPadService.BindingsChanged += Invalidate;
+        // A fader bound anew sets its outputs to where it stands.
+        RecordingPadService.BindingsChanged += () =>
+        {
+            foreach (var (address, position) in Faders)
+                PlayFader(address, position);
+            Invalidate();
+        };
         
         // A different recording: the faders' positions are applied to it again.
         SharedTimelineState.SelectedRecordingChanged += (_, _) =>

@@ -11,19 +11,25 @@ namespace NortaRio.SaveFiles
         /// <summary>
         /// Replaces any existing file at the path with freshly compressed JSON. The data is written
         /// to a ".saving" file first and moved into place; with copyResources the previous file is
-        /// kept at GetBackupPath(path).
+        /// kept at GetBackupPath(path) if it can be read, so a damaged one never replaces the backup.
         /// </summary>
         public static void SaveTo(string path, SaveFileV1 saveData, bool copyResources = false)
         {
             string temp = path + ".saving";
             File.WriteAllBytes(temp, GetBytes(saveData));
 
-            if (copyResources && File.Exists(path))
+            if (copyResources && File.Exists(path) && CanLoad(path))
             {
                 File.Move(path, GetBackupPath(path), true);
             }
 
             File.Move(temp, path, true);
+        }
+
+        private static bool CanLoad(string path)
+        {
+            try { return LoadFrom(path) != null; }
+            catch (Exception) { return false; }
         }
 
         /// <summary>

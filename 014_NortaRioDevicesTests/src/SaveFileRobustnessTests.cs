@@ -150,6 +150,31 @@ public sealed class SaveFileRobustnessTests
     }
 
     [Fact]
+    public void SavingOverAnUnreadableFileKeepsTheGoodBackup()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"backup-{Guid.NewGuid():N}.abs");
+        string backup = SaveFileHandler.GetBackupPath(path);
+
+        try
+        {
+            // A damaged project next to a good backup, as after Open Backup.
+            SaveFileV1 good = OctoSave();
+            good.Program.Name = "Good";
+            SaveFileHandler.SaveTo(backup, good);
+            File.WriteAllBytes(path, [1, 2, 3]);
+
+            SaveFileHandler.SaveTo(path, OctoSave(), true);
+
+            Assert.Equal("Good", SaveFileHandler.LoadFrom(backup).Program.Name);
+        }
+        finally
+        {
+            File.Delete(path);
+            File.Delete(backup);
+        }
+    }
+
+    [Fact]
     public void EveryExampleProjectOpens()
     {
         string? folder = ExampleFolder();

@@ -114,6 +114,26 @@ public class DmxCreatorTests
     }
 
     [AvaloniaFact]
+    public void AClickOnTheEmptyStageClearsTheSelection()
+    {
+        var (_, host, _) = NewShow();
+        var window = new DmxCreatorWindow(Creator(host));
+        window.Show(host.Owner);
+        var editor = window.Editor;
+        AddFixtures(editor, "generic-dimmer", 1);
+        editor.SelectFixture(editor.Fixtures[0]);
+        Pump(100);
+
+        // Right of the last lamp.
+        var stage = window.FindControl<StagePreview>("Stage")!.FindAncestorOfType<ScrollViewer>()!;
+        var empty = stage.TranslatePoint(new Point(stage.Bounds.Width - 20, 30), window)!.Value;
+        window.MouseDown(empty, MouseButton.Left);
+        window.MouseUp(empty, MouseButton.Left);
+        Assert.Empty(editor.SelectedFixtures);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ProgrammerWritesOntoTheSelectedStretch()
     {
         var (_, host, _) = NewShow();

@@ -170,6 +170,26 @@ public class CodecTests
         Assert.Equal(1, AudioImporter.Load(mp3).Channels);
     }
 
+    /// <summary>A 22.05 kHz MP3 (MPEG-2 Layer III, as speech often is) decodes to its whole length.</summary>
+    [Fact]
+    public void Mp3At22050HzKeepsItsLength()
+    {
+        if (!Mp3Encoder.IsAvailable)
+            return;
+
+        byte[] mp3 = Mp3Encoder.Encode(TestSignals.Sine(440, 2, 22050, 1), new Mp3EncoderOptions
+                                             {
+                                                     BitrateKbps = 64,
+                                                     Mono        = true,
+                                                     SampleRate  = 22050
+                                             });
+
+        PcmBuffer back = AudioImporter.Load(mp3);
+
+        Assert.Equal(22050, back.SampleRate);
+        Assert.InRange(back.DurationSeconds, 2.0, 2.2);
+    }
+
     /// <summary>A frame sync at the start, on whatever machine ran this.</summary>
     [Fact]
     public void Mp3EncodingStartsWithAFrameSync()

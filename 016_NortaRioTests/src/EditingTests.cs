@@ -125,6 +125,29 @@ public class EditingTests
     }
 
     [AvaloniaFact]
+    public void AFastDragDrawsOneSolidRun()
+    {
+        var (main, vm) = Open(800);
+        var row = WaitFor(() => main.GetVisualDescendants().OfType<OutputTimeline>().FirstOrDefault(r => r.IsDigital));
+        var canvas = row.FindControl<Canvas>("CursorCanvas")!;
+        Point At(int frame) => canvas.TranslatePoint(new Point((frame + 0.5) * row.MyTimeline.FrameWidth, canvas.Bounds.Height / 2), main)!.Value;
+
+        // Four frames a move, each move drawn before the next, as a quick mouse gives them.
+        main.MouseMove(At(5));
+        main.MouseDown(At(5), MouseButton.Left);
+        Run();
+        for (int frame = 9; frame <= 45; frame += 4)
+        {
+            main.MouseMove(At(frame), RawInputModifiers.LeftMouseButton);
+            Run();
+        }
+        main.MouseUp(At(45), MouseButton.Left, RawInputModifiers.LeftMouseButton);
+        Run();
+
+        Assert.Equal(Enumerable.Repeat(255, 41), row.Frames.Skip(5).Take(41));
+    }
+
+    [AvaloniaFact]
     public void DmxChannelsAreAddedEditedAndDeleted()
     {
         var (main, vm) = Open(800);

@@ -148,6 +148,23 @@ public class EditingTests
     }
 
     [AvaloniaFact]
+    public void TheValueTipOpensBesideThePointer()
+    {
+        var (main, vm) = Open(800);
+        var row = WaitFor(() => main.GetVisualDescendants().OfType<OutputTimeline>().FirstOrDefault(r => !r.IsDigital));
+        var canvas = row.FindControl<Canvas>("CursorCanvas")!;
+        var point = canvas.TranslatePoint(new Point(row.MyTimeline.FrameWidth / 2, canvas.Bounds.Height / 2), main)!.Value;
+
+        main.MouseMove(point);
+        Run();
+
+        // Over the tip, the pointer would leave the row and a click would go to the tip.
+        Assert.True(GlobalState.Tooltip.IsOpen);
+        var tip = (Visual)GlobalState.Tooltip.Host!;
+        Assert.False(new Rect(tip.TranslatePoint(default, main)!.Value, tip.Bounds.Size).Contains(point));
+    }
+
+    [AvaloniaFact]
     public void DmxChannelsAreAddedEditedAndDeleted()
     {
         var (main, vm) = Open(800);

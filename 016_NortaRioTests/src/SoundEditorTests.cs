@@ -77,7 +77,7 @@ public class SoundEditorTests
         Close(window);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = Hung)]
     public async Task FilesDroppedOnTheTimelineLandWhereTheyAreDropped()
     {
         var (window, editor, timeline) = OpenEditor();

@@ -151,12 +151,14 @@ public class ProjectFileTests
             var device = timeline.DeviceProgramInfo;
             Picker.Answer = Directory.CreateDirectory(Path.Combine(Dir, "card" + device.Hardware.ModelNumber)).FullName;
             timeline.ExportToSDCard();
-            // A device behind the firmware this build has gets it offered along; take it.
+            // A device behind the firmware this build has gets it offered along; take it. The export
+            // is over when it says so: the loading flag it raises is lowered by other work too, such
+            // as the timelines decoding their audio.
             await WaitForAsync(() =>
             {
                 if (main.GetVisualDescendants().OfType<TwofoldDialog>().FirstOrDefault() is { } offer)
                     Press(offer, offer.PositiveText!);
-                return WindowUtils.IsLoading ? null : main;
+                return ((TextBlock)WindowUtils.Snackbar.Content!).Text == $"Export for {device.FriendlyName} Finished" ? main : null;
             });
 
             var read = (await MainProgramViewModel.LoadProgramFromSDCard(Picker.Answer))!;

@@ -198,9 +198,11 @@ internal sealed partial class AlsaRawMidiBackend : IMidiBackend
                     parser.Feed(buffer.AsSpan(0, count), message => Received?.Invoke(message));
                 }
             }
-            catch (Exception ex) when (!_closing)
+            catch (Exception ex)
             {
-                Failed?.Invoke(ex);
+                // Once closing, the port going away is expected, and nothing is reported.
+                if (!_closing)
+                    Failed?.Invoke(ex);
             }
         }
 

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -118,7 +117,7 @@ public class ProjectFileTests
         Picker.Install(Show(boot));
         await Click<TwofoldDialog>(boot, "Restore");
 
-        var main = await WaitForAsync(() => (Application.Current!.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainProgram);
+        var main = await WaitForAsync(() => Desktop.MainWindow as MainProgram);
         var vm = Assert.IsType<MainProgramViewModel>(main.DataContext);
         Assert.Equal("Lost work", vm.ProgramName);
         Assert.Equal(Path.Combine(Dir, "lost.abs"), vm.SaveLocation);

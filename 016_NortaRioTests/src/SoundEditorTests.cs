@@ -61,7 +61,6 @@ public class SoundEditorTests
         var scroll = editor.ScrollSeconds;
         window.MouseWheel(At(1), new Vector(0, -1));
         Assert.True(editor.ScrollSeconds > scroll);
-        Close(window);
     }
 
     [AvaloniaFact]
@@ -74,7 +73,6 @@ public class SoundEditorTests
         // Deleting the selected copy leaves the original.
         editor.DeleteSelected();
         Assert.Same(clip, Assert.Single(editor.Project.AllClips));
-        Close(window);
     }
 
     [AvaloniaFact(Timeout = Hung)]
@@ -96,7 +94,6 @@ public class SoundEditorTests
         var dropped = Assert.Single(editor.Project.Tracks[1].Clips);
         Assert.Equal(Path.GetFileNameWithoutExtension(file), dropped.Name);
         Assert.Equal(1.25, dropped.Start, 1);
-        Close(window);
     }
 
     [AvaloniaFact(Timeout = Hung)]
@@ -127,8 +124,6 @@ public class SoundEditorTests
         TimelineHistory.Undo();
         Assert.False(target.HasAudio);
         TimelineHistory.Clear();
-        Close(window);
-        main.Close();
     }
 
     [AvaloniaFact(Timeout = Hung)]
@@ -156,7 +151,6 @@ public class SoundEditorTests
         Assert.Equal(1.5, take.Start);
         Assert.InRange(take.Duration, 0.3, 3);
         record.Close();
-        Close(window);
     }
 
     [Fact]

@@ -68,21 +68,29 @@ internal static class UiWait
         get
         {
             if (Application.Current!.ApplicationLifetime is null)
-                typeof(Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                    .SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown });
+            {
+                var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+                const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                typeof(Application).GetField("_applicationLifetime", hidden)!.SetValue(Application.Current, desktop);
+                // What a start with this lifetime does first: from then on it keeps the list of open windows.
+                typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("BeforeInit", hidden)!.Invoke(desktop, null);
+            }
             return (ClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime!;
         }
     }
 
     /// <summary>
     /// Starts a test as the program starts: what an earlier test left open is closed the program's
-    /// way (its dialogs dismissed, its windows closed with nothing unsaved or unsent, so nobody is
-    /// asked), and nothing is loading.
+    /// way (its dialogs dismissed, its tool and dialog windows closed with nothing unsent, so nobody
+    /// is asked), nothing has the keyboard focus and nothing is loading.
     /// </summary>
     public static void FreshStart()
     {
         WindowUtils.UnsavedChanges = false;
-        foreach (var window in Desktop.Windows.Reverse().ToList())
+        var focus = Desktop.Windows.FirstOrDefault()?.FocusManager;
+        // A main window is left open: closing it is the program's exit (the MIDI pad service, for
+        // one, can't be started again after it).
+        foreach (var window in Desktop.Windows.Reverse().Where(w => w is not MainProgram).ToList())
         {
             if (window is SoundEditorWindow editor)
                 foreach (var track in editor.Editor.Project.Tracks) track.Clips.Clear();
@@ -93,9 +101,11 @@ internal static class UiWait
             // A dialog still awaited by an earlier test's work would stay up, and keep later
             // dialogs and undo from the windows of this one.
             while (DialogHost.IsDialogOpen(null)) DialogHost.Close(null);
-            return Desktop.Windows.Count == 0;
+            return Desktop.Windows.All(w => w is MainProgram);
         }, "the windows and dialogs of earlier tests to close");
         Desktop.MainWindow = null;
+        // Key presses go to the focused element whatever window they come to, so none is kept.
+        focus?.ClearFocus();
         WindowUtils.IsLoading = false;
     }
 }

@@ -178,7 +178,7 @@ public class PC210 : IAbyssDevice
                 var folder = i == 0 ? "AMB" : $"IN{i}";
                 var fileInMemory = new FileToSave()
                 {
-                    Name = "IN1.PC2",
+                    Name = $"{folder}.PC2",
                     Path = "",
                     Contents = this.GetStreamForRecording(recording)
                 };

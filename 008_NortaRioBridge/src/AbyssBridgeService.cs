@@ -183,6 +183,11 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 
 		var probed = await Task.WhenAll(endpoints.Select(async endpoint =>
 		{
+			if (endpoint.Equals(alreadyConnected) && State == BridgeConnectionState.Connected)
+			{
+				return endpoint with { IsConfirmedBridge = true };
+			}
+
 			if (!WorthProbing(endpoint, alreadyConnected))
 			{
 				return endpoint;

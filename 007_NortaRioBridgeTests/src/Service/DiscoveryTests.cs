@@ -70,6 +70,19 @@ public class DiscoveryTests
     }
 
     [Fact]
+    public async Task TheBridgeInUseIsStillOffered()
+    {
+        var inUse = Answering("COM3");
+        await using var service = new AbyssBridgeService(Options(new MultiTransportProvider().Add(inUse)));
+        await service.ConnectAsync(inUse.Endpoint);
+
+        var result = await service.DiscoverAsync();
+
+        // The port in use isn't probed again, yet it is still listed as the Bridge it is.
+        Assert.True(Assert.Single(result.Endpoints).IsConfirmedBridge);
+    }
+
+    [Fact]
     public async Task NothingIsOpenedWhenProbingIsTurnedOff()
     {
         var quiet = new ScriptedTransport("COM4");

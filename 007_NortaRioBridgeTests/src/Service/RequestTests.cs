@@ -39,6 +39,27 @@ public class RequestTests
    }
 
    [Fact]
+   public async Task ASlowEventHandlerDoesNotHoldUpAReply()
+   {
+      var transport = new ScriptedTransport();
+      await using var service = await TestService.ConnectedAsync(transport);
+
+      // The handler takes longer than the 2 s reply timeout, and the junk it handles comes just
+      // before the reply.
+      service.JunkReceived += (_, _) => Thread.Sleep(TimeSpan.FromSeconds(3));
+      transport.FrameSent += frame =>
+      {
+         if (frame.RequestType != WrapperType.Stats) return;
+         transport.SendUnsolicited(WrapperType.HostJunk, [1]);
+         transport.ReplyWith(WrapperType.Stats, StatsPayload(busPacketsSent: 17, mtu: 247));
+      };
+
+      var stats = await service.GetStatsAsync();
+
+      Assert.Equal((uint)17, stats.BusPacketsSent);
+   }
+
+   [Fact]
    public async Task EchoComesBackUnchanged()
    {
       var transport = new ScriptedTransport();

@@ -274,6 +274,12 @@ namespace NortaRio.Bridge.Session
             {
                 case FrameReadResult.Frame:
                     Interlocked.Increment(ref framesReceived);
+                    // Replies are matched here on the receive path, so no event handler can delay them.
+                    if (frame!.IsReply)
+                    {
+                        Handle(frame);
+                        break;
+                    }
                     // Source has no meaning for a Frame item; only Junk items read it.
                     Publish(new Incoming(IncomingKind.Frame, frame, BridgeJunkSource.Bus, null));
                     break;
@@ -360,7 +366,7 @@ namespace NortaRio.Bridge.Session
                 }
 
                 // Continuations run asynchronously, so the awaiting request resumes elsewhere and
-                // this loop moves straight on.
+                // the caller moves straight on.
                 handler.Complete(frame);
                 return;
             }

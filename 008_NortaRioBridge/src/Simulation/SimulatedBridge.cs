@@ -52,6 +52,8 @@ public sealed class SimulatedBridge
 
     private readonly List<SimulatedPc800> _controllers;
     private readonly TimeSpan _busTime;
+    private readonly object _busLock = new();
+    private Task _busQueue = Task.CompletedTask;
 
     private uint _busPacketsSent;
     private uint _busPacketsReceived;
@@ -144,7 +146,7 @@ public sealed class SimulatedBridge
 
         // Run off the caller's thread so Handle returns at once; the reply and controller
         // responses arrive later, in that order, as the firmware would send them.
-        _ = Task.Run(async () =>
+        Func<Task> run = async () =>
         {
             if (_busTime > TimeSpan.Zero)
             {
@@ -171,7 +173,12 @@ public sealed class SimulatedBridge
                     DeliverFromBus(response);
                 }
             }
-        });
+        };
+
+        lock (_busLock)
+        {
+            _busQueue = _busQueue.ContinueWith(_ => run(), TaskScheduler.Default).Unwrap();
+        }
     }
 
     /// <summary>Injects a packet as a controller would say it.</summary>

@@ -115,35 +115,58 @@ internal sealed class LinuxBluezBlePlatform : IBlePlatform
             }
         }
 
-        // Services must be resolved before the GATT objects below exist in BlueZ's object list.
-        await WaitForServicesAsync(deviceId, cancellationToken).ConfigureAwait(false);
-
-        var objects = await _bus.GetManagedObjectsAsync().ConfigureAwait(false);
-        // The path prefix keeps the search to this device's objects, since BlueZ nests services
-        // and characteristics under the device path.
-        var service = objects.WithInterface("org.bluez.GattService1")
-            .FirstOrDefault(entry => entry.Key.StartsWith(deviceId, StringComparison.Ordinal)
-                && Matches(entry.Value, NordicUart.Service));
-        if (service.Key is null)
+        BluezNusConnection? connection = null;
+        try
         {
-            throw new BridgeTransportException(
-                "The Bridge doesn't have the UART service, so check its firmware.", null);
+            // Services must be resolved before the GATT objects below exist in BlueZ's object list.
+            await WaitForServicesAsync(deviceId, cancellationToken).ConfigureAwait(false);
+
+            var objects = await _bus.GetManagedObjectsAsync().ConfigureAwait(false);
+            // The path prefix keeps the search to this device's objects, since BlueZ nests services
+            // and characteristics under the device path.
+            var service = objects.WithInterface("org.bluez.GattService1")
+                .FirstOrDefault(entry => entry.Key.StartsWith(deviceId, StringComparison.Ordinal)
+                    && Matches(entry.Value, NordicUart.Service));
+            if (service.Key is null)
+            {
+                throw new BridgeTransportException(
+                    "The Bridge doesn't have the UART service, so check its firmware.", null);
+            }
+
+            string rxPath = FindCharacteristic(objects, service.Key, NordicUart.Rx)
+                ?? throw new BridgeTransportException(
+                    "The Bridge's UART service has no write characteristic.", null);
+
+            string txPath = FindCharacteristic(objects, service.Key, NordicUart.Tx)
+                ?? throw new BridgeTransportException(
+                    "The Bridge's UART service has no notify characteristic.", null);
+
+            // The MTU is read once here; the connection never rereads it.
+            int mtu = await ReadMtuAsync(rxPath).ConfigureAwait(false);
+
+            connection = new BluezNusConnection(_bus, deviceId, rxPath, txPath, mtu);
+            await connection.StartAsync().ConfigureAwait(false);
+            return connection;
         }
+        catch (Exception)
+        {
+            // A half-set-up connection is dropped so the device isn't left connected in BlueZ; one
+            // that was started also releases its property watches.
+            try
+            {
+                if (connection is not null)
+                    await connection.DisposeAsync().ConfigureAwait(false);
+                else
+                    await _bus.CallAsync(deviceId, "org.bluez.Device1", "Disconnect")
+                        .ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // The original failure is the one worth reporting.
+            }
 
-        string rxPath = FindCharacteristic(objects, service.Key, NordicUart.Rx)
-            ?? throw new BridgeTransportException(
-                "The Bridge's UART service has no write characteristic.", null);
-
-        string txPath = FindCharacteristic(objects, service.Key, NordicUart.Tx)
-            ?? throw new BridgeTransportException(
-                "The Bridge's UART service has no notify characteristic.", null);
-
-        // The MTU is read once here; the connection never rereads it.
-        int mtu = await ReadMtuAsync(rxPath).ConfigureAwait(false);
-
-        var connection = new BluezNusConnection(_bus, deviceId, rxPath, txPath, mtu);
-        await connection.StartAsync().ConfigureAwait(false);
-        return connection;
+            throw;
+        }
     }
 
     /// <summary>

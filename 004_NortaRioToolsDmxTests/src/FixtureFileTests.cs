@@ -86,6 +86,18 @@ public class FixtureFileTests
 	}
 
 	[Fact]
+	public void AnUnreadableLibraryIsKeptAsideBeforeTheNextSave()
+	{
+		var path = System.IO.Path.Combine(System.IO.Directory.CreateTempSubdirectory().FullName, "fixtures.json");
+		System.IO.File.WriteAllText(path, "{ \"fixtures\": [");
+		var library = new FixtureLibrary(path);
+
+		library.SaveCustom(SkullEyes());
+
+		Assert.Equal("{ \"fixtures\": [", System.IO.File.ReadAllText(path + ".bak"));
+	}
+
+	[Fact]
 	public void ImportingSomethingNewAddsIt()
 	{
 		// With no path the library lives only in memory, so nothing is written to disk.

@@ -106,24 +106,31 @@ public sealed class FixtureLibrary
             foreach (var profile in FixtureProfile.FromJson(File.ReadAllText(_customFile)))
             {
                 // Entries without channels are skipped rather than failing the whole load.
-                if (profile.Channels.Count == 0) continue;
+                if (profile.Channels is null || profile.Channels.Count == 0) continue;
                 profile.IsCustom = true;
                 profile.Category = CategoryCustom;
                 _custom.Add(profile);
             }
         }
-        catch (System.Exception) { _custom.Clear(); }
+        catch (System.Exception)
+        {
+            _custom.Clear();
+            // Keeps the unreadable file aside, so the next save doesn't write over the only copy.
+            try { File.Copy(_customFile, _customFile + ".bak", true); }
+            catch (System.Exception) { _writeBlocked = true; }
+        }
     }
 
     private void WriteCustom()
     {
-        if (_customFile is null) return;
+        if (_customFile is null || _writeBlocked) return;
         // Creates the folder first so the first save on a new machine doesn't fail.
         Directory.CreateDirectory(Path.GetDirectoryName(_customFile)!);
         File.WriteAllText(_customFile, FixtureProfile.ToJson(_custom));
     }
 
     private readonly string? _customFile;
+    private bool _writeBlocked;
     private readonly List<FixtureProfile> _custom = [];
     private static readonly List<FixtureProfile> BuiltInProfiles = BuiltInFixtures.Create();
 

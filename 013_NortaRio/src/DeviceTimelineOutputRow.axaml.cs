@@ -73,6 +73,8 @@ public partial class DeviceTimelineOutputRow : UserControl
     {
         UpdateAdjustableStuff();
 
+        if (OutputTimeline != null) PutTimelineHere.Children.Remove(OutputTimeline);
+
         // The timeline edits the recording's frame list directly, so fixed outputs use Frames and
         // DMX rows use DynamicFrames at the same index; the index must exist in whichever list
         // applies.
@@ -190,7 +192,7 @@ public partial class DeviceTimelineOutputRow : UserControl
         {
             // Converting to digital must happen before the height and redraw below so the timeline
             // renders the converted frames.
-            if (Output.DisplayType != previousType && Output.DisplayType == OutputType.Digital)
+            if (IsFixedOutput && Output.DisplayType != previousType && Output.DisplayType == OutputType.Digital)
             {
                 OutputUtils.ConvertOutputsToDigital(Recording, OutputIndex);
             }

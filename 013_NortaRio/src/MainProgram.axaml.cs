@@ -276,7 +276,7 @@ namespace NortaRio
 
         private async void ShowAddDMXDialogOnActiveDevice(object sender, EventArgs e)
         {
-            if (DataContext is MainProgramViewModel vm)
+            if (DataContext is MainProgramViewModel vm && vm.SelectedDevice != null)
             {
                 var edited = await vm.SelectedDevice?.ShowAddDMXDialog();
 

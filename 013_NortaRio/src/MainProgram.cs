@@ -150,6 +150,10 @@ public partial class MainProgram
         LiveRecordingService.Start();
         ShowRecordingState();
 
+        // R during playback records on from where playback is; only a stopped program is started.
+        if (vm.IsPlaying)
+            return;
+
         await StartAllDevices(vm);
 
         // Playback didn't actually start (nothing to play). Back out, so the play button goes

@@ -48,6 +48,25 @@ public class LiveRecordingTests
     }
 
     [AvaloniaFact]
+    public void ATakeReachingTheOldEndClearsWhatLayPastItButNotLockedOutputs()
+    {
+        var (_, device) = NewProgram(410);
+        var recording = device.Recordings[0];
+        recording.FinalFrame = 4;
+        recording.ToggleLock(device.OutputInfo[1].HardwareId);
+        recording.Frames[0][6] = 9;
+        recording.Frames[1][6] = 7;
+
+        LiveRecordingService.Arm(device, recording, 0);
+        LiveRecordingService.Start();
+        LiveRecordingService.WriteFrames(device, recording, 4);
+        LiveRecordingService.Stop();
+
+        Assert.Equal(0, recording.Frames[0][6]);
+        Assert.Equal(7, recording.Frames[1][6]);
+    }
+
+    [AvaloniaFact]
     public void ATakeLeavesOutputsTheRecordingExcludesAlone()
     {
         // A PC-210's outputs are left out of its Ambient recording.

@@ -201,7 +201,7 @@ public static class LiveRecordingService
         if (!wroteAnything)
             return;
 
-        int reached = Math.Min(frame, recording.Frames[0].Count - 1);
+        int reached = Math.Min(frame, (recording.Frames.Count > 0 ? recording.Frames[0] : recording.DynamicFrames[0]).Count - 1);
 
         // the recorded range only grows, never shrinks
         if (reached >= recording.FinalFrame)
@@ -275,7 +275,7 @@ public static class LiveRecordingService
 
         for (int output = 0; output < device.OutputInfo.Count && output < recording.Frames.Count; output++)
         {
-            if (!recording.IsLocked(device.OutputInfo[output].HardwareId))
+            if (recording.IsLocked(device.OutputInfo[output].HardwareId))
                 continue;
 
             List<int> frames = recording.Frames[output];

@@ -126,8 +126,10 @@ public static class LiveStreamService
         // The frame is still queued while the handshake runs, and goes out once the device joins
         // _live.
         if (!IsLive(id)) TakeOver(id);
-        // A frame the device was already sent isn't queued again.
-        if (_lastFrame.TryGetValue(id, out var was) && was == frame) return;
+        // A frame the device was already sent isn't queued again, unless its DMX was held back
+        // and still differs from what was last sent.
+        if (_lastFrame.TryGetValue(id, out var was) && was == frame
+            && Same(_lastSentDmx.GetValueOrDefault(id), BuildDmxRun(recording, frame)?.Values)) return;
         // Recorded before Queue so Resend can repeat it, even when Queue returns early for an
         // unchanged frame.
         _lastFrame[id] = frame;

@@ -142,6 +142,8 @@ public static class MenuManager
             }
         }
         
+        _mainMenu?.Items.Remove(item);
+        
         // Child items of a removed submenu keep their keys and can still be changed, though no
         // longer shown.
         _menuItems.Remove(key);

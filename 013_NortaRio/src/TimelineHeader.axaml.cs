@@ -258,8 +258,9 @@ public partial class TimelineHeader : UserControl
             {
                 // Tick spacing must be at least 6 px. The options mix fixed frame counts with
                 // fractions and multiples of fps, and the list is scanned in order, so the first
-                // one that fits wins even though it is not sorted by size.
-                if (opt * frameWidth >= 6)
+                // one that fits wins even though it is not sorted by size. The step must also
+                // divide the label interval so every label position is visited.
+                if (opt * frameWidth >= 6 && stepFrame % opt == 0)
                 {
                     stepFrameMajor = opt;
                     break;

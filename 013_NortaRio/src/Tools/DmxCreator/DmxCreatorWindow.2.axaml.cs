@@ -46,7 +46,17 @@ public partial class DmxCreatorWindow : Window
             }
         });
 
-        // This subscribes only if DataContext is already set when the window is constructed.
+        // This subscribes to a DataContext set at construction and to any assigned later.
+        DataContextChanged += (_, _) => SubscribeZoomToFit();
+        SubscribeZoomToFit();
+
+        _editor.Canvas.ItemsChanged += (_, _) => _editor.RefreshTargets();
+
+        Closing += (_, _) => _editor.Dispose();
+    }
+
+    private void SubscribeZoomToFit()
+    {
         if (DataContext is DmxCreatorViewModel vm)
         {
             // Posting at Loaded priority runs the zoom after layout, so it fits the measured
@@ -54,9 +64,5 @@ public partial class DmxCreatorWindow : Window
             vm.RequestZoomToFit += (_, _) =>
                 Dispatcher.UIThread.Post(vm.ZoomToFit, DispatcherPriority.Loaded);
         }
-
-        _editor.Canvas.ItemsChanged += (_, _) => _editor.RefreshTargets();
-
-        Closing += (_, _) => _editor.Dispose();
     }
 }

@@ -245,7 +245,7 @@ public partial class SoundEditorWindow : Window
         }
 
         var dialog = new AudioImportBrowserWindow(viewModel.ProjectSampleRate);
-        var dialogOwner = this.GetInteractiveParent();
+        var dialogOwner = this;
         // Counts as imported only when the dialog returns true and at least one clip was added.
         var imported = await dialog.ShowDialog<bool?>(dialogOwner) == true && viewModel.ImportClips(dialog.Results, true) > 0;
         if (imported)

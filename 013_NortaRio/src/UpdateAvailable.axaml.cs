@@ -29,7 +29,7 @@ namespace NortaRio
             // when the user skipped this exact version.
             if (ProgramSettingsUtils.Settings.SkipVersion == UpdateService.AvailableVersion)
             {
-                Close();
+                Opened += (s, e) => Close();
             }
         }
 

@@ -148,18 +148,7 @@ namespace NortaRio.ViewModels.Controls
             // During playback the audio clock drives the cursor, so shared cursor moves are
             // ignored then. A negative time means no cursor and maps to frame -1 rather than being
             // converted.
-            SharedTimelineState.OnCursorTimeChange += (sender, newTime) =>
-            {
-                // This handler and the CursorFrameChanged one are lambdas that aren't kept, so
-                // Dispose can't unsubscribe them.
-                if(IsPlaying) return;
-
-                // Only a real change is assigned, so the CursorFrameChanged handler, which writes
-                // the time back to the shared state, can't start a loop.
-                int cursorFrame = newTime < 0 ? -1 : TimelineUtils.TimeToFrame(newTime, DeviceProgramInfo.Hardware.FPS);
-                if(cursorFrame != MyTimelineState.CursorFrame)
-                    MyTimelineState.CursorFrame = cursorFrame;
-            };
+            SharedTimelineState.OnCursorTimeChange += OnSharedCursorTimeChange;
 
             MyTimelineState.CursorFrameChanged += (sender, frame) =>
             {
@@ -217,6 +206,19 @@ namespace NortaRio.ViewModels.Controls
             // This is started without awaiting, since a constructor can't await. Loading sets the
             // loading flag in the meantime.
             _ = LoadAudioFromRecording();
+        }
+
+        private void OnSharedCursorTimeChange(object? sender, long newTime)
+        {
+            // This handler is a method so Dispose can unsubscribe it. The CursorFrameChanged one
+            // is a lambda that isn't kept.
+            if(IsPlaying) return;
+
+            // Only a real change is assigned, so the CursorFrameChanged handler, which writes
+            // the time back to the shared state, can't start a loop.
+            int cursorFrame = newTime < 0 ? -1 : TimelineUtils.TimeToFrame(newTime, DeviceProgramInfo.Hardware.FPS);
+            if(cursorFrame != MyTimelineState.CursorFrame)
+                MyTimelineState.CursorFrame = cursorFrame;
         }
 
         private async Task ShowCurrentRecordingAsync()
@@ -432,7 +434,8 @@ namespace NortaRio.ViewModels.Controls
                     if (lengthInFrames > 0)
                         MyTimelineState.FinalFrame = lengthInFrames;
                 }
-                // The loading flag is never lowered on this success path.
+                // The loading flag is lowered on this success path too.
+                WindowUtils.IsLoading = false;
                 return true;
             }
             WindowUtils.IsLoading = false;
@@ -1159,6 +1162,7 @@ namespace NortaRio.ViewModels.Controls
             // Played is unsubscribed before the audio is disposed, so a late Played event can't
             // reach a disposed player.
             LiveRecordingService.Played -= OnPlayed;
+            SharedTimelineState.OnCursorTimeChange -= OnSharedCursorTimeChange;
             Audio.PlaybackEnded -= _audioPlaybackEndedHandler;
             Audio.Dispose();
         }

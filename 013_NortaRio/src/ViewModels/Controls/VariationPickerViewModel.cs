@@ -256,32 +256,42 @@ public partial class VariationPickerViewModel : ViewModelBase
 
         WindowUtils.IsLoading = true;
         var fps = device.Hardware.FPS;
-        for (var i = 0; i < added.Count; i++)
+        var i = 0;
+        try
         {
-            var variation = added[i];
-            var bytes = await System.IO.File.ReadAllBytesAsync(picked[i]);
+            for (; i < added.Count; i++)
+            {
+                var variation = added[i];
+                var bytes = await System.IO.File.ReadAllBytesAsync(picked[i]);
 
-            // CopyFrom runs first so the sound fields set next override the copied audio.
-            // SoundProject and DecodedAudioData are cleared so nothing derived from the old sound
-            // stays attached.
-            variation.CopyFrom(shown);
-            variation.AudioData = bytes;
-            variation.LocalAudioFilePath = picked[i];
-            variation.SoundProject = null;
-            variation.DecodedAudioData = null;
-            variation.VariationName = System.IO.Path.GetFileNameWithoutExtension(picked[i]);
+                // CopyFrom runs first so the sound fields set next override the copied audio.
+                // SoundProject and DecodedAudioData are cleared so nothing derived from the old sound
+                // stays attached.
+                variation.CopyFrom(shown);
+                variation.AudioData = bytes;
+                variation.LocalAudioFilePath = picked[i];
+                variation.SoundProject = null;
+                variation.DecodedAudioData = null;
+                variation.VariationName = System.IO.Path.GetFileNameWithoutExtension(picked[i]);
 
-            // Length is capped at the hardware's frame limit. When decoding gives 0 frames, the
-            // copied FinalFrame is kept.
-            var audioFrames = Math.Min(AudioDecodingService.GetLengthInFrames(bytes, fps), device.Hardware.MaxFrames);
-            if (audioFrames > 0) variation.FinalFrame = audioFrames;
+                // Length is capped at the hardware's frame limit. When decoding gives 0 frames, the
+                // copied FinalFrame is kept.
+                var audioFrames = Math.Min(AudioDecodingService.GetLengthInFrames(bytes, fps), device.Hardware.MaxFrames);
+                if (audioFrames > 0) variation.FinalFrame = audioFrames;
 
-            // Padding and then trimming leaves the frames exactly FinalFrame long whether the
-            // sound is longer or shorter than the copied frames.
-            variation.PadFramesToLength(variation.FinalFrame);
-            variation.TrimFramesToLength();
+                // Padding and then trimming leaves the frames exactly FinalFrame long whether the
+                // sound is longer or shorter than the copied frames.
+                variation.PadFramesToLength(variation.FinalFrame);
+                variation.TrimFramesToLength();
+            }
         }
-        WindowUtils.IsLoading = false;
+        finally
+        {
+            // Variations left unfinished by a failed sound still get a blank shape.
+            for (var j = i; j < added.Count; j++)
+                FillBlank(added[j]);
+            WindowUtils.IsLoading = false;
+        }
 
         Show(added[0].VariationNumber);
     }

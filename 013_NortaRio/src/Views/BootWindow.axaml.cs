@@ -192,9 +192,9 @@ public partial class BootWindow : Window
         catch (Exception e)
         {
             Logger.Error(e, "Failed to in Boot Window Open Program");
-            // The exception is logged, then rethrown from an async void handler, where it won't
-            // return to a caller.
-            throw;
+            // The exception is logged and reported to the user, since an async void handler has no
+            // caller to return it to.
+            SnackbarPopup.Show("Unable to Open Project", Snackbar.DURATION_LONG);
         }
     }
     private async void OpenProgramFromSDCard(object sender, RoutedEventArgs e)
@@ -219,7 +219,7 @@ public partial class BootWindow : Window
         catch (Exception ex)
         {
             Logger.Error(ex, "Failed to in Boot Window Open Program from SD Card");
-            throw;
+            SnackbarPopup.Show("Unable to Open From SD Card", Snackbar.DURATION_LONG);
         }
     }
 

@@ -24,7 +24,7 @@ namespace NortaRio.Tools.DmxCreator
             _editor = editor;
             DataContext = editor;
             InitializeComponent();
-            // The fixture rows are built in code (DmxCreatorWindow.3).
+            // The fixture rows are built in code (DmxCreatorWindow.FixtureRows).
             FixtureList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PatchedFixture>((_, _) => BuildFixtureRow());
             editor.Attach(this);
             Ruler.View = editor;

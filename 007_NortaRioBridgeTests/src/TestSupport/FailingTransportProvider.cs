@@ -6,7 +6,7 @@ namespace NortaRio.Bridge.Tests.TestSupport;
 /// A transport provider whose every operation fails with the exception it was given — used to make one of
 /// several providers broken in the kind of way a real platform genuinely is, where ordinarily they work too.
 /// <see cref="AbyssBridgeService"/> here treats a broken provider the way it treats Bluetooth on a box with no
-/// Bluetooth adapter at all: it takes that one out of contention and goes with the rest (TRA-176).
+/// Bluetooth adapter at all: it takes that one out of contention and goes with the rest.
 /// </summary>
 public sealed class FailingTransportProvider : IBridgeTransportProvider
 {

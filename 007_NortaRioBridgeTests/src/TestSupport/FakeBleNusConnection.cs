@@ -4,7 +4,7 @@ namespace NortaRio.Bridge.Tests.TestSupport;
 
 /// <summary>
 /// A radio that, like BLE, tells the transport how big one write may be and how many writes may be in
-/// flight at once. It records every write and how many of them overlapped, which is what TRA-10 is about.
+/// flight at once. It records every write and how many of them overlapped, so a test can check that writes never overlap.
 /// </summary>
 public sealed class FakeBleNusConnection : IBleNusConnection
 {

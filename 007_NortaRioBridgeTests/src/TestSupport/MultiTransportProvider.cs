@@ -4,7 +4,7 @@ namespace NortaRio.Bridge.Tests.TestSupport;
 
 /// <summary>
 /// Like <see cref="FixedTransportProvider"/> but reports several endpoints at once, each resolved to its own
-/// already-wired transport (TRA-24).
+/// already-wired transport.
 /// </summary>
 public sealed class MultiTransportProvider : IBridgeTransportProvider
 {

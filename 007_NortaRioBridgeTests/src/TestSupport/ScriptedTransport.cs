@@ -134,10 +134,10 @@ public sealed class ScriptedTransport : IBridgeTransport
 
 	public event Action<string>? Disconnected;
 
-	/// <summary>Fires for each wrapper frame the service sends, so a test can auto-answer a request once it has actually been written (e.g. a device ping after the wire comes up, TRA-31).</summary>
+	/// <summary>Fires for each wrapper frame the service sends, so a test can auto-answer a request once it has actually been written (e.g. a device ping after the wire comes up).</summary>
 	public event Action<WrapperFrame>? FrameSent;
 
-	/// <summary>Completes when the service disposes this transport — the way a test can tell its teardown has finished, since those calls run asynchronously (TRA-35).</summary>
+	/// <summary>Completes when the service disposes this transport — the way a test can tell its teardown has finished, since those calls run asynchronously.</summary>
 	public Task Disposed => _disposed.Task;
 
 	public ValueTask DisposeAsync()

@@ -6,7 +6,7 @@ using NortaRio.Bridge.Transports.Ble;
 namespace NortaRio.Bridge.Tests.Transports;
 
 // BLE is the link that needs the most care, because its packets are a fixed, small size — the rest of the
-// library does not know about that, and no single write is allowed to be bigger than one of them (TRA-10)
+// library does not know about that, and no single write is allowed to be bigger than one of them.
 public class BleTransportTests
 {
 	private static readonly BridgeEndpoint Endpoint = new(BridgeTransportKind.Ble, "AA:BB", "AbyssBridge");

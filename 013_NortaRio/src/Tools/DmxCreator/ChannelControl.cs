@@ -9,7 +9,7 @@ using Brushes = Avalonia.Media.Brushes;
 namespace NortaRio.Tools.DmxCreator;
 
 /// <summary>
-/// One DMX channel, bound to its slider. Convention (task #22 / #26): the
+/// One DMX channel, bound to its slider. Convention: the
 /// slider mirrors what happens on the real fixture — dragging it follows the
 /// fixture and its shortcut buttons perform the programmed ranges. The lane is
 /// identified by its solid colour, the role letter and the channel name; the
@@ -106,7 +106,7 @@ public sealed partial class ChannelControl : ObservableObject
 
 /// <summary>
 /// A fixture range as a drag-on shortcut: dropping the chip on the lane sets
-/// the channel to the range (#26 — stroboscope, pulse rainbow, …). The button
+/// the channel to the range (e.g. stroboscope, pulse rainbow). The button
 /// highlights while the channel value is inside the range.
 /// </summary>
 public sealed class RangeButton : ObservableObject

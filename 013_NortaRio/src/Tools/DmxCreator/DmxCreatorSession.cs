@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace NortaRio.Tools.DmxCreator;
 
 /// <summary>
-/// Fixtures shared by every opening of the DMX Creator — live mode (#22) owns
+/// Fixtures shared by every opening of the DMX Creator — live mode owns
 /// Art‑Net universes by claiming tracks in here, so reopening the window keeps
 /// controlling them instead of colliding with a second fixture set.
 /// </summary>

@@ -10,8 +10,7 @@ namespace NortaRio.Tools.DmxCreator;
 /// consoles rather than DMX-by-hand stacking — slider + number per channel band
 /// lanes, named presets, fixture ranges, and a programming list with label-based
 /// "flash" review. Two ways to drive it: Launch offline and load existing data
-/// onto a virtual device (#19), or — a later stage — live from a DmxRecorder and
-/// Art-Net (#22).
+/// onto a virtual device, or live from Art-Net.
 /// </summary>
 public sealed class DmxCreatorTool : ITool
 {
@@ -37,7 +36,7 @@ public sealed class DmxCreatorTool : ITool
 
 		// Fixtures survive closing and reopening the window: the session (and its
 		// universe ownership) lives as long as the app session. Custom fixture
-		// profiles live at a fixed place under LocalAppData (#23).
+		// profiles live at a fixed place under LocalAppData.
 		_session ??= new DmxCreatorSession(new FixtureLibrary(DmxCreatorSession.CustomFixturesFile()));
 		var closed = new TaskCompletionSource();
 		_open = new DmxCreatorWindow(new DmxCreatorViewModel(host, _session));

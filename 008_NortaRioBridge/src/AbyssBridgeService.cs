@@ -228,10 +228,9 @@ public sealed class AbyssBridgeService : IAbyssBridgeService, IAsyncDisposable, 
 
 			// Clears whatever bytes were waiting on the port, so the PING reply isn't mixed with
 			// them.
-			var hadFlushed = session.FlushAsync(cancellationToken).ConfigureAwait(false);
-			await hadFlushed;
-			var pingRequested = session.SendRequestAsync(WrapperType.Ping, ReadOnlyMemory<byte>.Empty, timeout, cancellationToken);
-			var reply = await pingRequested.ConfigureAwait(false);
+			await session.FlushAsync(cancellationToken).ConfigureAwait(false);
+			var reply = await session.SendRequestAsync(WrapperType.Ping, ReadOnlyMemory<byte>.Empty, timeout, cancellationToken)
+				.ConfigureAwait(false);
 
 			// An answer counts only if it parses as a PING reply. Any reply that can't be read
 			// means this is not a Bridge.

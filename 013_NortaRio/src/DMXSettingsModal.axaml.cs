@@ -19,7 +19,7 @@ public partial class DMXSettingsModal : UserControl
     public int Slot { get; set; }
     public Color RenderColor { get; set; }
 
-    private readonly bool showRemoveBUtton;
+    private readonly bool withRemoveButton;
     private IEnumerable<int> usedSlots = [];
 
     public DMXSettingsModal() : this(DesignData.DmxOutput, true)
@@ -30,7 +30,7 @@ public partial class DMXSettingsModal : UserControl
     {
         DataContext = this;
         Output = outputInfo;
-        showRemoveBUtton = showRemoveButton;
+        withRemoveButton = showRemoveButton;
         OutputName = outputInfo.Name;
         Slot = outputInfo.Slot;
         if (usedSlots is not null)
@@ -46,7 +46,7 @@ public partial class DMXSettingsModal : UserControl
         // is already taken shows its error as soon as the dialog opens.
         Verify();
 
-        if (showRemoveBUtton)
+        if (withRemoveButton)
         {
             DeleteBtn.IsVisible = true;
         }

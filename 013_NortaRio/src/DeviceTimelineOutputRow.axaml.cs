@@ -71,7 +71,7 @@ public partial class DeviceTimelineOutputRow : UserControl
 
     private void OnLoad(object sender, Avalonia.Interactivity.RoutedEventArgs args)
     {
-        UpdateAdjustableStuff();
+        UpdateLockAndMinimizeState();
 
         if (OutputTimeline != null) PutTimelineHere.Children.Remove(OutputTimeline);
 
@@ -97,7 +97,7 @@ public partial class DeviceTimelineOutputRow : UserControl
 
     }
 
-    public void UpdateAdjustableStuff()
+    public void UpdateLockAndMinimizeState()
     {
         if (Recording.IsLocked(Output.HardwareId))
         {
@@ -163,7 +163,7 @@ public partial class DeviceTimelineOutputRow : UserControl
         TimelineHistory.Push(edit);
 
         Recording.ToggleLock(this.Output.HardwareId);
-        UpdateAdjustableStuff();
+        UpdateLockAndMinimizeState();
         // A locked output hides its effects button at once, without waiting for the next pointer
         // move.
         FXBtn.IsVisible = !Recording.IsLocked(this.Output.HardwareId) && _hasEffects;
@@ -172,7 +172,7 @@ public partial class DeviceTimelineOutputRow : UserControl
     public async void LaunchSettings(object sender, Avalonia.Interactivity.RoutedEventArgs args)
     {
         var previousType = Output.DisplayType;
-        var wasAdded = false;
+        var confirmed = false;
 
         var edit = new TimelineEdit(label: "Change " + this.Output.Name, program: Program, recording: Recording, output: Output);
         edit.Parts.Add(new OutputPart(Output));
@@ -187,8 +187,8 @@ public partial class DeviceTimelineOutputRow : UserControl
                 usedSlots: Recording.DynamicOutputInfo.Where(o => o != Output).Select(o => o.Slot).ToList()));
 
         // Only a true result counts as confirmed; a false, null or other dialog result leaves
-        // wasAdded false and pushes no history entry.
-        if (result is bool resultIsBool && resultIsBool == true)
+        // confirmed false and pushes no history entry.
+        if (result is true)
         {
             // Converting to digital must happen before the height and redraw below so the timeline
             // renders the converted frames.
@@ -202,7 +202,7 @@ public partial class DeviceTimelineOutputRow : UserControl
                 OutputTimeline.Height = GetRowHeight();
             }
 
-            wasAdded = true;
+            confirmed = true;
 
         } else if (result is DMXSettingsModalResult resultDMX && (resultDMX.WasSaved || resultDMX.Remove))
         {
@@ -215,7 +215,7 @@ public partial class DeviceTimelineOutputRow : UserControl
                 PubSubService.Publish(PubSubService.RERENDER_DEVICE, Program.Hardware.DeviceId);
             }
 
-            wasAdded = true;
+            confirmed = true;
         }
 
         // remove minimization state to prevent bugged behaviour
@@ -224,7 +224,7 @@ public partial class DeviceTimelineOutputRow : UserControl
             isMinimized = false;
         }
 
-        if (wasAdded)
+        if (confirmed)
         {
             if (framesBefore != null)
             {
@@ -236,7 +236,7 @@ public partial class DeviceTimelineOutputRow : UserControl
 
             TimelineHistory.Push(edit);
             WindowUtils.UnsavedChanges = true;
-            UpdateAdjustableStuff();
+            UpdateLockAndMinimizeState();
             OutputTimeline.EventToRedrawEverything();
             LiveStreamService.Resend(Program, Recording);
             MidiPadService.Resend(Program, Recording);
@@ -303,7 +303,7 @@ public partial class DeviceTimelineOutputRow : UserControl
 
         TimelineHistory.Push(edit);
         WindowUtils.UnsavedChanges = true;
-        UpdateAdjustableStuff();
+        UpdateLockAndMinimizeState();
         this.OutputTimeline.EventToRedrawEverything();
     }
 

@@ -36,8 +36,7 @@ namespace NortaRio.Utils.Extensions
             }
 
             // Returns null if the user cancels the setup dialog, even after choosing a device.
-            bool result2 = await AskSetupOptions(defaultDevice);
-            return result2 ? defaultDevice : null;
+            return await AskSetupOptions(defaultDevice) ? defaultDevice : null;
         }
 
         /// <summary>

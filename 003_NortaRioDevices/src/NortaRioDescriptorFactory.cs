@@ -112,8 +112,7 @@ namespace NortaRio.Devices
                 using (JsonReader reader = new JsonTextReader(sr))
                 {
                     var serializer = new JsonSerializer();
-                    var descriptorFile = serializer.Deserialize<DescriptorFile>(reader);
-                    return descriptorFile;
+                    return serializer.Deserialize<DescriptorFile>(reader);
                 }
             }
             catch(Exception)

@@ -41,8 +41,7 @@ public class VariationTests
 		try
 		{
 			SaveFileHandler.SaveTo(path, program.GenerateSaveFile("test"));
-			var parsed = AbyssProgram.ParseProgram(SaveFileHandler.LoadFrom(path));
-			return parsed;
+			return AbyssProgram.ParseProgram(SaveFileHandler.LoadFrom(path));
 		}
 		finally
 		{

@@ -43,12 +43,11 @@ namespace NortaRio.Bridge.Protocol
             }
 
             // Payload[0] is the status byte, already checked above.
-            byte pv = frame.Payload[1];
-            byte fv = frame.Payload[2];
+            byte protocolVersion = frame.Payload[1];
+            byte firmwareVersion = frame.Payload[2];
             ulong id = BinaryPrimitives.ReadUInt64LittleEndian(frame.Payload.AsSpan(3));
 
-            var info = new BridgeInfo(pv, fv, id) { Name = ReadName(frame.Payload) };
-            return info;
+            return new BridgeInfo(protocolVersion, firmwareVersion, id) { Name = ReadName(frame.Payload) };
         }
 
         private static string ReadName(byte[] payload)

@@ -174,7 +174,7 @@ public sealed partial class ApcMiniMk2 : MidiPad
     {
         // The introduction reply, F0 47 7F 4F 61, two more bytes, then up to nine fader positions
         // before F7: each becomes a control change for its fader.
-        if (sysEx.Length <= 7 || !sysEx.AsSpan(0, Header.Length).SequenceEqual(Header) || sysEx[4] != (byte)IntroductionReply) yield break;
+        if (sysEx.Length <= 7 || !sysEx.AsSpan(0, Header.Length).SequenceEqual(Header) || sysEx[4] != IntroductionReply) yield break;
 
         // Stops at F7 or after nine faders, whichever comes first, so a short reply gives fewer
         // control changes.

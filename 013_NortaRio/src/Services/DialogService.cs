@@ -35,8 +35,7 @@ public static class DialogService
         if (_mainWindow == null)
             throw new InvalidOperationException("DialogService not initialized. Call DialogService.Initialize() first.");
 
-        var result = await dialog.ShowDialog<TResult?>(_mainWindow);
-        return result;
+        return await dialog.ShowDialog<TResult?>(_mainWindow);
     }
 
     /// <summary>
@@ -48,8 +47,7 @@ public static class DialogService
     public static async Task<bool> ShowDialogAsync(Window dialog)
     {
         // A dialog closed without a result yields default(bool), so it reads as not accepted.
-        var result = await ShowDialogAsync<bool>(dialog);
-        return result;
+        return await ShowDialogAsync<bool>(dialog);
     }
 
     /// <summary>

@@ -30,8 +30,7 @@ namespace NortaRio.Utils
         {
             IVelopackLocator locator = VelopackLocator.Current;
             // A missing channel, as when no Velopack install is present, counts as beta.
-            bool isBeta = locator.Channel == null || locator.Channel.Contains("-beta");
-            return isBeta;
+            return locator.Channel == null || locator.Channel.Contains("-beta");
         }
 
         public static string GetVelopackVersion()

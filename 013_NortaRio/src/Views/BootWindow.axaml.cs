@@ -271,8 +271,7 @@ public partial class BootWindow : Window
 
             var progressModal = new Progress<BusReadProgress>(step => progress.Update(step.What, step.Fraction));
             // The read can't be cancelled from here.
-            var vm = await MainProgramViewModel.LoadProgramFromDevice(device, choice.IncludeSounds, choice.ReportedName, progressModal, CancellationToken.None);
-            return vm;
+            return await MainProgramViewModel.LoadProgramFromDevice(device, choice.IncludeSounds, choice.ReportedName, progressModal, CancellationToken.None);
         }
         finally
         {

@@ -115,7 +115,6 @@ public static class OpenAlOutput
     
     private static IntPtr GetProcAddress(AL al, string name)
     {
-        var procAddress = al.GetProcAddress(name);
-        return procAddress;
+        return al.GetProcAddress(name);
     }
 }

@@ -31,7 +31,7 @@ public static class PC_210_Flash_Extensions
         // FinalFrame is rebuilt from the file length, one byte per frame. The frame arrays must be
         // at least that long, or this throws.
         recording.FinalFrame = 0;
-        for (var i = 0; i < (int)bytes.Length; i++)
+        for (var i = 0; i < bytes.Length; i++)
         {
             var frameBits = Bits.Dissassemble(bytes[i]);
             recording.Frames[0][i] = (byte)(frameBits[0]? 255: 0);

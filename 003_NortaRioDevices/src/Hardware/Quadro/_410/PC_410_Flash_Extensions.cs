@@ -37,7 +37,7 @@ public static class PC_410_Flash_Extensions
         // shorter than that.
         for (var i = 0; i < recording.FinalFrame; i++)
         {
-            if (i >= (int)bytes.Length) break;
+            if (i >= bytes.Length) break;
 
             var frameBits = Bits.Dissassemble(bytes[i]);
             // On/off bits expand to 0 or 255 per output.

@@ -90,7 +90,7 @@ public partial class AudioTimeline : UserControl
 
         CursorCanvas.PointerMoved += CursorCanvas_PointerMoved;
         // -1 means no hover frame, so the hover line disappears when the pointer leaves.
-        CursorCanvas.PointerExited += (s, e) => { if (MyTimelineState != null) MyTimelineState.HoverFrame = -1; };
+        CursorCanvas.PointerExited += (s, e) => { if (MyTimelineState != null) MyTimelineState.HoverFrame = TimelineState.NoCursor; };
 
         // Auto-scroll stops whenever the drag ends, whether by release or by losing capture.
         CursorCanvas.PointerReleased += (s, e) => _autoScroll?.Stop();
@@ -182,7 +182,7 @@ public partial class AudioTimeline : UserControl
             if (frame < MyTimelineState.FinalFrame)
                 MyTimelineState.CursorFrame = frame;
             else
-                MyTimelineState.CursorFrame = -1;
+                MyTimelineState.CursorFrame = TimelineState.NoCursor;
         }
         else if (!MyTimelineState.IsEndLocked)
         {
@@ -191,7 +191,7 @@ public partial class AudioTimeline : UserControl
             // Moving the end onto or before the cursor clears the cursor, for the same reason: the
             // cursor must stay before the final frame.
             if (frame <= MyTimelineState.CursorFrame)
-                MyTimelineState.CursorFrame = -1;
+                MyTimelineState.CursorFrame = TimelineState.NoCursor;
         }
     }
 

@@ -186,7 +186,7 @@ public partial class DeviceTimeline : UserControl
         // A cursor at or past the new end would point beyond the recording, so it is cleared to
         // -1.
         if (MyTimelineState.CursorFrame >= frames)
-          MyTimelineState.CursorFrame = -1;
+          MyTimelineState.CursorFrame = TimelineState.NoCursor;
       }
     }
 

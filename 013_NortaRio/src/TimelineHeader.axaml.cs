@@ -119,7 +119,7 @@ public partial class TimelineHeader : UserControl
         if (MyTimelineState != null)
         {
             // -1 means no hover. DrawHoverTimestamp skips negative hover frames.
-            MyTimelineState.HoverFrame = -1;
+            MyTimelineState.HoverFrame = TimelineState.NoCursor;
         }
     }
 
@@ -174,7 +174,7 @@ public partial class TimelineHeader : UserControl
             }
             else
             {
-                MyTimelineState.CursorFrame = -1;
+                MyTimelineState.CursorFrame = TimelineState.NoCursor;
             }
         }
         else
@@ -189,7 +189,7 @@ public partial class TimelineHeader : UserControl
                 // hidden.
                 if (clickToFrame <= MyTimelineState.CursorFrame)
                 {
-                    MyTimelineState.CursorFrame = -1;
+                    MyTimelineState.CursorFrame = TimelineState.NoCursor;
                 }
             }
         }

@@ -57,7 +57,7 @@ public static class AudioImporter
 
     /// <summary>Brings decoded audio to the format everything downstream works in.</summary>
     public static PcmBuffer ToEditingFormat(PcmBuffer pcm) =>
-        Resampler.Resample(pcm, 44100).ToStereo();
+        Resampler.Resample(pcm, AudioFormat.SampleRate).ToStereo();
 
     /// <summary>A WAV can be written back from PCM, an MP3 only from these exact bytes.</summary>
     public static bool IsCompressed(ReadOnlySpan<byte> data) =>

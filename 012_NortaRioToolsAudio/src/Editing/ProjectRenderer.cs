@@ -19,7 +19,7 @@ public sealed class ProjectRenderer
     public PcmBuffer Render(SoundProject project, CancellationToken cancel = default)
     {
         var duration = AudioFormat.SecondsToFrames(project.Duration);
-        var mix = new float[duration * 2];
+        var mix = new float[duration * AudioFormat.Channels];
 
         // When any track is soloed, only soloed tracks are heard; mute still wins over solo.
         var anySolo = project.Tracks.Any(t => t.Solo);
@@ -54,7 +54,7 @@ public sealed class ProjectRenderer
             _processed.TryRemove(key, out _);
 
         ApplyMaster(mix, project.MasterLevel);
-        return new PcmBuffer(mix, 44100, 2);
+        return new PcmBuffer(mix, AudioFormat.SampleRate, AudioFormat.Channels);
     }
 
     /// <summary>Renders one clip exactly as it plays in the timeline.</summary>
@@ -69,10 +69,10 @@ public sealed class ProjectRenderer
 
         // This result is not cached, so a one-off render doesn't leave an entry behind.
         var processed = Process(source, clip);
-        var mix = new float[AudioFormat.SecondsToFrames(isolated.Duration) * 2];
+        var mix = new float[AudioFormat.SecondsToFrames(isolated.Duration) * AudioFormat.Channels];
         MixClip(mix, processed, isolated, 1);
 
-        return new PcmBuffer(mix, 44100, 2);
+        return new PcmBuffer(mix, AudioFormat.SampleRate, AudioFormat.Channels);
     }
 
     private static ProcessedKey KeyFor(SoundClip clip)

@@ -34,7 +34,7 @@ public sealed class SoundSource
     public SoundSource(string name, PcmBuffer audio, EncodedAudio? encoded = null)
     {
         // Audio is converted only when needed, so Audio always ends up at 44.1 kHz stereo.
-        if (audio.SampleRate != 44100 || audio.Channels != 2)
+        if (audio.SampleRate != AudioFormat.SampleRate || audio.Channels != AudioFormat.Channels)
         {
             audio = AudioImporter.ToEditingFormat(audio);
         }

@@ -73,7 +73,7 @@ namespace NortaRio.Tools.SoundEditor.Record
 
         public string RecordText => IsRecording ? "Stop" : "Record";
 
-        public string ElapsedText => SoundEditorViewModel.FormatTime(_take.Count / 44100.0);
+        public string ElapsedText => SoundEditorViewModel.FormatTime(_take.Count / (double)MicrophoneInput.SampleRate);
 
         /// <summary>Where the take will go, shown before recording starts.</summary>
         public string PlacementText
@@ -186,7 +186,7 @@ namespace NortaRio.Tools.SoundEditor.Record
             if (peak >= TooLoudPeak) WasTooLoud = true;
             // At 44100 samples a second the cap is 26,460,000 samples. The check runs once per
             // timer tick, so a take can pass the cap by up to one block before it is finished.
-            if (_take.Count >= MaxTakeSeconds * 44100) FinishTakeAsync();
+            if (_take.Count >= MaxTakeSeconds * MicrophoneInput.SampleRate) FinishTakeAsync();
         }
 
         private void LostMicrophone()
@@ -236,7 +236,7 @@ namespace NortaRio.Tools.SoundEditor.Record
 
             // Anything under a tenth of a second (4410 samples at 44100 Hz) is treated as an empty
             // press of Record and then Stop, and no clip is made.
-            if (_take.Count < 44100 / 10)
+            if (_take.Count < MicrophoneInput.SampleRate / 10)
             {
                 _take.Clear();
                 Status = "Nothing was recorded.";
@@ -246,7 +246,7 @@ namespace NortaRio.Tools.SoundEditor.Record
             var name = NextTakeName();
             // The frames are copied out before the list is cleared. The take is treated as 44100
             // Hz mono, the same rate the elapsed time and the cap assume.
-            var audio = new PcmBuffer(_take.ToArray(), 44100, 1);
+            var audio = new PcmBuffer(_take.ToArray(), MicrophoneInput.SampleRate, 1);
             _take.Clear();
             OnPropertyChanged(nameof(ElapsedText));
 

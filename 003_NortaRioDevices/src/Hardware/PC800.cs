@@ -762,8 +762,8 @@ namespace NortaRio.Devices.Hardware
             {
                 int offset = i * 3;
 
-                byte one = file[offset + 1];
-                byte two = file[offset + 2];
+                byte output7Level = file[offset + 1];
+                byte output8Level = file[offset + 2];
 
                 bool[] outputs = Bits.Dissassemble(file[offset]);
 
@@ -774,8 +774,8 @@ namespace NortaRio.Devices.Hardware
                     recording.Frames[o][i] = outputs[o] ? 255 : 0;
                 }
 
-                recording.Frames[6][i] = one;
-                recording.Frames[7][i] = two;
+                recording.Frames[6][i] = output7Level;
+                recording.Frames[7][i] = output8Level;
             }
 
             // The writer emits exactly FinalFrame frames.

@@ -123,8 +123,8 @@ public static class TimelineClipboard
         if (end > timeline.FinalFrame && !recording.IsLengthLocked) timeline.FinalFrame = end;
         if (end > start)
         {
-            // The selection takes its last included frame, hence the minus one; the stored reference lets the next paste
-            // continue after it.
+            // The selection takes its last included frame, hence the minus one; the stored
+            // reference lets the next paste continue after it.
             _continueAfter = new TimelineSelection(start, end - 1, selected.Select(r => r.Info));
             timeline.Selection = _continueAfter;
         }

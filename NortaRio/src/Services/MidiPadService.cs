@@ -98,22 +98,12 @@ public static class MidiPadService
 
         RecordingPadService.Register(new MidiControlProvider());
         // A fader bound anew sets its outputs to where it stands.
-        RecordingPadService.BindingsChanged += () =>
-        {
-            foreach (var (address, position) in Faders)
-                PlayFader(address, position);
-            Invalidate();
-        };
+        RecordingPadService.BindingsChanged += ApplyFaderPositions;
         
-        // A different recording: the faders' positions are applied to it again.
-        SharedTimelineState.SelectedRecordingChanged += (_, _) =>
-        {
-            // Fader outputs can come from the selected recording's dynamic outputs, so a new
-            // selection can bind the faders to other channels.
-            foreach (var (address, position) in Faders)
-                PlayFader(address, position);
-            RecordingPadService.RaiseBindingsChanged();
-        };
+        // A different recording: the faders' positions are applied to it again, through the
+        // bindings changing. Fader outputs can come from the selected recording's dynamic
+        // outputs, so a new selection can bind the faders to other channels.
+        SharedTimelineState.SelectedRecordingChanged += (_, _) => RecordingPadService.RaiseBindingsChanged();
 
         // On a computer with no MIDI backend the pad is never watched, but the subscriptions above
         // still keep the settings view lit.
@@ -159,10 +149,15 @@ public static class MidiPadService
             Values.Clear();
             CursorFrames.Clear();
             // Apply each fader's position to the new program's channels.
-            foreach (var (address, position) in Faders)
-                PlayFader(address, position);
-            Invalidate();
+            ApplyFaderPositions();
         }
+    }
+
+    private static void ApplyFaderPositions()
+    {
+        foreach (var (address, position) in Faders)
+            PlayFader(address, position);
+        Invalidate();
     }
     #endregion
 

@@ -163,7 +163,7 @@ namespace NortaRio.ViewModels.Controls
                 // Frame -1 goes back out as time -1, so "no cursor" survives the round trip. The
                 // second argument is false while playing, so playback doesn't re-trigger the
                 // cursor handler.
-                long time = frame < 0 ? -1 : TimelineUtils.FrameToTime(frame, DeviceProgramInfo.Hardware.FPS);
+                long time = frame < 0 ? SharedTimelineState.NoCursorTime : TimelineUtils.FrameToTime(frame, DeviceProgramInfo.Hardware.FPS);
                 SharedTimelineState.SetCursorTime(time, !IsPlaying);
 
                 // Once playback runs past the visible area, the view jumps so the cursor sits five
@@ -216,7 +216,7 @@ namespace NortaRio.ViewModels.Controls
 
             // Only a real change is assigned, so the CursorFrameChanged handler, which writes
             // the time back to the shared state, can't start a loop.
-            int cursorFrame = newTime < 0 ? -1 : TimelineUtils.TimeToFrame(newTime, DeviceProgramInfo.Hardware.FPS);
+            int cursorFrame = newTime < 0 ? TimelineState.NoCursor : TimelineUtils.TimeToFrame(newTime, DeviceProgramInfo.Hardware.FPS);
             if(cursorFrame != MyTimelineState.CursorFrame)
                 MyTimelineState.CursorFrame = cursorFrame;
         }

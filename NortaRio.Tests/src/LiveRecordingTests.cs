@@ -11,6 +11,7 @@ using Avalonia.VisualTree;
 using MidiPadStandIn;
 using NortaRio.Contracts;
 using NortaRio.Contracts.Devices;
+using NortaRio.Contracts.Devices.Outputs;
 using NortaRio.Devices;
 using NortaRio.Midi;
 using NortaRio.Models;
@@ -64,6 +65,23 @@ public class LiveRecordingTests
 
         Assert.Equal(0, recording.Frames[0][6]);
         Assert.Equal(7, recording.Frames[1][6]);
+    }
+
+    [AvaloniaFact]
+    public void ADmxChannelHeldByItsOwnKeyRecordsFullOn()
+    {
+        var (program, device) = NewProgram(800);
+        var recording = device.Recordings[0];
+        var fog = new DMXInfo("Fog", 7) { RecordKey = nameof(Key.F) };
+        recording.AddDynamicFrames(fog, device.Hardware.MaxFrames);
+
+        LiveRecordingService.Arm(device, recording, 0);
+        LiveRecordingService.Start();
+        Assert.True(LiveRecordingService.KeyDown(Key.F, program));
+        LiveRecordingService.WriteFrames(device, recording, 3);
+        LiveRecordingService.Stop();
+
+        Assert.Equal(255, recording.DynamicFrames[0][3]);
     }
 
     [AvaloniaFact]

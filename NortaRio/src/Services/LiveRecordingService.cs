@@ -517,7 +517,7 @@ public static class LiveRecordingService
 
         foreach (IDeviceProgram device in program.Devices)
         {
-            foreach (OutputInfo output in device.OutputInfo)
+            foreach (OutputInfo output in device.OutputInfo.Concat(device.Recordings.SelectMany(r => r.DynamicOutputInfo)))
             {
                 if (KeyFor(output.RecordKey) == key)
                     return true;
@@ -534,7 +534,7 @@ public static class LiveRecordingService
 
         foreach (IDeviceProgram device in program.Devices)
         {
-            foreach (OutputInfo output in device.OutputInfo)
+            foreach (OutputInfo output in device.OutputInfo.Concat(device.Recordings.SelectMany(r => r.DynamicOutputInfo)))
             {
                 MidiAddress? midi = MidiFor(output.RecordKey);
 

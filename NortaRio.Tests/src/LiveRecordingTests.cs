@@ -68,20 +68,22 @@ public class LiveRecordingTests
     }
 
     [AvaloniaFact]
-    public void ADmxChannelHeldByItsOwnKeyRecordsFullOn()
+    public void DmxChannelsHeldByTheirOwnKeyOrPadRecordFullOn()
     {
         var (program, device) = NewProgram(800);
         var recording = device.Recordings[0];
-        var fog = new DMXInfo("Fog", 7) { RecordKey = nameof(Key.F) };
-        recording.AddDynamicFrames(fog, device.Hardware.MaxFrames);
+        recording.AddDynamicFrames(new DMXInfo("Fog", 7) { RecordKey = nameof(Key.F) }, device.Hardware.MaxFrames);
+        recording.AddDynamicFrames(new DMXInfo("Haze", 8) { RecordKey = LiveRecordingService.RecordKeyFor(MidiAddress.Note(3)) }, device.Hardware.MaxFrames);
 
         LiveRecordingService.Arm(device, recording, 0);
         LiveRecordingService.Start();
-        Assert.True(LiveRecordingService.KeyDown(Key.F, program));
+        bool held = LiveRecordingService.KeyDown(Key.F, program) & LiveRecordingService.MidiDown(MidiAddress.Note(3), program);
         LiveRecordingService.WriteFrames(device, recording, 3);
         LiveRecordingService.Stop();
 
+        Assert.True(held);
         Assert.Equal(255, recording.DynamicFrames[0][3]);
+        Assert.Equal(255, recording.DynamicFrames[1][3]);
     }
 
     [AvaloniaFact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -45,10 +46,18 @@ public class EditingTests
         timeline.FriendlyName = "S";
         timeline.FriendlyName = "Side";
 
+        var firstRow = RowOf(main, vm.Program.Devices[0]);
         vm.SelectedDevice = timeline;
         Menu(main, "Project", "Remove Device");
         Answer("Yes, Remove");
         WaitFor(() => vm.Program.Devices.Count == 1 ? "" : null);
+        // The rows rebuilt after a removal are freed, not kept rendering.
+        Until(() =>
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return !firstRow.IsAlive;
+        }, "the first device's old row to be freed");
 
         Press(main, Key.Z);
         Assert.Equal("Side", Assert.Single(vm.Program.Devices, d => d == added).FriendlyName);
@@ -286,6 +295,10 @@ public class EditingTests
         Run();
         return (main, vm);
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference RowOf(MainProgram main, IDeviceProgram device) =>
+        new(main.GetVisualDescendants().OfType<DeviceTimeline>().Single(row => row.DataContext!.DeviceProgramInfo == device));
 
     private static PcmBuffer Sine(double seconds, double hz) =>
         new(Enumerable.Range(0, (int)(44100 * seconds)).Select(i => (float)(0.5 * Math.Sin(i * hz * 2 * Math.PI / 44100))).ToArray(), 44100, 1);

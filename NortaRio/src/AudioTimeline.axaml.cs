@@ -96,20 +96,22 @@ public partial class AudioTimeline : UserControl
         CursorCanvas.PointerReleased += (s, e) => _autoScroll?.Stop();
         CursorCanvas.PointerCaptureLost += (s, e) => _autoScroll?.Stop();
 
-        PubSubService.Subscribe<string>(PubSubService.RERENDER_AUDIO, (devId) =>
+        Action<string> rerenderAudio = (devId) =>
         {
             if (devId == MyTimelineState.DeviceProgram.Hardware.DeviceId)
                 RenderAudio();
-        });
+        };
         
-        // PLAYING_CHANGED is only listened to while the control is in the visual tree.
+        // RERENDER_AUDIO and PLAYING_CHANGED are only listened to while the control is in the visual tree.
         Loaded += (s, e) =>
         {
+            PubSubService.Subscribe(PubSubService.RERENDER_AUDIO, rerenderAudio);
             PubSubService.Subscribe<bool>(PubSubService.PLAYING_CHANGED, OnPlayingChanged);
         };
 
         Unloaded += (s, e) =>
         {
+            PubSubService.Unsubscribe(PubSubService.RERENDER_AUDIO, rerenderAudio);
             PubSubService.Unsubscribe<bool>(PubSubService.PLAYING_CHANGED, OnPlayingChanged);
         };
     }

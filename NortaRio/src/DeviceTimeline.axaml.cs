@@ -105,22 +105,24 @@ public partial class DeviceTimeline : UserControl
     // The recording is shown on Loaded rather than here, so the first render happens once the
     // named parts and sizes exist.
     this.Loaded += (_, _) => HandleNewRecordingIndex(DataContext!.SelectedRecording);
-    PubSubService.Subscribe<string>(PubSubService.RERENDER_DEVICE, deviceId =>
+    // The global messages are heard only while the timeline is shown, so a timeline that is
+    // removed or rebuilt, as on reloading a program, stops rendering and can be freed.
+    Action<string> rerenderDevice = deviceId =>
     {
       if (deviceId == DeviceProgramInfo.Hardware.DeviceId)
         RenderEverything();
-    });
+    };
 
-    PubSubService.Subscribe<string>(PubSubService.REDRAW_FRAMES, deviceId =>
+    Action<string> redrawFrames = deviceId =>
     {
       if (deviceId != DeviceProgramInfo.Hardware.DeviceId)
         return;
 
       foreach (DeviceTimelineOutputRow row in OutputsPanel.Children.OfType<DeviceTimelineOutputRow>())
         row.RedrawFrames();
-    });
+    };
 
-    PubSubService.Subscribe<OutputsWritten>(PubSubService.REDRAW_OUTPUTS, written =>
+    Action<OutputsWritten> redrawOutputs = written =>
     {
       if (written.DeviceId != DeviceProgramInfo.Hardware.DeviceId)
         return;
@@ -133,15 +135,30 @@ public partial class DeviceTimeline : UserControl
         if (changed.Contains(row.OutputIndex))
           row.RedrawFrames();
       }
-    });
+    };
 
-    PubSubService.Subscribe<string>(PubSubService.DEVICE_RECORDING_CHANGED, deviceId =>
+    Action<string> recordingChanged = deviceId =>
     {
       if (deviceId == DeviceProgramInfo.Hardware.DeviceId)
         // Turning records back on puts this timeline on the new recording, so the timeline
         // should be shown rather than keep whatever it was left showing.
         DeviceExpander.IsExpanded = LiveRecordingService.Records(deviceId);
-    });
+    };
+
+    this.Loaded += (_, _) =>
+    {
+      PubSubService.Subscribe(PubSubService.RERENDER_DEVICE, rerenderDevice);
+      PubSubService.Subscribe(PubSubService.REDRAW_FRAMES, redrawFrames);
+      PubSubService.Subscribe(PubSubService.REDRAW_OUTPUTS, redrawOutputs);
+      PubSubService.Subscribe(PubSubService.DEVICE_RECORDING_CHANGED, recordingChanged);
+    };
+    this.Unloaded += (_, _) =>
+    {
+      PubSubService.Unsubscribe(PubSubService.RERENDER_DEVICE, rerenderDevice);
+      PubSubService.Unsubscribe(PubSubService.REDRAW_FRAMES, redrawFrames);
+      PubSubService.Unsubscribe(PubSubService.REDRAW_OUTPUTS, redrawOutputs);
+      PubSubService.Unsubscribe(PubSubService.DEVICE_RECORDING_CHANGED, recordingChanged);
+    };
 
     AddDMXBtn.IsVisible = deviceVM.DeviceProgramInfo.Hardware.HasDMX;
     TimelineScrollBar.ValueChanged += OnScrollBarValueChanged;

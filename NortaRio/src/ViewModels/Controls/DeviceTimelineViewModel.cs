@@ -55,6 +55,8 @@ namespace NortaRio.ViewModels.Controls
         private EventHandler<RecordingInfo>? _selectedRecordingChangedHandler;
         private EventHandler<int>? _selectedVariationChangedHandler;
         private EventHandler<int>? _finalFrameChangedHandler;
+        private readonly Action<string> _busPresenceChangedHandler;
+        private readonly Action<string> _audioDecodedHandler;
 
         public string FriendlyName
         {
@@ -114,9 +116,10 @@ namespace NortaRio.ViewModels.Controls
             FindRecordingIndex();
             RefreshBusPresence();
 
-            // These subscriptions are never removed in Dispose, so they keep this view model
-            // reachable for as long as the pub-sub service holds them.
-            PubSubService.Subscribe<string>(PubSubService.DEVICE_BUS_PRESENCE_CHANGED, _ => RefreshBusPresence());
+            // These subscriptions are removed in Dispose, so a disposed view model isn't kept
+            // reachable by the pub-sub service.
+            _busPresenceChangedHandler = _ => RefreshBusPresence();
+            PubSubService.Subscribe(PubSubService.DEVICE_BUS_PRESENCE_CHANGED, _busPresenceChangedHandler);
             PubSubService.Subscribe(PubSubService.BRIDGE_STATE_CHANGED, RefreshBusPresence);
 
             // The end frame is written through the backing field so FinalFrameChanged doesn't fire
@@ -175,11 +178,12 @@ namespace NortaRio.ViewModels.Controls
 
             // Only this device's decoded audio is reloaded, because every timeline hears every
             // AUDIO_DECODED message.
-            PubSubService.Subscribe<string>(PubSubService.AUDIO_DECODED, async deviceId =>
+            _audioDecodedHandler = async deviceId =>
             {
                 if(deviceId == DeviceProgramInfo.Hardware.DeviceId)
                     await LoadAudioFromRecording();
-            });
+            };
+            PubSubService.Subscribe(PubSubService.AUDIO_DECODED, _audioDecodedHandler);
 
             Audio.TimeUpdated += (s, ms) =>
             {
@@ -1163,6 +1167,9 @@ namespace NortaRio.ViewModels.Controls
             // reach a disposed player.
             LiveRecordingService.Played -= OnPlayed;
             SharedTimelineState.OnCursorTimeChange -= OnSharedCursorTimeChange;
+            PubSubService.Unsubscribe(PubSubService.DEVICE_BUS_PRESENCE_CHANGED, _busPresenceChangedHandler);
+            PubSubService.Unsubscribe(PubSubService.BRIDGE_STATE_CHANGED, RefreshBusPresence);
+            PubSubService.Unsubscribe(PubSubService.AUDIO_DECODED, _audioDecodedHandler);
             Audio.PlaybackEnded -= _audioPlaybackEndedHandler;
             Audio.Dispose();
         }

@@ -87,6 +87,43 @@ public class LiveRecordingTests
     }
 
     [AvaloniaFact]
+    public void WhatPlaysWhileADeviceIsFoldedIsLeftAlone()
+    {
+        var (_, device) = NewProgram(410);
+        var recording = device.Recordings[0];
+        string id = device.Hardware.DeviceId;
+        recording.FinalFrame = 30;
+        recording.Frames[0][12] = 9;
+
+        // Folded part way through a take, and unfolded again.
+        LiveRecordingService.Arm(device, recording, 0);
+        LiveRecordingService.Start();
+        LiveRecordingService.WriteFrames(device, recording, 5);
+        LiveRecordingService.SetRecords(id, false);
+        LiveRecordingService.WriteFrames(device, recording, 15);
+        LiveRecordingService.SetRecords(id, true);
+        LiveRecordingService.WriteFrames(device, recording, 18);
+        LiveRecordingService.Stop();
+        Assert.Equal(9, recording.Frames[0][12]);
+
+        // A take that stopped short of the end, then one the device sat out folded until playback
+        // had passed that end.
+        recording.FinalFrame = 10;
+        LiveRecordingService.Arm(device, recording, 0);
+        LiveRecordingService.Start();
+        LiveRecordingService.Stop();
+        recording.FinalFrame = 40;
+        recording.Frames[0][20] = 9;
+        LiveRecordingService.SetRecords(id, false);
+        LiveRecordingService.Arm(device, recording, 0);
+        LiveRecordingService.Start();
+        LiveRecordingService.SetRecords(id, true);
+        LiveRecordingService.WriteFrames(device, recording, 12);
+        LiveRecordingService.Stop();
+        Assert.Equal(9, recording.Frames[0][20]);
+    }
+
+    [AvaloniaFact]
     public void ATakeLeavesOutputsTheRecordingExcludesAlone()
     {
         // A PC-210's outputs are left out of its Ambient recording.

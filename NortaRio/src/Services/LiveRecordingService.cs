@@ -108,6 +108,10 @@ public static class LiveRecordingService
         WrittenTo.Clear();
         Unshown.Clear();
         LastRedraw.Clear();
+        // The ends the takes were armed at go with them, so a device left unarmed by the next
+        // take isn't trimmed at an old end.
+        EndAtArm.Clear();
+        Trimmed.Clear();
 
         Changed?.Invoke();
     }
@@ -146,7 +150,14 @@ public static class LiveRecordingService
 
         string id = device.Hardware.DeviceId;
 
-        if (!Records(id)) return;
+        // A folded device's written position still follows the cursor, so unfolding it during the
+        // take doesn't fill the stretch that played while it was folded.
+        if (!Records(id))
+        {
+            if (WrittenTo.TryGetValue(id, out int written))
+                WrittenTo[id] = Math.Max(written, frame);
+            return;
+        }
 
         // a length-locked recording is never written past its end
         if (recording.IsLengthLocked)
